@@ -1,0 +1,6 @@
+namespace ScratchNet
+{
+    public class GraphicScriptEditor : System.Windows.Controls.UserControl
+    {
+    }
+}

@@ -1,0 +1,70 @@
+// Stand-in for Fluent.Ribbon (not served by the registry here): only the types, members and
+// XAML tags that StartlePPI uses. The ribbon is a plain TabControl of tabs holding group boxes
+// of buttons.
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Markup;
+
+[assembly: XmlnsDefinition("urn:fluent-ribbon", "Fluent")]
+
+namespace Fluent
+{
+    public interface IRibbonWindow
+    {
+    }
+
+    public enum RibbonControlSize { Small, Middle, Large }
+
+    [ContentProperty(nameof(Tabs))]
+    public class Ribbon : TabControl
+    {
+        public ItemCollection Tabs => Items;
+
+        public object Menu { get; set; }
+
+        public System.Collections.ObjectModel.ObservableCollection<object> ToolBarItems { get; } = new System.Collections.ObjectModel.ObservableCollection<object>();
+
+        public bool IsQuickAccessToolBarVisible { get; set; }
+    }
+
+    [ContentProperty(nameof(Groups))]
+    public class RibbonTabItem : TabItem
+    {
+        private readonly StackPanel panel = new StackPanel { Orientation = Orientation.Horizontal };
+
+        public RibbonTabItem()
+        {
+            Content = panel;
+        }
+
+        public UIElementCollection Groups => panel.Children;
+    }
+
+    [ContentProperty(nameof(Items))]
+    public class RibbonGroupBox : GroupBox
+    {
+        private readonly StackPanel panel = new StackPanel { Orientation = Orientation.Horizontal };
+
+        public RibbonGroupBox()
+        {
+            Content = panel;
+        }
+
+        public UIElementCollection Items => panel.Children;
+    }
+
+    public class Button : System.Windows.Controls.Button
+    {
+        public object Header
+        {
+            get => Content;
+            set => Content = value;
+        }
+
+        public object Icon { get; set; }
+
+        public object LargeIcon { get; set; }
+
+        public RibbonControlSize Size { get; set; }
+    }
+}
