@@ -29,47 +29,20 @@ namespace StartlePPI
 
         // Experiment tab
         internal MetroTabItem Tab1Experiment;
-        internal Fluent.Button BtnNewExperiment;
-        internal Fluent.Button BtnOpenExperiment;
-        internal Fluent.Button BtnSaveExperiment;
         internal Fluent.Button BtnExportExperiment;
-        internal Fluent.Button BtnPrintExperiment;
-        internal Fluent.Button BtnNewTreatment;
-        internal Fluent.Button BtnRemoveTreatment;
-        internal Fluent.Button BtnAddStage;
-        internal Fluent.Button BtnRemoveStage;
-        internal Fluent.Button BtnAddAnimals;
-        internal Fluent.Button BtnRemoveAnimal;
         internal Grid GrdLeftDatagrids;
-        internal TextBlock TxtTreatmentsGridHeader;
-        internal DataGrid DgTreatments;
-        internal TextBlock TxtStagesGridHeader;
-        internal DataGrid DgStages;
-        internal TextBlock TxtAnimalsGridHeader;
-        internal DataGrid DgAnimals;
         /// <summary>
         /// Editing styles of this column and of cbTreatments are replaced at wiring time, so their
         /// combo boxes raise selection handlers while a cell is still being edited.
         /// </summary>
         internal DataGridComboBoxColumn CbGender;
         internal DataGridComboBoxColumn cbTreatments;
-        internal Label LblExperimentName;
         internal ComboBox CboLanes;
         internal ComboBox CboSorting;
-        internal TextBlock TxtTrialsGridHeader;
-        internal DataGrid DgTrials;
 
         // Protocol tab
         internal MetroTabItem Tab2Protocol;
         internal Fluent.Button btnNew;
-        internal Fluent.Button btnOpen;
-        internal Fluent.Button btnSaveProtocol;
-        internal Fluent.Button btnSaveProtocolAs;
-        internal Fluent.Button btnVerifyProtocol;
-        internal Fluent.Button btnVerifyStop;
-        internal Fluent.Button btnPrintProtocol;
-        internal TextBlock txbProtocolName;
-        internal GraphicScriptEditor Editor;
 
         // Run tab
         internal MetroTabItem Tab3Run;
@@ -249,7 +222,6 @@ namespace StartlePPI
         internal Button btnSaveGainConfig;
 
         // Footer and overlay
-        internal TextBlock txbMessageBar;
         internal Grid GridFooterBar;
         internal TextBlock tbkTemporalDate;
         internal TextBlock tbkVersion;

@@ -1,6 +1,0 @@
-namespace ScratchNet
-{
-    public class GraphicScriptEditor : System.Windows.Controls.UserControl
-    {
-    }
-}

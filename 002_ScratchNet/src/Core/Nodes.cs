@@ -1,0 +1,131 @@
+/*
+ * The nodes of a script: statements (the blocks on the card), expressions, the block that holds a
+ * list of statements, a named function such as the protocol's START block, and the script itself.
+ * Running a node tells the environment when it enters and leaves it, so the program can act on
+ * each block as it comes.
+ */
+namespace ScratchNet
+{
+    using System.Collections.Generic;
+
+    public abstract class Node
+    {
+    }
+
+    public interface IClass
+    {
+        string Name { get; }
+    }
+
+    public abstract class Statement : Node
+    {
+        public abstract string ReturnType { get; }
+
+        public abstract Descriptor Descriptor { get; }
+
+        public abstract string Type { get; }
+
+        public abstract BlockDescriptor BlockDescriptor { get; }
+
+        public abstract bool IsClosing { get; }
+
+        public Completion Execute(ExecutionEnvironment environment)
+        {
+            return environment.Run(this, () => ExecuteImpl(environment));
+        }
+
+        protected abstract Completion ExecuteImpl(ExecutionEnvironment enviroment);
+    }
+
+    public abstract class Expression : Node
+    {
+        public Completion Execute(ExecutionEnvironment environment)
+        {
+            return environment.Run(this, () => ExecuteImpl(environment));
+        }
+
+        protected abstract Completion ExecuteImpl(ExecutionEnvironment enviroment);
+    }
+
+    /// <summary>
+    /// A number or text typed into a slot; it yields its raw text.
+    /// </summary>
+    public class Literal : Expression
+    {
+        public string Raw { get; set; } = "";
+
+        protected override Completion ExecuteImpl(ExecutionEnvironment enviroment)
+        {
+            return new Completion(Raw);
+        }
+    }
+
+    public class BlockStatement : Statement
+    {
+        public List<Statement> Body { get; set; } = new List<Statement>();
+
+        public override string ReturnType => "";
+
+        public override Descriptor Descriptor => new Descriptor();
+
+        public override string Type => "BlockStatement";
+
+        public override BlockDescriptor BlockDescriptor => null;
+
+        public override bool IsClosing => false;
+
+        /// <summary>
+        /// Runs the statements in order; a stop or a failed statement ends the block with that
+        /// result.
+        /// </summary>
+        protected override Completion ExecuteImpl(ExecutionEnvironment enviroment)
+        {
+            Completion last = Completion.Void;
+            foreach (Statement statement in Body)
+            {
+                if (enviroment.IsCompleted)
+                {
+                    return Completion.Stopped;
+                }
+
+                last = statement.Execute(enviroment);
+                if (last.IsException)
+                {
+                    return last;
+                }
+            }
+
+            return last;
+        }
+    }
+
+    public class FunctionDeclaration : Statement, IClass
+    {
+        public string Name { get; set; } = "START";
+
+        public BlockStatement Body { get; set; } = new BlockStatement();
+
+        public override string ReturnType => "";
+
+        public override Descriptor Descriptor => new Descriptor { new TextItemDescriptor(this, Name + " ", mandatory: true) };
+
+        public override string Type => "FunctionDeclaration";
+
+        public override BlockDescriptor BlockDescriptor => new BlockDescriptor();
+
+        public override bool IsClosing => false;
+
+        protected override Completion ExecuteImpl(ExecutionEnvironment enviroment)
+        {
+            return Body.Execute(enviroment);
+        }
+    }
+
+    /// <summary>
+    /// A protocol: the top-level blocks in the order they run.
+    /// </summary>
+    public class Script : Node
+    {
+        public List<Statement> Body { get; set; } = new List<Statement>();
+    }
+}
