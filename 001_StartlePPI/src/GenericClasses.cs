@@ -14,7 +14,6 @@ using System.Windows.Controls;
 using FTD2XX_NET;
 using FTDIDevice = FTD2XX_NET.FTDI;
 using OxyPlot.Series;
-using ScriptEditor;
 using System.Windows.Media.Animation;
 using System.CodeDom;
 using System.CodeDom.Compiler;

@@ -12,7 +12,6 @@ using OxyPlot.Axes;
 using OxyPlot.Legends;
 using OxyPlot.Series;
 using OxyPlot.Wpf;
-using ScriptEditor;
 using ScratchNet;
 using System;
 using System.Collections.Generic;

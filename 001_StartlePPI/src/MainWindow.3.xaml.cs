@@ -30,7 +30,6 @@ using ClosedXML.Excel;
 using ScratchNet;
 using OpenCvSharp;
 using System.Runtime.InteropServices.ComTypes;
-using static ScottPlot.Plottables.PopulationPlot;
 using System.Windows.Controls.Primitives;
 using Microsoft.VisualBasic;
 using System.Data.SQLite;

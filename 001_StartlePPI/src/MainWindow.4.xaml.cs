@@ -47,13 +47,10 @@ using System.Reflection;
 using System.Windows.Controls.Primitives;
 using StartlePPI.ViewModel;
 using StartlePPI.Classes;
-using StartlePPI.ViewChart.StartleWindow;
-using StartlePPI.ViewModel.SQLViewModels;
 using System.CodeDom;
 using System.Windows.Media.TextFormatting;
 
 using MahApps.Metro.Controls;
-using MaterialDesignThemes.Wpf;
 using Microsoft.Win32.SafeHandles;
 using Parameter = System.Data.SQLite.SQLiteParameter;
 using ToastNotifications;

@@ -47,8 +47,6 @@ using MenuItem = System.Windows.Controls.MenuItem;
 using ToolTip = System.Windows.Controls.ToolTip;
 using static StartlePPI.SoundGenerator;
 using static StartlePPI.WaveOutGenerator;
-using StartlePPI.Info;
-using ScriptEngine;
 using OpenCvSharp;
 using Path = System.IO.Path;
 using Point = System.Windows.Point;

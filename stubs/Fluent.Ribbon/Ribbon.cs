@@ -68,3 +68,18 @@ namespace Fluent
         public RibbonControlSize Size { get; set; }
     }
 }
+
+namespace Fluent
+{
+    /// <summary>A number box with up and down buttons, kept between Minimum and Maximum.</summary>
+    public class Spinner : System.Windows.Controls.Control
+    {
+        public double Value { get; set; }
+
+        public double Increment { get; set; } = 1;
+
+        public double Minimum { get; set; }
+
+        public double Maximum { get; set; } = double.MaxValue;
+    }
+}
