@@ -8,7 +8,6 @@
  * TotalMinimumTime and TotalMaximumTime. When IsHighlightStep is set, each statement is briefly
  * highlighted in RunScriptEditor on the UI thread.
  */
-using MahApps.Metro.Controls.Dialogs;
 using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Legends;
@@ -33,7 +32,6 @@ using System.Runtime.InteropServices.ComTypes;
 using System.Windows.Controls.Primitives;
 using Microsoft.VisualBasic;
 using System.Data.SQLite;
-using ScottPlot;
 #pragma warning disable CS4014
 
 namespace StartlePPI

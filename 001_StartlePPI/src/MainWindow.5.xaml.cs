@@ -23,13 +23,11 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using Microsoft.Win32;
 using MahApps.Metro.Controls;
-using MahApps.Metro.Controls.Dialogs;
 using OxyPlot;
 using FTD2XX_NET;
-using System.Windows.Threading;
-using FilterDataGrid;
-using StartlePPI.Classes;
 using StartlePPI.ViewModel;
+using System.Windows.Threading;
+using StartlePPI.Classes;
 using OxyPlot.Axes;
 using OxyPlot.Series;
 using FontFamily = System.Windows.Media.FontFamily;
@@ -45,8 +43,6 @@ using Application = System.Windows.Application;
 using ContextMenu = System.Windows.Controls.ContextMenu;
 using MenuItem = System.Windows.Controls.MenuItem;
 using ToolTip = System.Windows.Controls.ToolTip;
-using static StartlePPI.SoundGenerator;
-using static StartlePPI.WaveOutGenerator;
 using OpenCvSharp;
 using Path = System.IO.Path;
 using Point = System.Windows.Point;
@@ -56,7 +52,7 @@ namespace StartlePPI
     /// <summary>
     /// Lógica de interacción para MainWindow.xaml
     /// </summary>
-    public partial class MainWindow : MetroWindow, IRibbonWindow
+    public partial class MainWindow : MetroWindow, Fluent.IRibbonWindow
     {
         private void CheckCubiclesConnectionHandler(object stateinfo)
         {

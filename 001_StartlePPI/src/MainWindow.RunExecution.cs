@@ -20,10 +20,11 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
 using FTD2XX_NET;
+using ToastNotifications.Messages;
+using StartlePPI.ViewModel;
 using ScratchNet;
 using StartlePPI.Classes;
 using StartlePPI.Video;
-using StartlePPI.ViewModel;
 using static FTD2XX_NET.FTDI;
 using Path = System.IO.Path;
 
@@ -723,7 +724,7 @@ namespace StartlePPI
                 // editor holds the lookup result once the call returns.
                 if (arg.Location != null)
                 {
-                    if (arg.Location is Expression)
+                    if (arg.Location is ScratchNet.Expression)
                     {
                         Control editor = null;
 

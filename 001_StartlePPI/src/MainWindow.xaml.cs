@@ -11,7 +11,6 @@
  */
 using FTD2XX_NET;
 using MahApps.Metro.Controls;
-using MahApps.Metro.Controls.Dialogs;
 using Microsoft.Win32;
 using OxyPlot;
 using ScratchNet;
@@ -27,9 +26,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using ToastNotifications;
-using ToastNotifications.Lifetime;
 using ToastNotifications.Messages;
-using ToastNotifications.Position;
 
 namespace StartlePPI
 {

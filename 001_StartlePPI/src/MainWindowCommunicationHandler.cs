@@ -9,7 +9,6 @@ using OxyPlot;
 using OxyPlot.Wpf;
 using Fluent;
 using StartlePPI.Classes;
-using StartlePPI.ViewModel;
 using System.IO;
 using OxyPlot.Annotations;
 using System.Windows.Interop;

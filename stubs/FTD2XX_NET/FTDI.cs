@@ -60,6 +60,14 @@ namespace FTD2XX_NET
 
         public FT_STATUS Purge(uint mask) => NotOpen();
 
+        public FT_STATUS ResetPort() => NotOpen();
+
+        public FT_STATUS GetLineStatus(ref byte status)
+        {
+            status = 0;
+            return NotOpen();
+        }
+
         public FT_STATUS GetRxBytesAvailable(ref uint count)
         {
             count = 0;

@@ -13,6 +13,11 @@ namespace Fluent
     {
     }
 
+    /// <summary>Title bar of a ribbon window (a plain content control here).</summary>
+    public class RibbonTitleBar : ContentControl
+    {
+    }
+
     public enum RibbonControlSize { Small, Middle, Large }
 
     [ContentProperty(nameof(Tabs))]

@@ -6,7 +6,7 @@
 using System;
 using System.IO;
 
-namespace StartlePPI
+namespace StartlePPI.Classes
 {
     public static class FilePath
     {

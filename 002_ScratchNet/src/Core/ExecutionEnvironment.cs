@@ -22,12 +22,18 @@ namespace ScratchNet
 
         public object ReturnValue { get; }
 
+        /// <summary>The node that was running when the script failed.</summary>
+        public Node Location { get; set; }
+
         public bool IsException { get; }
     }
 
     public class ExecutionEnterEventArgs : EventArgs
     {
         public Node Location { get; set; }
+
+        /// <summary>Text that the run log shows for the node; empty when there is none.</summary>
+        public string Message { get; set; } = string.Empty;
     }
 
     public class ExecutionLeaveEventArgs : EventArgs
@@ -79,7 +85,7 @@ namespace ScratchNet
             }
             catch (Exception ex)
             {
-                result = new Completion(ex.Message, true);
+                result = new Completion(ex.Message, true) { Location = _current };
             }
 
             bool stopped = IsCompleted;
@@ -101,8 +107,11 @@ namespace ScratchNet
             IsCompleted = true;
         }
 
+        private Node _current;
+
         internal Completion Run(Node node, Func<Completion> body)
         {
+            _current = node;
             EnterNode?.Invoke(this, new ExecutionEnterEventArgs { Location = node });
             Completion result = body() ?? Completion.Void;
             LeaveNode?.Invoke(this, new ExecutionLeaveEventArgs { Location = node, Value = result });

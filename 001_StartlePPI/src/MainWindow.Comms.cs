@@ -1,0 +1,298 @@
+/*
+ * The main window's packets to the cubicle boards and the polling timer around them.
+ *
+ * Output packet, 35 bytes, command 0x0B (SendMessage frames it, writes byte 2 and the checksum):
+ *   [0] address (0x05 all cubicles, n = cubicle n)   [1] 0x0B   [2] length
+ *   [3] outputs: 0x01 fan, 0x02 aux, 0x04 IR light, 0x08 visible light, 0x10 white noise,
+ *       0x20 tone, 0x40 recording, 0x80 stimulus
+ *   [4] IR %   [5] visible %   [6-7] WN amplitude   [8-9] tone amplitude   [10-11] tone Hz
+ *   [12] stimulus type   [13-14] prepulse ms   [15-16] IPI ms   [17-18] pulse ms
+ *   [19] prepulse outputs: 0x01 sound, 0x02 WN, 0x04 light, 0x08 air puff, 0x10 out1
+ *   [20-21] prepulse sound amplitude   [22-23] prepulse sound Hz   [24-25] prepulse WN amplitude
+ *   [26] pulse outputs (as [19])   [27-28] pulse sound amplitude   [29-30] pulse sound Hz
+ *   [31-32] pulse WN amplitude   [33] progressive number (low byte)   [34] checksum
+ * Settings packet, 12 bytes, command 0x0C: [3-4] capture window ms, [5-6] pre-recording ms,
+ *   [7] peak-to-peak ms, [8-9] detection timeout ms, [10] 1 when gain/offset control is on.
+ * Board setup: request 5 bytes, command 0x11, to one cubicle; the 10-byte reply and the write
+ *   (command 0x12) hold IR %, device id, speaker ramp, platform type, unified speaker, amplifier
+ *   gain in [3-8].
+ * Words go high byte first.
+ */
+using System;
+using System.Data.SQLite;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using FTD2XX_NET;
+using MahApps.Metro.Controls;
+using ScratchNet;
+using StartlePPI.Classes;
+using StartlePPI.ViewModel;
+
+namespace StartlePPI
+{
+    public partial class MainWindow : MetroWindow
+    {
+        private static readonly string MappingsFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FTDIMappings.txt");
+
+        private static void PutWord(byte[] pkt, int index, int value)
+        {
+            pkt[index] = (byte)(value >> 8);
+            pkt[index + 1] = (byte)value;
+        }
+
+        private static byte Flags(params bool[] bits)
+        {
+            int value = 0;
+            for (int i = 0; i < bits.Length; i++) if (bits[i]) value |= 1 << i;
+            return (byte)value;
+        }
+
+        /// <summary>
+        /// Sends the run's outputs to every cubicle, with the current stimulus when blnStimulus is
+        /// set. Returns whether communications are on, that is whether the packet went out.
+        /// </summary>
+        private bool PrepareAndSendPacketToMicro(bool blnStimulus)
+        {
+            var vm = myViewModel;
+            var s = vm.CurrentStimulus ?? new StartleStimuli();
+            byte[] pkt = new byte[35];
+            pkt[0] = 0x05;
+            pkt[1] = 0x0B;
+            pkt[3] = Flags(vm.RunFanActive, vm.RunAuxActive, vm.RunIrLightActive, vm.RunVisLightActive,
+                           vm.RunWNoiseActive, vm.RunToneActive, vm.RunRecordingActive, blnStimulus);
+            pkt[4] = (byte)vm.RunIrLightIntensity;
+            pkt[5] = (byte)vm.RunVisLightIntensity;
+            PutWord(pkt, 6, vm.RunWNoiseAmplitude);
+            PutWord(pkt, 8, vm.RunToneAmplitude);
+            PutWord(pkt, 10, vm.RunToneFrequency);
+            if (blnStimulus)
+            {
+                pkt[12] = (byte)s.StimulusType;
+                PutWord(pkt, 13, s.PrePulseDuration);
+                PutWord(pkt, 15, s.IPIduration);
+                PutWord(pkt, 17, s.PulseDuration);
+                pkt[19] = Flags(s.PrePulseSoundActive, s.PrePulseWNoiseActive, s.PrePulseLightActive, s.PrePulseAirPuffActive, s.PrePulseOut1Active);
+                PutWord(pkt, 20, s.PrePulseSoundAmplitude);
+                PutWord(pkt, 22, s.PrePulseSoundFrequency);
+                PutWord(pkt, 24, s.PrePulseWNoiseAmplitude);
+                pkt[26] = Flags(s.PulseSoundActive, s.PulseWNoiseActive, s.PulseLightActive, s.PulseAirPuffActive, s.PulseOut1Active);
+                PutWord(pkt, 27, s.PulseSoundAmplitude);
+                PutWord(pkt, 29, s.PulseSoundFrequency);
+                PutWord(pkt, 31, s.PulseWNoiseAmplitude);
+                pkt[33] = (byte)s.Progressive;
+            }
+            SendMessage(pkt, "PrepareAndSendPacketToMicro", pkt.Length);
+            return blnCommsEnabled;
+        }
+
+        /// <summary>Sends the recording settings of the run to every cubicle.</summary>
+        private void PrepareAndSendSettingPacket()
+        {
+            byte[] pkt = new byte[12];
+            pkt[0] = 0x05;
+            pkt[1] = 0x0C;
+            PutWord(pkt, 3, myViewModel.RunCaptureWindow);
+            PutWord(pkt, 5, myViewModel.RunPreRecording);
+            pkt[7] = (byte)myViewModel.RunPeak2PeakDistance;
+            PutWord(pkt, 8, myViewModel.RunDetectionTimeout);
+            pkt[10] = (byte)(myViewModel.UseGainOffsetControl ? 1 : 0);
+            SendMessage(pkt, "PrepareAndSendSettingPacket", pkt.Length);
+        }
+
+        /// <summary>Appends what a cubicle's FTDI unit has received to that cubicle's buffer.</summary>
+        private void FTDI_DataReceived(object sender, EventArgs e, int cubicle)
+        {
+            uint available = 0, read = 0;
+            if (ftdi[cubicle].GetRxBytesAvailable(ref available) != FTDI.FT_STATUS.FT_OK || available == 0) return;
+            var buffer = new[] { rxBuffer0, rxBuffer1, rxBuffer2, rxBuffer3 }[cubicle];
+            var data = new byte[available];
+            ftdi[cubicle].Read(data, available, ref read);
+            if (rxBufPtr[cubicle] + read > buffer.Length) rxBufPtr[cubicle] = 0;
+            Array.Copy(data, 0, buffer, rxBufPtr[cubicle], read);
+            rxBufPtr[cubicle] += (int)read;
+            WriteToConsole("[FTDI_DataReceived] <" + cubicle + "> RX: " + BitConverter.ToString(data, 0, (int)read));
+        }
+
+        private void StartCubiclesPoll()
+        {
+            blnCheckCubiclesActive = true;
+            if (tmrCheckCubiclesConnection == null)
+                tmrCheckCubiclesConnection = new Timer(CheckCubiclesConnectionHandler, null, lngTimerInterval_ms, lngTimerInterval_ms);
+            else
+                tmrCheckCubiclesConnection.Change(lngTimerInterval_ms, lngTimerInterval_ms);
+        }
+
+        /// <summary>Stops polling and waits for a poll that is under way to finish.</summary>
+        private void StopCubiclesPoll()
+        {
+            blnCheckCubiclesActive = false;
+            lock (_locker) tmrCheckCubiclesConnection?.Change(Timeout.Infinite, Timeout.Infinite);
+        }
+
+        /// <summary>Keeps the serial number of the FTDI unit of each cubicle, one per line.</summary>
+        private void SaveMappingsToFile(string[] mappings)
+        {
+            File.WriteAllLines(MappingsFile, mappings);
+        }
+
+        private void LoadMappingsFromFile()
+        {
+            if (!File.Exists(MappingsFile)) return;
+            var lines = File.ReadAllLines(MappingsFile);
+            for (int i = 0; i < 4; i++) FTDIdeviceMappings[i] = i < lines.Length ? lines[i].Trim() : "";
+        }
+
+        /// <summary>The cubicle slot saved for a serial number, or -1.</summary>
+        private int FindDeviceIndex(string serialNumber)
+        {
+            return string.IsNullOrEmpty(serialNumber) ? -1 : Array.IndexOf(FTDIdeviceMappings, serialNumber);
+        }
+
+        /// <summary>
+        /// Null when every connected cubicle runs the same firmware variant and version, else the
+        /// message that tells the user which cubicles differ.
+        /// </summary>
+        private string CheckFirmwareVariants()
+        {
+            var connected = Enumerable.Range(0, 4).Where(i => blnCubicleconnected[i]).ToList();
+            if (connected.Select(i => intFwVariant[i]).Distinct().Count() < 2 && connected.Select(i => dblFwVersion[i]).Distinct().Count() < 2)
+                return null;
+            return "The cubicles run different firmware:" + Environment.NewLine +
+                   string.Join(Environment.NewLine, connected.Select(i => "Cubicle " + (i + 1) + ": " + dblFwVersion[i].ToString("0.00") + ".P" + intFwVariant[i])) +
+                   Environment.NewLine + "Update them to the same firmware before a run.";
+        }
+
+        /// <summary>
+        /// Reads the setup block of a cubicle's board (reply bytes 3-8: IR %, device id, speaker
+        /// ramp, platform type, unified speaker, amplifier gain), or null when it does not answer.
+        /// </summary>
+        private byte[] ReadBoardSetup(int cubicle)
+        {
+            byte[] pkt = new byte[5];
+            pkt[0] = (byte)(cubicle + 1);
+            pkt[1] = 0x11;
+            lock (_locker)
+            {
+                rxBufPtr[cubicle] = 0;
+                ftdi[cubicle].Purge(FTDI.FT_PURGE.FT_PURGE_RX);
+                SendMessage(pkt, "ReadBoardSetup", pkt.Length, true);
+                Thread.Sleep(50);
+                uint available = 0, read = 0;
+                var reply = new byte[10];
+                if (ftdi[cubicle].GetRxBytesAvailable(ref available) == FTDI.FT_STATUS.FT_OK && available >= 10
+                    && ftdi[cubicle].Read(reply, 10, ref read) == FTDI.FT_STATUS.FT_OK && read == 10 && reply[0] == 0x01)
+                    return reply;
+                return null;
+            }
+        }
+
+        private void WriteBoardSetup(int cubicle, byte[] values)
+        {
+            byte[] pkt = new byte[10];
+            pkt[0] = (byte)(cubicle + 1);
+            pkt[1] = 0x12;
+            Array.Copy(values, 0, pkt, 3, 6);
+            lock (_locker) SendMessage(pkt, "WriteBoardSetup", pkt.Length, true);
+        }
+
+        /// <summary>Reads the IR light level that the board of a cubicle uses when idle.</summary>
+        private void ReadBoardIrDefault(int cubicle)
+        {
+            var setup = ReadBoardSetup(cubicle);
+            if (setup != null) _boardIrDefaultPct[cubicle] = Math.Min(100, (int)setup[3]);
+        }
+
+        private void ReadBoardIrDefaultAsync(int cubicle)
+        {
+            Task.Run(() => ReadBoardIrDefault(cubicle));
+        }
+
+        /// <summary>Sends pending idle lights now unless the poll, which sends them each tick, is on.</summary>
+        internal void FlushIdleLightsSoon(int cubicle)
+        {
+            if (!blnCheckCubiclesActive) SendPendingIdleLights();
+        }
+
+        /// <summary>Sends the idle IR and visible light levels to each cubicle that has them pending.</summary>
+        private void SendPendingIdleLights()
+        {
+            if (_protocolRunning) return;
+            for (int i = 0; i < 4; i++)
+            {
+                if (!_idleLightsPending[i] || !blnCubicleconnected[i]) continue;
+                _idleLightsPending[i] = false;
+                byte[] pkt = new byte[35];
+                pkt[0] = (byte)(i + 1);
+                pkt[1] = 0x0B;
+                pkt[3] = Flags(false, false, _idleIrPct[i] > 0, _idleVisPct[i] > 0);
+                pkt[4] = (byte)_idleIrPct[i];
+                pkt[5] = (byte)_idleVisPct[i];
+                SendMessage(pkt, "SendPendingIdleLights", pkt.Length);
+            }
+        }
+
+        /// <summary>After a run, each cubicle goes back to its board's IR level and no visible light.</summary>
+        private void RestoreDefaultLightsAfterRun()
+        {
+            for (int i = 0; i < 4; i++)
+            {
+                _idleIrPct[i] = Math.Max(0, _boardIrDefaultPct[i]);
+                _idleVisPct[i] = 0;
+                _idleLightsPending[i] = true;
+            }
+            SendPendingIdleLights();
+        }
+
+        private static bool ColumnExists(string table, string column, SQLiteConnection con)
+        {
+            using (var cmd = new SQLiteCommand("PRAGMA table_info(" + table + ")", con))
+            using (var reader = cmd.ExecuteReader())
+                while (reader.Read())
+                    if (string.Equals(reader["name"].ToString(), column, StringComparison.OrdinalIgnoreCase)) return true;
+            return false;
+        }
+
+        /// <summary>Resets the stimulus that the next stimulus step fills.</summary>
+        private void InitStimulusParameters()
+        {
+            myViewModel.CurrentStimulus = new StartleStimuli();
+        }
+
+        private int NextEventTakeChosen(int count) => _rng.Next(count);
+
+        private void ShowNextEvent(string text) => Dispatcher.InvokeAsync(() => txtNextEvent.Text = text);
+
+        private void NextEventEnter(Node node) => ShowNextEvent(node?.GetType().Name ?? "");
+
+        private void NextEventBeforeIsi(Statement statement) => ShowNextEvent("Interval of " + statement?.GetType().Name);
+
+        private void NextEventRandomizedNow(StartleStimuli stimulus) =>
+            ShowNextEvent("Stimulus " + stimulus.Progressive + ": " + (ProgramInfoViewModel.StimulusType)stimulus.StimulusType);
+
+        /// <summary>Redraws the panel of one cubicle, hiding it while that cubicle is not connected.</summary>
+        private void SetChartVisibility(string caller, bool isCalibratingScale, int cubicle, bool useGainOffset, bool showNeutralZone)
+        {
+            var cpd = new[] { CPD1, CPD2, CPD3, CPD4 }[cubicle];
+            cpd.Visibility = cpd.IsConnected || isCalibratingScale ? Visibility.Visible : Visibility.Collapsed;
+            cpd.InvalidateVisual();
+        }
+
+        private void SetChartsVisibility(string caller, bool isCalibratingScale, bool useGainOffset, bool showNeutralZone, int cubicle)
+        {
+            for (int i = 0; i < 4; i++) SetChartVisibility(caller, isCalibratingScale, i, useGainOffset, showNeutralZone);
+        }
+
+        /// <summary>Clears the run's charts before a run.</summary>
+        private void InitPlotCharts()
+        {
+            foreach (var plot in new[] { StartlePercentage, StartleDetail })
+            {
+                plot.Model?.Series.Clear();
+                plot.InvalidatePlot(true);
+            }
+        }
+    }
+}
