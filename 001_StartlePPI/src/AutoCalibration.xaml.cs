@@ -39,7 +39,7 @@ namespace StartlePPI
         private bool _blnCancelLoop = false;
 
         private ProgramInfoViewModel _myViewModel;
-        private CellCollection _cc;
+        private CellCollectionFC _cc;
 
         private int ampli2;
         private int ampli1;
@@ -74,7 +74,7 @@ namespace StartlePPI
         {
             // One column per dB from 62 to 120 gives 59 cells. Row 0 shows white noise and row 1
             // shows the tone, matching the row argument of ChangeToSnakeStyle.
-            _cc = new CellCollection(120 - 62 + 1, 2);
+            _cc = new CellCollectionFC(120 - 62 + 1, 2);
 
             InitializeGrid();
 
@@ -88,7 +88,7 @@ namespace StartlePPI
             CellsGrid.Children.Clear();
             CellsGrid.ColumnDefinitions.Clear();
             CellsGrid.RowDefinitions.Clear();
-            // Must match the column count given to CellCollection in WindowLoaded, or Cells
+            // Must match the column count given to CellCollectionFC in WindowLoaded, or Cells
             // lookups fall outside the collection.
             int iCells = 120 - 62 + 1;
             for (int iCol = 0; iCol < iCells; iCol++)

@@ -79,7 +79,7 @@ namespace StartlePPI
         /// cage serial number from it.
         /// </summary>
         private ProgramInfoViewModel _myViewModel;
-        private CellCollection _cc;
+        private CellCollectionFC _cc;
         /// <summary>
         /// Pair most recently sent by readPair: pot0 takes the list entry's Pot1 and pot1 takes its
         /// Pot2.
@@ -156,13 +156,13 @@ namespace StartlePPI
         }
 
         /// <summary>
-        /// Creates the CellCollection (59, 2) that InitializeGrid places, then probes the serial
+        /// Creates the CellCollectionFC (59, 2) that InitializeGrid places, then probes the serial
         /// ports on a separate thread so the window is not held during the two-second listen on
         /// each silent port.
         /// </summary>
         private void WindowLoaded(object sender, RoutedEventArgs e)
         {
-            _cc = new CellCollection(59, 2);
+            _cc = new CellCollectionFC(59, 2);
             InitializeGrid();
             var slm = new Thread(FindSLM); 
             slm.Start();

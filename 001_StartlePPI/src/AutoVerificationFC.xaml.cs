@@ -57,7 +57,7 @@ namespace StartlePPI
         /// started.
         /// </summary>
         private ProgramInfoViewModel _myViewModel;
-        private CellCollection _cc;
+        private CellCollectionFC _cc;
         /// <summary>
         /// Static, so each new window replaces the instance that earlier windows bound to.
         /// </summary>
@@ -94,7 +94,7 @@ namespace StartlePPI
         {
             // 101 columns let percent j map directly to column j (0..100). Row 0 is white noise
             // and row 1 is the tone.
-            _cc = new CellCollection(101, 2);
+            _cc = new CellCollectionFC(101, 2);
             InitializeGrid();
             // Probing waits at least 2 s of silence per port, so it runs off the UI thread.
             // FindSLM reaches the UI only through Dispatcher.Invoke.

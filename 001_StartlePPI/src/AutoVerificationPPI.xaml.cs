@@ -54,7 +54,7 @@ namespace StartlePPI
         /// Result cells, 59 columns by 2 rows: one column per level from 62 to 120, row 0 for white
         /// noise and row 1 for the 3 kHz tone.
         /// </summary>
-        CellCollection _cc = null;
+        CellCollectionFC _cc = null;
 
         /// <summary>
         /// Static, so creating another window replaces the instance held here. It is also this
@@ -102,7 +102,7 @@ namespace StartlePPI
         private void WindowLoaded(object sender, RoutedEventArgs e)
         {
             // 59 columns cover the levels 62 through 120 inclusive.
-            _cc = new CellCollection(59, 2);
+            _cc = new CellCollectionFC(59, 2);
             InitializeGrid();
 
             // The scan can block for about 2 s per port, so it runs on its own thread and reaches
