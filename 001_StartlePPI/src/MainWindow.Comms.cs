@@ -50,6 +50,18 @@ namespace StartlePPI
             return (byte)value;
         }
 
+        /// <summary>An output packet (command 0x0B) with its address, output flags and light levels set.</summary>
+        private static byte[] NewOutputPacket(byte address, byte outputs, int irPct, int visPct)
+        {
+            var pkt = new byte[35];
+            pkt[0] = address;
+            pkt[1] = 0x0B;
+            pkt[3] = outputs;
+            pkt[4] = (byte)irPct;
+            pkt[5] = (byte)visPct;
+            return pkt;
+        }
+
         /// <summary>
         /// Sends the run's outputs to every cubicle, with the current stimulus when blnStimulus is
         /// set. Returns whether communications are on, that is whether the packet went out.
@@ -58,13 +70,10 @@ namespace StartlePPI
         {
             var vm = myViewModel;
             var s = vm.CurrentStimulus ?? new StartleStimuli();
-            byte[] pkt = new byte[35];
-            pkt[0] = 0x05;
-            pkt[1] = 0x0B;
-            pkt[3] = Flags(vm.RunFanActive, vm.RunAuxActive, vm.RunIrLightActive, vm.RunVisLightActive,
-                           vm.RunWNoiseActive, vm.RunToneActive, vm.RunRecordingActive, blnStimulus);
-            pkt[4] = (byte)vm.RunIrLightIntensity;
-            pkt[5] = (byte)vm.RunVisLightIntensity;
+            byte[] pkt = NewOutputPacket(0x05,
+                Flags(vm.RunFanActive, vm.RunAuxActive, vm.RunIrLightActive, vm.RunVisLightActive,
+                      vm.RunWNoiseActive, vm.RunToneActive, vm.RunRecordingActive, blnStimulus),
+                vm.RunIrLightIntensity, vm.RunVisLightIntensity);
             PutWord(pkt, 6, vm.RunWNoiseAmplitude);
             PutWord(pkt, 8, vm.RunToneAmplitude);
             PutWord(pkt, 10, vm.RunToneFrequency);
@@ -224,12 +233,7 @@ namespace StartlePPI
             {
                 if (!_idleLightsPending[i] || !blnCubicleconnected[i]) continue;
                 _idleLightsPending[i] = false;
-                byte[] pkt = new byte[35];
-                pkt[0] = (byte)(i + 1);
-                pkt[1] = 0x0B;
-                pkt[3] = Flags(false, false, _idleIrPct[i] > 0, _idleVisPct[i] > 0);
-                pkt[4] = (byte)_idleIrPct[i];
-                pkt[5] = (byte)_idleVisPct[i];
+                byte[] pkt = NewOutputPacket((byte)(i + 1), Flags(false, false, _idleIrPct[i] > 0, _idleVisPct[i] > 0), _idleIrPct[i], _idleVisPct[i]);
                 SendMessage(pkt, "SendPendingIdleLights", pkt.Length);
             }
         }

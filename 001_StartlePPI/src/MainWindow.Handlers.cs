@@ -65,6 +65,9 @@ namespace StartlePPI
             }
         }
 
+        private static DataTable ReadSessionResults(SQLiteConnection con, string session) =>
+            Query(con, "SELECT * FROM Results WHERE ExperimentName = @name ORDER BY Number, Cubicle", ("@name", session));
+
         private static void Execute(SQLiteConnection con, string sql, params (string, object)[] parameters)
         {
             using (var cmd = new SQLiteCommand(sql, con))
@@ -144,7 +147,7 @@ namespace StartlePPI
             lblStage.Content = header["Stage"];
             lblTrial.Content = header["Trial"];
             using (var con = OpenDb())
-                _resultsTable = Query(con, "SELECT * FROM Results WHERE ExperimentName = @name ORDER BY Number, Cubicle", ("@name", header["ExperimentName"]));
+                _resultsTable = ReadSessionResults(con, header["ExperimentName"].ToString());
             ResultGrid.ItemsSource = _resultsTable.DefaultView;
 
             var model = new PlotModel { Title = "Startle %" };
@@ -251,7 +254,7 @@ namespace StartlePPI
         {
             Directory.CreateDirectory(folder);
             var names = columns.ToList();
-            var table = Query(con, "SELECT * FROM Results WHERE ExperimentName = @name ORDER BY Number, Cubicle", ("@name", session));
+            var table = ReadSessionResults(con, session);
             var csv = new StringBuilder(string.Join(";", names)).AppendLine();
             foreach (DataRow row in table.Rows)
                 csv.AppendLine(string.Join(";", names.Select(n => Convert.ToString(row[n], CultureInfo.InvariantCulture))));
