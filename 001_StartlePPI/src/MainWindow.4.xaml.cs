@@ -974,6 +974,7 @@ namespace StartlePPI
                         // capture window 500 give a stimulus duration of 135 and a sleep of 100 +
                         // 135 + 500 + 100 = 835 ms.
                         Thread.Sleep(myViewModel.RunPreRecording + intStimDuration + myViewModel.RunCaptureWindow + 100);
+                        StoreTrialResults();
 
                         // The estimates drop by 735 in that example: the extra 100 ms slept is not
                         // counted.

@@ -1,22 +1,6 @@
 /*
- * The main window's packets to the cubicle boards and the polling timer around them.
- *
- * Output packet, 35 bytes, command 0x0B (SendMessage frames it, writes byte 2 and the checksum):
- *   [0] address (0x05 all cubicles, n = cubicle n)   [1] 0x0B   [2] length
- *   [3] outputs: 0x01 fan, 0x02 aux, 0x04 IR light, 0x08 visible light, 0x10 white noise,
- *       0x20 tone, 0x40 recording, 0x80 stimulus
- *   [4] IR %   [5] visible %   [6-7] WN amplitude   [8-9] tone amplitude   [10-11] tone Hz
- *   [12] stimulus type   [13-14] prepulse ms   [15-16] IPI ms   [17-18] pulse ms
- *   [19] prepulse outputs: 0x01 sound, 0x02 WN, 0x04 light, 0x08 air puff, 0x10 out1
- *   [20-21] prepulse sound amplitude   [22-23] prepulse sound Hz   [24-25] prepulse WN amplitude
- *   [26] pulse outputs (as [19])   [27-28] pulse sound amplitude   [29-30] pulse sound Hz
- *   [31-32] pulse WN amplitude   [33] progressive number (low byte)   [34] checksum
- * Settings packet, 12 bytes, command 0x0C: [3-4] capture window ms, [5-6] pre-recording ms,
- *   [7] peak-to-peak ms, [8-9] detection timeout ms, [10] 1 when gain/offset control is on.
- * Board setup: request 5 bytes, command 0x11, to one cubicle; the 10-byte reply and the write
- *   (command 0x12) hold IR %, device id, speaker ramp, platform type, unified speaker, amplifier
- *   gain in [3-8].
- * Words go high byte first.
+ * The main window's packets to the cubicle boards and the polling timer around them. The packet
+ * layouts are written down in Classes/CubiclePackets.cs.
  */
 using System;
 using System.Data.SQLite;
@@ -30,37 +14,13 @@ using MahApps.Metro.Controls;
 using ScratchNet;
 using StartlePPI.Classes;
 using StartlePPI.ViewModel;
+using static StartlePPI.Classes.CubiclePackets;
 
 namespace StartlePPI
 {
     public partial class MainWindow : MetroWindow
     {
         private static readonly string MappingsFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FTDIMappings.txt");
-
-        private static void PutWord(byte[] pkt, int index, int value)
-        {
-            pkt[index] = (byte)(value >> 8);
-            pkt[index + 1] = (byte)value;
-        }
-
-        private static byte Flags(params bool[] bits)
-        {
-            int value = 0;
-            for (int i = 0; i < bits.Length; i++) if (bits[i]) value |= 1 << i;
-            return (byte)value;
-        }
-
-        /// <summary>An output packet (command 0x0B) with its address, output flags and light levels set.</summary>
-        private static byte[] NewOutputPacket(byte address, byte outputs, int irPct, int visPct)
-        {
-            var pkt = new byte[35];
-            pkt[0] = address;
-            pkt[1] = 0x0B;
-            pkt[3] = outputs;
-            pkt[4] = (byte)irPct;
-            pkt[5] = (byte)visPct;
-            return pkt;
-        }
 
         /// <summary>
         /// Sends the run's outputs to every cubicle, with the current stimulus when blnStimulus is
@@ -77,22 +37,7 @@ namespace StartlePPI
             PutWord(pkt, 6, vm.RunWNoiseAmplitude);
             PutWord(pkt, 8, vm.RunToneAmplitude);
             PutWord(pkt, 10, vm.RunToneFrequency);
-            if (blnStimulus)
-            {
-                pkt[12] = (byte)s.StimulusType;
-                PutWord(pkt, 13, s.PrePulseDuration);
-                PutWord(pkt, 15, s.IPIduration);
-                PutWord(pkt, 17, s.PulseDuration);
-                pkt[19] = Flags(s.PrePulseSoundActive, s.PrePulseWNoiseActive, s.PrePulseLightActive, s.PrePulseAirPuffActive, s.PrePulseOut1Active);
-                PutWord(pkt, 20, s.PrePulseSoundAmplitude);
-                PutWord(pkt, 22, s.PrePulseSoundFrequency);
-                PutWord(pkt, 24, s.PrePulseWNoiseAmplitude);
-                pkt[26] = Flags(s.PulseSoundActive, s.PulseWNoiseActive, s.PulseLightActive, s.PulseAirPuffActive, s.PulseOut1Active);
-                PutWord(pkt, 27, s.PulseSoundAmplitude);
-                PutWord(pkt, 29, s.PulseSoundFrequency);
-                PutWord(pkt, 31, s.PulseWNoiseAmplitude);
-                pkt[33] = (byte)s.Progressive;
-            }
+            if (blnStimulus) PutStimulus(pkt, s);
             SendMessage(pkt, "PrepareAndSendPacketToMicro", pkt.Length);
             return blnCommsEnabled;
         }
@@ -123,6 +68,69 @@ namespace StartlePPI
             Array.Copy(data, 0, buffer, rxBufPtr[cubicle], read);
             rxBufPtr[cubicle] += (int)read;
             WriteToConsole("[FTDI_DataReceived] <" + cubicle + "> RX: " + BitConverter.ToString(data, 0, (int)read));
+        }
+
+        /// <summary>
+        /// After a recorded stimulus: turns the trial data of each connected cubicle into a Results
+        /// row of the session, with the cubicle's animal, treatment and stage from the run group.
+        /// </summary>
+        private void StoreTrialResults()
+        {
+            var s = myViewModel.CurrentStimulus;
+            var trials = ExperimentSession.MyExperiment?.ExperimentDS.Tables["Trials"];
+            using (var con = OpenDb())
+                for (int i = 0; i < 4; i++)
+                {
+                    if (!blnDeviceIsConnected[i]) continue;
+                    short[] samples = null;
+                    try
+                    {
+                        samples = TrialData.Parse(new[] { rxBuffer0, rxBuffer1, rxBuffer2, rxBuffer3 }[i], rxBufPtr[i], out _);
+                    }
+                    catch (InvalidDataException ex)
+                    {
+                        WriteToConsole("[StoreTrialResults] <" + i + "> " + ex.Message);
+                    }
+                    rxBufPtr[i] = 0;
+                    if (samples == null)
+                    {
+                        WriteToConsole("[StoreTrialResults] <" + i + "> no trial data for stimulus " + s.Progressive);
+                        continue;
+                    }
+                    var row = TrialData.FromStimulus(s);
+                    row.Cubicle = i + 1;
+                    row.SessionId = row.ExperimentName = FilePath.CurrentSessionName;
+                    row.ProtocolName = myViewModel.RunProtocolName;
+                    row.StepName = myViewModel.RunCurrentStepName;
+                    row.TreatmentId = myViewModel.Treatment[i];
+                    row.StageId = myViewModel.Stage[i];
+                    int.TryParse(myViewModel.Trial[i], out int trial);
+                    row.Trial = trial;
+                    int index = _runGroup * 4 + i;
+                    if (trials != null && index < trials.Rows.Count)
+                    {
+                        row.AnimalId = trials.Rows[index]["AnimalID"].ToString();
+                        row.AnimalGender = trials.Rows[index]["AnimalGender"].ToString();
+                        row.AnimalColor = trials.Rows[index]["AnimalColor"].ToString();
+                        int.TryParse(trials.Rows[index]["AnimalWeight"].ToString(), out int weight);
+                        row.AnimalWeight = weight;
+                    }
+                    row.EnvFanActive = myViewModel.RunFanActive;
+                    row.EnvAuxActive = myViewModel.RunAuxActive;
+                    row.EnvIRLightActive = myViewModel.RunIrLightActive;
+                    row.EnvIRLightIntensity = myViewModel.RunIrLightIntensity;
+                    row.EnvVisLightActive = myViewModel.RunVisLightActive;
+                    row.EnvVisLightIntensity = myViewModel.RunVisLightIntensity;
+                    row.EnvWhiteNoiseActive = myViewModel.RunWNoiseActive;
+                    row.EnvWNIntensity = myViewModel.RunWNoiseAmplitude_dB;
+                    row.PreRecording = myViewModel.RunPreRecording;
+                    row.DetectionTimeout = myViewModel.RunDetectionTimeout;
+                    row.PeakToPeak = myViewModel.RunPeak2PeakDistance;
+                    row.ScaleGain = myViewModel.AccGain[i];
+                    row.ScaleOffset = myViewModel.AccOffset[i];
+                    TrialData.Compute(row, samples, myViewModel.RunPreRecording, TrialData.PulseOnset(s, myViewModel.RunPreRecording), myViewModel.RunDetectionTimeout);
+                    TrialData.Insert(con, row);
+                }
         }
 
         private void StartCubiclesPoll()

@@ -71,7 +71,7 @@ namespace StartlePPI
         private readonly bool[] _FTDIdone = new bool[4];
         private readonly object _listenerLock = new object();
         private readonly int[] rxBufPtr = new int[4];
-        private byte[] rxBuffer0 = new byte[4096], rxBuffer1 = new byte[4096], rxBuffer2 = new byte[4096], rxBuffer3 = new byte[4096];
+        private byte[] rxBuffer0 = new byte[16384], rxBuffer1 = new byte[16384], rxBuffer2 = new byte[16384], rxBuffer3 = new byte[16384];
         private readonly byte[] LastSent_pkt = new byte[64];
         private bool blnFTDIInitialized;
         private bool blnCommsEnabled;

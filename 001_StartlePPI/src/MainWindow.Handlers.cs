@@ -217,15 +217,11 @@ namespace StartlePPI
                     ("@enabled", row["Enabled"]), ("@name", row["ExperimentName"]), ("@number", row["Number"]), ("@cubicle", row["Cubicle"]));
         }
 
-        /// <summary>A trial is a detection when any startle sample leaves the band between its thresholds.</summary>
-        internal static bool DetectByThresholds(double[] samples, double thrDown, double thrUp) =>
-            samples.Any(v => v < thrDown || v > thrUp);
-
         private void RecalculateDetectionByThresholds(object sender, DataTransferEventArgs e)
         {
             var row = SelectedResult;
             if (row == null || row["Thr_down"] == DBNull.Value || row["Thr_up"] == DBNull.Value) return;
-            row["Detection"] = DetectByThresholds(Samples(row["StartleData"]), Convert.ToDouble(row["Thr_down"]), Convert.ToDouble(row["Thr_up"]));
+            row["Detection"] = TrialData.DetectByThresholds(Samples(row["StartleData"]), Convert.ToDouble(row["Thr_down"]), Convert.ToDouble(row["Thr_up"]));
             ResultGrid_SelectedCellsChanged(sender, null);
         }
 

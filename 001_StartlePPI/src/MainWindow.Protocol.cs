@@ -194,6 +194,7 @@ namespace StartlePPI
             tmrUpdateTime?.Dispose();
             sW.Stop();
             for (int i = 0; i < 4; i++) if (blnDeviceIsConnected[i]) StopListening(i);
+            using (var con = OpenDb()) TrialData.UpdateStartlePercent(con, FilePath.CurrentSessionName);
             RestoreDefaultLightsAfterRun();
             StartCubiclesPoll();
             RunScriptEditor.IsEnabled = true;

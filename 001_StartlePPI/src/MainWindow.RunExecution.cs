@@ -665,6 +665,7 @@ namespace StartlePPI
 
                         // We changed the code structure for not within this method: there is no need to call doEvents here!
                         Thread.Sleep(myViewModel.RunPreRecording + intStimDuration + myViewModel.RunCaptureWindow);
+                        StoreTrialResults();
 
                         // The wait just done lasts pre-recording plus stimulus plus capture
                         // window, and both remaining times drop by that same amount. For example,

@@ -1,5 +1,8 @@
 // Stand-in for the FTDI D2XX driver wrapper (FTD2XX_NET), which is not served here. It is no
-// driver: it finds no chamber, so every open fails and the program runs without hardware.
+// driver: the units it finds are stand-in chambers (StandInChamber.cs), as many as the environment
+// variable FTDI_STANDIN_CHAMBERS says (0 to 4, none when unset), so without it every open fails
+// and the program runs without hardware.
+using System;
 using System.Threading;
 
 namespace FTD2XX_NET
@@ -26,21 +29,37 @@ namespace FTD2XX_NET
             public string Description = "";
         }
 
-        public bool IsOpen { get; private set; }
+        private static readonly StandInChamber[] Chambers = new StandInChamber[4];
+        private StandInChamber chamber;
+
+        public bool IsOpen => chamber != null;
+
+        private static uint Count =>
+            (uint)Math.Max(0, Math.Min(4, int.TryParse(Environment.GetEnvironmentVariable("FTDI_STANDIN_CHAMBERS"), out int n) ? n : 0));
 
         public FT_STATUS GetNumberOfDevices(ref uint count)
         {
-            count = 0;
+            count = Count;
             return FT_STATUS.FT_OK;
         }
 
-        public FT_STATUS GetDeviceList(FT_DEVICE_INFO_NODE[] list) => FT_STATUS.FT_OK;
+        public FT_STATUS GetDeviceList(FT_DEVICE_INFO_NODE[] list)
+        {
+            for (int i = 0; i < Math.Min(list.Length, Count); i++)
+                list[i] = new FT_DEVICE_INFO_NODE { SerialNumber = "SIM" + (i + 1), Description = "Stand-in chamber" };
+            return FT_STATUS.FT_OK;
+        }
 
-        public FT_STATUS OpenByIndex(uint index) => FT_STATUS.FT_DEVICE_NOT_FOUND;
+        public FT_STATUS OpenByIndex(uint index)
+        {
+            if (index >= Count) return FT_STATUS.FT_DEVICE_NOT_FOUND;
+            lock (Chambers) chamber = Chambers[index] ?? (Chambers[index] = new StandInChamber());
+            return FT_STATUS.FT_OK;
+        }
 
         public FT_STATUS Close()
         {
-            IsOpen = false;
+            chamber = null;
             return FT_STATUS.FT_OK;
         }
 
@@ -56,9 +75,17 @@ namespace FTD2XX_NET
 
         public FT_STATUS SetTimeouts(uint read, uint write) => NotOpen();
 
-        public FT_STATUS SetEventNotification(uint mask, EventWaitHandle handle) => NotOpen();
+        public FT_STATUS SetEventNotification(uint mask, EventWaitHandle handle)
+        {
+            if (chamber != null) chamber.DataEvent = handle;
+            return NotOpen();
+        }
 
-        public FT_STATUS Purge(uint mask) => NotOpen();
+        public FT_STATUS Purge(uint mask)
+        {
+            if (chamber != null && (mask & FT_PURGE.FT_PURGE_RX) != 0) chamber.Purge();
+            return NotOpen();
+        }
 
         public FT_STATUS ResetPort() => NotOpen();
 
@@ -70,19 +97,20 @@ namespace FTD2XX_NET
 
         public FT_STATUS GetRxBytesAvailable(ref uint count)
         {
-            count = 0;
+            count = (uint)(chamber?.Available ?? 0);
             return NotOpen();
         }
 
         public FT_STATUS Read(byte[] buffer, uint count, ref uint read)
         {
-            read = 0;
+            read = (uint)(chamber?.Read(buffer, (int)count) ?? 0);
             return NotOpen();
         }
 
         public FT_STATUS Write(byte[] buffer, int count, ref uint written)
         {
-            written = 0;
+            chamber?.Receive(buffer, count);
+            written = chamber == null ? 0 : (uint)count;
             return NotOpen();
         }
 

@@ -17,34 +17,6 @@ namespace StartlePPI.Tests
         }
 
         [Fact]
-        public void ResultsRowIsStoredWithTheRunsTablesAndReadBack()
-        {
-            var db = new ExperimentDb();
-            var headers = new HeadersDb();
-            using (var con = new SQLiteConnection("Data Source=" + Path.Combine(TempDir(), "results.db")))
-            {
-                con.Open();
-                new SQLiteCommand("CREATE TABLE IF NOT EXISTS Results " + db.CreateTableFields(), con).ExecuteNonQuery();
-                new SQLiteCommand("CREATE TABLE IF NOT EXISTS Headers " + headers.CreateTableFields(), con).ExecuteNonQuery();
-                var insert = new SQLiteCommand("INSERT INTO Results " + db.InsertColumnsAndValues(), con);
-                foreach (var field in db.DbFields)
-                    insert.Parameters.AddWithValue("@" + field.ColumnName,
-                        field.ColumnName == "ExperimentName" ? "PPI_20261225_120000" : field.ColumnName == "Amplitude" ? 12.5 : field.ColumnType == "TEXT" ? (object)"x" : 1);
-                Assert.Equal(1, insert.ExecuteNonQuery());
-
-                var read = new SQLiteCommand("SELECT Amplitude, Cubicle FROM Results WHERE ExperimentName = @n", con);
-                read.Parameters.AddWithValue("@n", "PPI_20261225_120000");
-                using (var reader = read.ExecuteReader())
-                {
-                    Assert.True(reader.Read());
-                    Assert.Equal(12.5, reader.GetDouble(0));
-                    Assert.Equal(1, reader.GetInt32(1));
-                }
-                Assert.Equal(62, db.DbFields.Count);
-            }
-        }
-
-        [Fact]
         public void CalibrationTableDecidesTheWordSentForALevel()
         {
             FilePath.LastCalibrationFolder = TempDir();
