@@ -882,8 +882,13 @@ namespace StartlePPI
             }
         }
 
+        /// <summary>Exports the experiment's treatments, animals, stages and trials to an Excel workbook.</summary>
         private void BtnExport_Click(object sender, RoutedEventArgs e)
         {
+            var dlg = new SaveFileDialog { Filter = "Excel workbook (*.xlsx)|*.xlsx", FileName = LblExperimentName.Content + ".xlsx" };
+            if (dlg.ShowDialog() != true) return;
+            ExcelFunctions.ExportDataSet(ExperimentSession.MyExperiment.ExperimentDS, dlg.FileName);
+            txbMessageBar.Text = "Experiment exported to " + dlg.FileName;
         }
 
         /// <summary>

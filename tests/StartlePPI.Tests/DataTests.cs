@@ -1,5 +1,6 @@
 using System;
-using System.Data.SQLite;
+using System.Data;
+using ClosedXML.Excel;
 using System.IO;
 using System.Linq;
 using StartlePPI.Classes;
@@ -14,6 +15,31 @@ namespace StartlePPI.Tests
             var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             return dir;
+        }
+
+        [Fact]
+        public void ExperimentTablesAreExportedToAWorkbook()
+        {
+            var data = new DataSet();
+            var treatments = data.Tables.Add("Treatments");
+            treatments.Columns.Add("TreatmentID");
+            treatments.Columns.Add("Animals", typeof(ulong));
+            treatments.Rows.Add("Saline", 2UL);
+            data.Tables.Add("Animals").Columns.Add("AnimalID");
+            data.Tables["Animals"].Rows.Add("M1");
+            string path = Path.Combine(TempDir(), "experiment.xlsx");
+
+            ExcelFunctions.ExportDataSet(data, path);
+
+            using (var book = new XLWorkbook(path))
+            {
+                Assert.Equal(new[] { "Treatments", "Animals" }, book.Worksheets.Select(w => w.Name));
+                var sheet = book.Worksheet("Treatments");
+                Assert.Equal("Animals", sheet.Cell(1, 2).GetString());
+                Assert.Equal("Saline", sheet.Cell(2, 1).GetString());
+                Assert.Equal(2, sheet.Cell(2, 2).GetDouble());
+                Assert.Equal("M1", book.Worksheet("Animals").Cell(2, 1).GetString());
+            }
         }
 
         [Fact]
