@@ -191,16 +191,22 @@ namespace StartlePPI
             byte[] pkt = new byte[5];
             pkt[0] = (byte)(cubicle + 1);
             pkt[1] = 0x11;
+            return Request(cubicle, pkt, 10, "ReadBoardSetup");
+        }
+
+        /// <summary>Sends pkt to one cubicle and returns its reply of replyLength bytes, or null when none came within 50 ms.</summary>
+        private byte[] Request(int cubicle, byte[] pkt, int replyLength, string caller)
+        {
             lock (_locker)
             {
                 rxBufPtr[cubicle] = 0;
                 ftdi[cubicle].Purge(FTDI.FT_PURGE.FT_PURGE_RX);
-                SendMessage(pkt, "ReadBoardSetup", pkt.Length, true);
+                SendMessage(pkt, caller, pkt.Length, true);
                 Thread.Sleep(50);
                 uint available = 0, read = 0;
-                var reply = new byte[10];
-                if (ftdi[cubicle].GetRxBytesAvailable(ref available) == FTDI.FT_STATUS.FT_OK && available >= 10
-                    && ftdi[cubicle].Read(reply, 10, ref read) == FTDI.FT_STATUS.FT_OK && read == 10 && reply[0] == 0x01)
+                var reply = new byte[replyLength];
+                if (ftdi[cubicle].GetRxBytesAvailable(ref available) == FTDI.FT_STATUS.FT_OK && available >= replyLength
+                    && ftdi[cubicle].Read(reply, (uint)replyLength, ref read) == FTDI.FT_STATUS.FT_OK && read == replyLength && reply[0] == 0x01)
                     return reply;
                 return null;
             }

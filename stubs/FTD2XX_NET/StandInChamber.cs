@@ -5,7 +5,9 @@
 // (0x0C) are kept, and a stimulus in an output packet (0x0B with the 0x80 bit) is answered with
 // trial data (0x0D): a load cell at 2048 with a little noise and, when the pulse sounds, a startle
 // that peaks 20 ms after the pulse at a sixteenth of the pulse amplitude word, halved after a
-// prepulse. Packets with a wrong checksum are dropped.
+// prepulse. Firmware blocks (0x14) inside its flash (0x08000000-0x0807FFFF) are taken and
+// counted, and the end of an update (0x15) is accepted when its byte count and sum match what came;
+// both answer with 4 bytes, [2] 0 for accepted. Packets with a wrong checksum are dropped.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -17,6 +19,7 @@ namespace FTD2XX_NET
         private readonly List<byte> _rx = new List<byte>();
         private readonly byte[] _setup = { 60, 1, 0, 0, 0, 0 };
         private int _preRecording = 100, _captureWindow = 500;
+        private uint _firmwareCount, _firmwareSum;
 
         internal EventWaitHandle DataEvent;
 
@@ -74,6 +77,18 @@ namespace FTD2XX_NET
                     break;
                 case 0x12:
                     Array.Copy(p, 3, _setup, 0, 6);
+                    break;
+                case 0x14:
+                    uint address = (uint)(Word(p, 3) << 16 | Word(p, 5));
+                    bool inFlash = address >= 0x08000000 && address + p[7] <= 0x08080000;
+                    for (int i = 0; inFlash && i < p[7]; i++) _firmwareSum += p[8 + i];
+                    if (inFlash) _firmwareCount += p[7];
+                    Reply(new byte[] { 0x01, 0x14, (byte)(inFlash ? 0 : 1), 0 });
+                    break;
+                case 0x15:
+                    bool complete = (uint)(Word(p, 3) << 16 | Word(p, 5)) == _firmwareCount && Word(p, 7) == (_firmwareSum & 0xFFFF);
+                    _firmwareCount = _firmwareSum = 0;
+                    Reply(new byte[] { 0x01, 0x15, (byte)(complete ? 0 : 1), 0 });
                     break;
             }
         }

@@ -12,7 +12,6 @@ using System.Text;
 using StartlePPI.ViewModel;
 using System.Windows.Media;
 using System.Windows;
-using MahApps.Metro.Controls.Dialogs;
 using System.Threading;
 
 namespace StartlePPI.Main

@@ -4,12 +4,13 @@ using System.IO;
 using System.Linq;
 using FTD2XX_NET;
 using StartlePPI.Classes;
+using StartlePPI.Main;
 using StartlePPI.ViewModel;
 using Xunit;
 
 namespace StartlePPI.Tests
 {
-    public class RunTests
+    public class ChamberTests
     {
         private const int PreRecording = 100, Capture = 200, Timeout = 150;
 
@@ -104,6 +105,35 @@ namespace StartlePPI.Tests
             Assert.Throws<InvalidDataException>(() => TrialData.Parse(reply, (int)read, out _));
             reply[1] = 0x0A;
             Assert.Throws<InvalidDataException>(() => TrialData.Parse(reply, (int)read, out _));
+        }
+
+        [Fact]
+        public void FirmwareIsSentInBlocksThatTheBoardChecks()
+        {
+            var unit = OpenChamber("1");
+            var image = new BOARD_MEM();
+            for (int i = 0; i < 100; i++)
+            {
+                image.d[0x100 + i] = (byte)(i * 3);
+                image.f[0x100 + i] = 1;
+            }
+            image.d[0x400] = 0xAA;
+            image.f[0x400] = 1;
+            bool Sent(byte[] pkt)
+            {
+                Send(unit, pkt);
+                return FirmwareBlocks.Accepted(Receive(unit, out uint read), (int)read, pkt[1]);
+            }
+
+            var packets = FirmwareBlocks.Packets(image, 0x08000000, 1);
+            Assert.Equal(new[] { 64, 36, 1 }, packets.Take(3).Select(p => (int)p[7]));
+            Assert.Equal(0x08000400, packets[2][3] << 24 | packets[2][4] << 16 | packets[2][5] << 8 | packets[2][6]);
+            Assert.All(packets, p => Assert.True(Sent(p)));
+
+            // A block outside the flash is refused, and the end then counts more bytes than came.
+            var outside = FirmwareBlocks.Packets(image, 0, 1);
+            Assert.False(Sent(outside[0]));
+            Assert.False(Sent(outside.Last()));
         }
     }
 }
