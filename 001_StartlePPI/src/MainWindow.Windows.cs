@@ -29,8 +29,6 @@ namespace StartlePPI
 
         private void BtnVerifyFC_Click(object sender, RoutedEventArgs e) => NotInThisBuild("FC verification");
 
-        private void BtnCheckSound_Click(object sender, RoutedEventArgs e) => NotInThisBuild("The sound check");
-
         private void BtnCameras_Click(object sender, RoutedEventArgs e) => NotInThisBuild("The camera monitor");
 
         private void BtnSelectFirmware_Click(object sender, RoutedEventArgs e)

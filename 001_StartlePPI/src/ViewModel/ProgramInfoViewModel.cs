@@ -94,6 +94,8 @@ namespace StartlePPI.ViewModel
         public string SerialNumberCage2 { get; set; } = "";
         public string SerialNumberCage3 { get; set; } = "";
         public string SerialNumberCage4 { get; set; } = "";
+        /// <summary>How long the sound level meter integrates a reading, in ms.</summary>
+        public ushort SlmIntegrationTime { get; set; } = 5000;
         public bool FC_IsSNDTableLoaded1 { get; set; }
         public bool FC_IsSNDTableLoaded2 { get; set; }
         public bool FC_IsSNDTableLoaded3 { get; set; }

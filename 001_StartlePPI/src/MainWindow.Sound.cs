@@ -1,0 +1,163 @@
+/*
+ * The sounds that the sound check, calibration and verification windows play in one cubicle.
+ *
+ * Continuous sound (function 25, firmware 1.25 or later), 15 bytes, command 0x19, to one cubicle;
+ * the connection poll sends it from BroadCastFC_pkt and then sets BlnBroadCastTestSentFC:
+ *   [3] tone mode (255 plays, 0 stops)   [4] tone pot 0   [5] tone pot 1   [6-7] tone Hz
+ *   [8] white noise mode (255 plays, 0 stops)   [9] noise pot 0   [10] noise pot 1
+ * A level in dB becomes pots through the calibration table: the word's low byte is pot 0, its
+ * high byte pot 1. Older boards play a sound check item as a pulse-alone stimulus of the
+ * item's length, or, for a background item, as the run's background tone or noise.
+ */
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Windows;
+using MahApps.Metro.Controls;
+using ScratchNet;
+using StartlePPI.Classes;
+using StartlePPI.ViewModel;
+using static StartlePPI.Classes.CubiclePackets;
+
+namespace StartlePPI
+{
+    public partial class MainWindow : MetroWindow
+    {
+        /// <summary>Whether cubicle (0–3) is connected with a firmware that plays continuous sound.</summary>
+        internal bool HasContinuousSound(int cubicle) => cubicle >= 0 && cubicle < 4 && blnDeviceIsConnected[cubicle] && dblFwVersion[cubicle] >= 1.25;
+
+        /// <summary>
+        /// Queues a continuous sound packet for cubicle (1–4), which the connection poll sends.
+        /// False when that cubicle cannot play continuous sound.
+        /// </summary>
+        internal bool PrepareContinuousSound(int cubicle, byte toneMode, byte pot0, byte pot1, int frequency, byte wnMode = 0, byte wnPot0 = 0, byte wnPot1 = 0)
+        {
+            if (!HasContinuousSound(cubicle - 1)) return false;
+            myViewModel.BlnBroadCastTestSentFC = false;
+            BroadCastFC_pkt[1] = 0x19;
+            BroadCastFC_pkt[3] = toneMode;
+            BroadCastFC_pkt[4] = pot0;
+            BroadCastFC_pkt[5] = pot1;
+            PutWord(BroadCastFC_pkt, 6, frequency);
+            BroadCastFC_pkt[8] = wnMode;
+            BroadCastFC_pkt[9] = wnPot0;
+            BroadCastFC_pkt[10] = wnPot1;
+            BroadCastFC_pkt[0] = (byte)cubicle;
+            return true;
+        }
+
+        /// <summary>Waits up to 8 s for the poll to send the queued continuous sound.</summary>
+        private bool ContinuousSoundSent()
+        {
+            for (int waited = 0; waited < 8000 && !myViewModel.BlnBroadCastTestSentFC; waited += 5) Thread.Sleep(5);
+            return myViewModel.BlnBroadCastTestSentFC;
+        }
+
+        internal bool SoundCheckCanPlayContinuous(int cubicle, SoundCheckItem item) => HasContinuousSound(cubicle - 1);
+
+        internal bool SoundCheckPlayContinuous(int cubicle, SoundCheckItem item)
+        {
+            ushort tone = item.IsPotLevel ? (ushort)(item.Pot1 << 8 | item.Pot0) : CalibrationData.ConvertDecibelToWord(0, item.ToneDb, item.ToneFrequency);
+            ushort noise = item.IsPotLevel ? tone : CalibrationData.ConvertDecibelToWord(0, item.WnDb, 0);
+            bool hasTone = item.HasTone, hasNoise = item.HasWhiteNoise;
+            return PrepareContinuousSound(cubicle, (byte)(hasTone ? 255 : 0), (byte)tone, (byte)(tone >> 8), item.ToneFrequency,
+                                          (byte)(hasNoise ? 255 : 0), (byte)noise, (byte)(noise >> 8)) && ContinuousSoundSent();
+        }
+
+        /// <summary>Plays item for durationMs in cubicle (1–4); false when the cubicle is not connected.</summary>
+        internal bool SoundCheckPlay(int cubicle, SoundCheckItem item, ushort durationMs)
+        {
+            if (cubicle < 1 || cubicle > 4 || !blnDeviceIsConnected[cubicle - 1]) return false;
+            ushort tone = CalibrationData.ConvertDecibelToWord(0, item.ToneDb, item.ToneFrequency), noise = CalibrationData.ConvertDecibelToWord(0, item.WnDb, 0);
+            byte[] pkt;
+            if (item.IsBackground)
+            {
+                pkt = NewOutputPacket((byte)cubicle, Flags(false, false, false, false, item.HasWhiteNoise, item.HasTone), 0, 0);
+                PutWord(pkt, 6, noise);
+                PutWord(pkt, 8, tone);
+                PutWord(pkt, 10, item.ToneFrequency);
+            }
+            else
+            {
+                pkt = NewOutputPacket((byte)cubicle, 0x80, 0, 0);
+                PutStimulus(pkt, new StartleStimuli
+                {
+                    StimulusType = (int)ProgramInfoViewModel.StimulusType.PULSE_ALONE,
+                    PulseDuration = durationMs,
+                    PulseSoundActive = item.HasTone,
+                    PulseSoundAmplitude = tone,
+                    PulseSoundFrequency = (ushort)item.ToneFrequency,
+                    PulseWNoiseActive = item.HasWhiteNoise,
+                    PulseWNoiseAmplitude = noise,
+                });
+            }
+            SendMessage(pkt, "SoundCheckPlay", pkt.Length);
+            return true;
+        }
+
+        /// <summary>Stops every sound of cubicle (1–4); false when the cubicle is not connected.</summary>
+        internal bool SoundCheckSilence(int cubicle)
+        {
+            if (cubicle < 1 || cubicle > 4 || !blnDeviceIsConnected[cubicle - 1]) return false;
+            if (PrepareContinuousSound(cubicle, 0, 0, 0, 0)) ContinuousSoundSent();
+            SendMessage(NewOutputPacket((byte)cubicle, 0, 0, 0), "SoundCheckSilence", 35);
+            return true;
+        }
+
+        /// <summary>
+        /// The sounds of the loaded protocol, one item for each different sound: the background tone
+        /// and noise, and the prepulse and pulse sounds of the stimuli.
+        /// </summary>
+        private List<SoundCheckItem> SoundCheckItemsOfProtocol()
+        {
+            var items = new Dictionary<string, SoundCheckItem>();
+            void Add(string role, bool background, int frequency, int toneDb, int wnDb)
+            {
+                string key = background + ";" + frequency + ";" + toneDb + ";" + wnDb;
+                if (!items.ContainsKey(key)) items[key] = new SoundCheckItem(background, frequency, toneDb, wnDb);
+                if (!items[key].Roles.Split(new[] { ", " }, System.StringSplitOptions.None).Contains(role)) items[key].AddRole(role);
+            }
+            int Value(object node, string name) => System.Convert.ToInt32(node.GetType().GetProperty(name).GetValue(node));
+            bool IsOn(object node, string name) => System.Convert.ToBoolean(node.GetType().GetProperty(name).GetValue(node));
+
+            var engine = new ExecutionEnvironment { IsVerifyOnly = true };
+            engine.EnterNode += (s, e) =>
+            {
+                object node = e.Location;
+                switch (node?.GetType().Name)
+                {
+                    case "ToneStart":
+                        Add("Background tone", true, Value(node, "ToneFrequency"), Value(node, "Amplitude"), 0);
+                        break;
+                    case "WhiteNoiseStart":
+                        Add("Background noise", true, 0, 0, Value(node, "Amplitude"));
+                        break;
+                    case "PrepulsePulse":
+                    case "PrePulseAlone":
+                    case "PulseAlone":
+                        foreach (var (role, prefix, frequency) in new[] { ("Prepulse", "PP", "PPSoundFrequency"), ("Pulse", "", "SoundFrequency") })
+                        {
+                            if (node.GetType().GetProperty(prefix + "Sound") == null) continue;
+                            if (IsOn(node, prefix + "Sound")) Add(role, false, Value(node, frequency), Value(node, prefix + "SoundAmplitude"), 0);
+                            if (IsOn(node, prefix + "WhiteNoise")) Add(role, false, 0, 0, Value(node, prefix + "WNAmplitude"));
+                        }
+                        break;
+                }
+            };
+            if (RunScriptEditor?.Script != null) engine.Execute(RunScriptEditor.Script);
+            return items.Values.ToList();
+        }
+
+        private void BtnCheckSound_Click(object sender, RoutedEventArgs e)
+        {
+            var cubicles = new[] { CPD1, CPD2, CPD3, CPD4 }.Select((c, i) => new KeyValuePair<int, string>(i + 1, c.SerialNumber))
+                .Where(c => blnDeviceIsConnected[c.Key - 1]).ToList();
+            if (cubicles.Count == 0)
+            {
+                txbMessageBar.Text = "The sound check needs a connected cubicle.";
+                return;
+            }
+            new SoundCheckWindow(this, SoundCheckItemsOfProtocol(), cubicles, myViewModel.RunProtocolName, myViewModel.SlmIntegrationTime, true) { Owner = this }.ShowDialog();
+        }
+    }
+}
