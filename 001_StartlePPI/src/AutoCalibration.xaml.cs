@@ -239,7 +239,7 @@ namespace StartlePPI
             // Tables are saved for cage 1 before InitDecibelToWordArrays runs for that serial
             // number.
             Classes.CalibrationData.SaveCalData(_myViewModel.SerialNumberCage1, WNdBAmpli1, WNdBAmpli2, SNDdBAmpli1, SNDdBAmpli2);
-            Classes.CalibrationData.InitDecibelToWordArrays(0, _myViewModel.SerialNumberCage1);
+            Classes.CalibrationData.InitDecibelToWordArraysPPI(0, _myViewModel.SerialNumberCage1);
 
             Console.WriteLine("// Custom arrays for cage SN " + _myViewModel.SerialNumberCage1); 
             Console.Write("WNdBAmpli1 = new ushort[LimitsParameters.MAX_WN_DB] { ");

@@ -105,6 +105,8 @@ namespace StartlePPI
             DataContext = myViewModel;
             lstMessages.ItemsSource = myViewModel.ListRunLogMessages;
             LstFWlog.ItemsSource = myViewModel.ListFwUpdMessages;
+            myViewModel.CalibrationBroadcastRequested += FillCalibrationTestPacket;
+            myViewModel.FCCalibrationBroadcastRequested += FillFCCalibrationPacket;
         }
 
         /// <summary>

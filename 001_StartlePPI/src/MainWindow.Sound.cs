@@ -5,9 +5,14 @@
  * the connection poll sends it from BroadCastFC_pkt and then sets BlnBroadCastTestSentFC:
  *   [3] tone mode (255 plays, 0 stops)   [4] tone pot 0   [5] tone pot 1   [6-7] tone Hz
  *   [8] white noise mode (255 plays, 0 stops)   [9] noise pot 0   [10] noise pot 1
+ *   [11] sound %   [12] noise %   [13] 1 when the percent values count (UseAmpliValuesPercent)
  * A level in dB becomes pots through the calibration table: the word's low byte is pot 0, its
  * high byte pot 1. Older boards play a sound check item as a pulse-alone stimulus of the
  * item's length, or, for a background item, as the run's background tone or noise.
+ * The calibration windows' test packet (BroadCastTest_pkt) is an output packet to every cubicle
+ * built from the view model's Test* values: pots (or the two amplifier values, or, while
+ * verifying, the level in dB through the calibration table) as amplitude words, and a pulse as
+ * long as the meter's integration time when TestPulseEnabled is set.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -42,6 +47,7 @@ namespace StartlePPI
             BroadCastFC_pkt[8] = wnMode;
             BroadCastFC_pkt[9] = wnPot0;
             BroadCastFC_pkt[10] = wnPot1;
+            BroadCastFC_pkt[11] = BroadCastFC_pkt[12] = BroadCastFC_pkt[13] = 0;
             BroadCastFC_pkt[0] = (byte)cubicle;
             return true;
         }
@@ -120,10 +126,8 @@ namespace StartlePPI
             int Value(object node, string name) => System.Convert.ToInt32(node.GetType().GetProperty(name).GetValue(node));
             bool IsOn(object node, string name) => System.Convert.ToBoolean(node.GetType().GetProperty(name).GetValue(node));
 
-            var engine = new ExecutionEnvironment { IsVerifyOnly = true };
-            engine.EnterNode += (s, e) =>
+            VisitProtocol(node =>
             {
-                object node = e.Location;
                 switch (node?.GetType().Name)
                 {
                     case "ToneStart":
@@ -143,10 +147,105 @@ namespace StartlePPI
                         }
                         break;
                 }
-            };
-            if (RunScriptEditor?.Script != null) engine.Execute(RunScriptEditor.Script);
+            });
             return items.Values.ToList();
         }
+
+        /// <summary>Calls visit with each block of the loaded protocol, in the order a verification pass meets them.</summary>
+        private void VisitProtocol(System.Action<object> visit)
+        {
+            var engine = new ExecutionEnvironment { IsVerifyOnly = true };
+            engine.EnterNode += (s, e) => visit(e.Location);
+            if (RunScriptEditor?.Script != null) engine.Execute(RunScriptEditor.Script);
+        }
+
+        /// <summary>The tone frequency of the loaded protocol's first background tone, which FC calibration uses; 3000 Hz without one.</summary>
+        internal int FcToneCalibrationFrequency()
+        {
+            int frequency = 0;
+            VisitProtocol(node =>
+            {
+                if (frequency == 0 && node?.GetType().Name == "ToneStart")
+                    frequency = System.Convert.ToInt32(node.GetType().GetProperty("ToneFrequency").GetValue(node));
+            });
+            return frequency > 0 ? frequency : 3000;
+        }
+
+        /// <summary>
+        /// The level codes of a PCM5102A sound generator, (high byte, low byte, expected dB) in
+        /// ascending level, one a 0.05 dB step, on the same scale as the pots: full scale is
+        /// 20·log10(5) + 120 dB.
+        /// </summary>
+        internal static List<(int, int, double)> BuildPcmSortedTable()
+        {
+            var table = new List<(int, int, double)>();
+            var seen = new HashSet<int>();
+            for (int code = 1; code < 0x10000; code++)
+            {
+                double db = 20.0 * System.Math.Log10(5.0 * code / 0xFFFF) + 120.0;
+                if (seen.Add((int)System.Math.Round(db * 20))) table.Add((code >> 8, code & 0xFF, db));
+            }
+            return table;
+        }
+
+        private static int Word(int high, int low) => (high & 0xFF) << 8 | (low & 0xFF);
+
+        /// <summary>Builds the calibration test packet from the Test* values; the poll sends it.</summary>
+        private void FillCalibrationTestPacket()
+        {
+            var vm = myViewModel;
+            bool envWn = vm.TestEnvWNoiseActive || vm.TestEnvWNoiseActiveAmpli1 || vm.TestEnvWNoiseActiveAmpli2 || vm.TestEnvWNoiseActive_dB;
+            byte[] pkt = NewOutputPacket(0x05, Flags(vm.TestFanActive, vm.TestAuxOut1Active || vm.TestAuxOut2Active, vm.TestIrLightActive, vm.TestVisLightActive,
+                                                     envWn, false, false, vm.TestPulseEnabled), 0, 0);
+            PutWord(pkt, 6, vm.TestEnvWNoiseActive_dB ? CalibrationData.ConvertDecibelToWord(0, vm.TestEnvWNoiseAmplitude_dB, 0)
+                          : vm.TestEnvWNoiseActiveAmpli1 || vm.TestEnvWNoiseActiveAmpli2 ? Word(vm.TestEnvWNoiseAmplitudeAmpli2Cal, vm.TestEnvWNoiseAmplitudeAmpli1Cal)
+                          : Word(vm.TestEnvWNoiseAmplitudePot1Cal, vm.TestEnvWNoiseAmplitudePot0Cal));
+            if (vm.TestPulseEnabled)
+                PutStimulus(pkt, new StartleStimuli
+                {
+                    StimulusType = (int)ProgramInfoViewModel.StimulusType.PULSE_ALONE,
+                    PulseDuration = vm.SlmIntegrationTime,
+                    PulseSoundActive = vm.TestSoundActiveInPulse,
+                    PulseSoundAmplitude = (ushort)(vm.IsVerify ? CalibrationData.ConvertDecibelToWord(0, vm.TestSoundAmplitude_dB, vm.TestSoundFrequencyCal)
+                        : vm.TestSoundAmplitudeAmpli1Cal != 0 || vm.TestSoundAmplitudeAmpli2Cal != 0 ? Word(vm.TestSoundAmplitudeAmpli2Cal, vm.TestSoundAmplitudeAmpli1Cal)
+                        : Word(vm.TestSoundAmplitudePot1Cal, vm.TestSoundAmplitudePot0Cal)),
+                    PulseSoundFrequency = (ushort)vm.TestSoundFrequencyCal,
+                    PulseWNoiseActive = vm.TestWNActiveInPulse,
+                    PulseWNoiseAmplitude = (ushort)(vm.TestWNAmplitudeAmpli1Cal != 0 || vm.TestWNAmplitudeAmpli2Cal != 0 ? Word(vm.TestWNAmplitudeAmpli2Cal, vm.TestWNAmplitudeAmpli1Cal)
+                        : Word(vm.TestWNAmplitudePot1Cal, vm.TestWNAmplitudePot0Cal)),
+                    PulseLightActive = vm.TestLightActive,
+                    PulseAirPuffActive = vm.TestAirPuffActive,
+                    PulseOut1Active = vm.TestAuxOut1Active,
+                });
+            System.Array.Copy(pkt, 1, BroadCastTest_pkt, 1, pkt.Length - 1);
+            BroadCastTest_pkt[0] = pkt[0];
+        }
+
+        /// <summary>Builds the continuous sound packet for every cubicle from the TestFC* values; the poll sends it.</summary>
+        private void FillFCCalibrationPacket()
+        {
+            var vm = myViewModel;
+            BroadCastFC_pkt[1] = 0x19;
+            BroadCastFC_pkt[3] = (byte)(vm.TestFCSoundActive ? 255 : 0);
+            BroadCastFC_pkt[4] = (byte)vm.TestFCSoundAmplitudePot0Cal;
+            BroadCastFC_pkt[5] = (byte)vm.TestFCSoundAmplitudePot1Cal;
+            PutWord(BroadCastFC_pkt, 6, vm.TestSoundFrequencyCal);
+            BroadCastFC_pkt[8] = (byte)(vm.TestFCWNoiseActive ? 255 : 0);
+            BroadCastFC_pkt[9] = (byte)vm.TestFCWNoiseAmplitudePot0Cal;
+            BroadCastFC_pkt[10] = (byte)vm.TestFCWNoiseAmplitudePot1Cal;
+            BroadCastFC_pkt[11] = (byte)vm.TestFCSoundAmplitudePercentCal;
+            BroadCastFC_pkt[12] = (byte)vm.TestFCWNoiseAmplitudePercentCal;
+            BroadCastFC_pkt[13] = (byte)(vm.UseAmpliValuesPercent ? 1 : 0);
+            BroadCastFC_pkt[0] = 0x05;
+        }
+
+        private void BtnAutoCal_Click(object sender, RoutedEventArgs e) => new AutoCalibrationPPI { Owner = this }.ShowDialog();
+
+        private void BtnAutoCalFC_Click(object sender, RoutedEventArgs e) => new AutoCalibrationFC { Owner = this }.ShowDialog();
+
+        private void BtnVerifyPPI_Click(object sender, RoutedEventArgs e) => new AutoVerificationPPI { Owner = this }.ShowDialog();
+
+        private void BtnVerifyFC_Click(object sender, RoutedEventArgs e) => new AutoVerificationFC { Owner = this }.ShowDialog();
 
         private void BtnCheckSound_Click(object sender, RoutedEventArgs e)
         {

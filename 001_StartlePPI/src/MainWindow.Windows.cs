@@ -21,14 +21,6 @@ namespace StartlePPI
 
         private void NotInThisBuild(string job) => txbMessageBar.Text = job + " is not part of this build yet.";
 
-        private void BtnAutoCal_Click(object sender, RoutedEventArgs e) => NotInThisBuild("PPI calibration");
-
-        private void BtnAutoCalFC_Click(object sender, RoutedEventArgs e) => NotInThisBuild("FC calibration");
-
-        private void BtnVerifyPPI_Click(object sender, RoutedEventArgs e) => NotInThisBuild("PPI verification");
-
-        private void BtnVerifyFC_Click(object sender, RoutedEventArgs e) => NotInThisBuild("FC verification");
-
         private void BtnCameras_Click(object sender, RoutedEventArgs e) => NotInThisBuild("The camera monitor");
 
         private void BtnSelectFirmware_Click(object sender, RoutedEventArgs e)

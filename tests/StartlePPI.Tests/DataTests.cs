@@ -57,5 +57,21 @@ namespace StartlePPI.Tests
 
             Assert.Equal(1, CalibrationData.InitDecibelToWordArraysPPI(1, "missing"));
         }
+
+        [Fact]
+        public void PlatformGainsAreSavedAndAMalformedValueLoadsAsZero()
+        {
+            FilePath.LastDBFolder = TempDir();
+            var config = ScaleGainConfigManager.LoadConfig();
+            Assert.Equal(3.2, config.RegularMice);
+            config.RegularMice = 2.95;
+            config.GainTolerance = 120;
+            ScaleGainConfigManager.SaveConfig(config);
+            Assert.Equal(2.95, ScaleGainConfigManager.LoadConfig().RegularMice);
+
+            string file = FilePath.LastDBFolder + "\\PlatformGain.xml";
+            File.WriteAllText(file, File.ReadAllText(file).Replace("<GainTolerance>120</GainTolerance>", "<GainTolerance>1,2x</GainTolerance>"));
+            Assert.Equal(0, ScaleGainConfigManager.LoadConfig().GainTolerance);
+        }
     }
 }

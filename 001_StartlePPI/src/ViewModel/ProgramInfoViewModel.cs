@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
@@ -118,6 +119,63 @@ namespace StartlePPI.ViewModel
         public string FC_CalibrationFileInfo4 { get; set; }
         public bool BlnBroadCastTestSent { get; set; }
         public bool BlnBroadCastTestSentFC { get; set; }
+
+        // What the calibration and verification windows play. ForceCalibrationBroadcast and
+        // ForceFCCalibrationBroadcast ask the main window to turn these values into the test
+        // packet and the continuous sound packet, which its connection poll then sends.
+        public event Action CalibrationBroadcastRequested, FCCalibrationBroadcastRequested;
+        public void ForceCalibrationBroadcast()
+        {
+            BlnBroadCastTestSent = false;
+            CalibrationBroadcastRequested?.Invoke();
+        }
+        public void ForceFCCalibrationBroadcast()
+        {
+            BlnBroadCastTestSentFC = false;
+            FCCalibrationBroadcastRequested?.Invoke();
+        }
+        public bool EnableCalibrationBroadcast { get; set; }
+        public bool IsRunningCalibration { get; set; }
+        public bool IsVerify { get; set; }
+        public bool UseAmpliValuesPercent { get; set; }
+        public bool TestPreventStreaming { get; set; }
+        public bool TestFanActive { get; set; }
+        public bool TestIrLightActive { get; set; }
+        public bool TestVisLightActive { get; set; }
+        public bool TestAuxOut1Active { get; set; }
+        public bool TestAuxOut2Active { get; set; }
+        public bool TestEnvWNoiseActive { get; set; }
+        public bool TestEnvWNoiseActiveAmpli1 { get; set; }
+        public bool TestEnvWNoiseActiveAmpli2 { get; set; }
+        public bool TestEnvWNoiseActive_dB { get; set; }
+        public int TestEnvWNoiseAmplitudePot0Cal { get; set; }
+        public int TestEnvWNoiseAmplitudePot1Cal { get; set; }
+        public int TestEnvWNoiseAmplitudeAmpli1Cal { get; set; }
+        public int TestEnvWNoiseAmplitudeAmpli2Cal { get; set; }
+        public int TestEnvWNoiseAmplitude_dB { get; set; }
+        public bool TestPulseEnabled { get; set; }
+        public bool TestSoundActiveInPulse { get; set; }
+        public bool TestWNActiveInPulse { get; set; }
+        public bool TestLightActive { get; set; }
+        public bool TestAirPuffActive { get; set; }
+        public int TestSoundFrequencyCal { get; set; } = 3000;
+        public int TestSoundAmplitudePot0Cal { get; set; }
+        public int TestSoundAmplitudePot1Cal { get; set; }
+        public int TestSoundAmplitudeAmpli1Cal { get; set; }
+        public int TestSoundAmplitudeAmpli2Cal { get; set; }
+        public int TestSoundAmplitude_dB { get; set; }
+        public int TestWNAmplitudePot0Cal { get; set; }
+        public int TestWNAmplitudePot1Cal { get; set; }
+        public int TestWNAmplitudeAmpli1Cal { get; set; }
+        public int TestWNAmplitudeAmpli2Cal { get; set; }
+        public bool TestFCSoundActive { get; set; }
+        public int TestFCSoundAmplitudePot0Cal { get; set; }
+        public int TestFCSoundAmplitudePot1Cal { get; set; }
+        public int TestFCSoundAmplitudePercentCal { get; set; }
+        public bool TestFCWNoiseActive { get; set; }
+        public int TestFCWNoiseAmplitudePot0Cal { get; set; }
+        public int TestFCWNoiseAmplitudePot1Cal { get; set; }
+        public int TestFCWNoiseAmplitudePercentCal { get; set; }
 
         private void Set<T>(ref T field, T value, [CallerMemberName] string name = null)
         {
