@@ -14,6 +14,7 @@ using MahApps.Metro.Controls;
 using ScratchNet;
 using StartlePPI.Classes;
 using StartlePPI.ViewModel;
+using StartlePPI.Video;
 using static StartlePPI.Classes.CubiclePackets;
 
 namespace StartlePPI
@@ -38,6 +39,8 @@ namespace StartlePPI
             PutWord(pkt, 8, vm.RunToneAmplitude);
             PutWord(pkt, 10, vm.RunToneFrequency);
             if (blnStimulus) PutStimulus(pkt, s);
+            if (blnStimulus && _protocolRunning)
+                VideoManager.StartClips(s, vm.RunPreRecording, vm.RunPreRecording + s.PrePulseDuration + s.IPIduration + s.PulseDuration + vm.RunCaptureWindow);
             SendMessage(pkt, "PrepareAndSendPacketToMicro", pkt.Length);
             return blnCommsEnabled;
         }
@@ -130,6 +133,7 @@ namespace StartlePPI
                     row.ScaleOffset = myViewModel.AccOffset[i];
                     TrialData.Compute(row, samples, myViewModel.RunPreRecording, TrialData.PulseOnset(s, myViewModel.RunPreRecording), myViewModel.RunDetectionTimeout);
                     TrialData.Insert(con, row);
+                    VideoManager.SubmitTrace(i, s.Progressive, samples, row.Thr_down, row.Thr_up);
                 }
         }
 

@@ -15,6 +15,7 @@ using MahApps.Metro.Controls;
 using ScratchNet;
 using StartlePPI.Classes;
 using StartlePPI.ViewModel;
+using StartlePPI.Video;
 using ToastNotifications;
 
 namespace StartlePPI
@@ -107,6 +108,7 @@ namespace StartlePPI
             LstFWlog.ItemsSource = myViewModel.ListFwUpdMessages;
             myViewModel.CalibrationBroadcastRequested += FillCalibrationTestPacket;
             myViewModel.FCCalibrationBroadcastRequested += FillFCCalibrationPacket;
+            VideoManager.Init(new CubicleLightsAdapter(this));
         }
 
         /// <summary>

@@ -1,7 +1,5 @@
 /*
- * The handlers that open the main window's other windows and jobs: PPI and FC calibration and
- * verification, the sound check, the camera monitor and the firmware update. The windows that
- * are not in this build yet (see README) say so on the message bar.
+ * The main window's camera monitor and firmware update.
  */
 using System.Threading.Tasks;
 using System.Windows;
@@ -12,6 +10,7 @@ using Microsoft.Win32;
 using StartlePPI.Classes;
 using StartlePPI.Main;
 using StartlePPI.ViewModel;
+using StartlePPI.Video;
 
 namespace StartlePPI
 {
@@ -19,9 +18,7 @@ namespace StartlePPI
     {
         private string _firmwareFile;
 
-        private void NotInThisBuild(string job) => txbMessageBar.Text = job + " is not part of this build yet.";
-
-        private void BtnCameras_Click(object sender, RoutedEventArgs e) => NotInThisBuild("The camera monitor");
+        private void BtnCameras_Click(object sender, RoutedEventArgs e) => CameraMonitorWindow.ShowSingle(this);
 
         private void BtnSelectFirmware_Click(object sender, RoutedEventArgs e)
         {
