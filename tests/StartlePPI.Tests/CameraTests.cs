@@ -39,5 +39,13 @@ namespace StartlePPI.Tests
                 Assert.NotEqual(90, image.At<Vec3b>(235, 160).Item0);
             }
         }
+
+        [Fact]
+        public void ACubicleWithoutACameraRecordsNoClip()
+        {
+            var channel = new CameraChannel(0, new VideoSettings());
+            Assert.False(channel.IsStreaming);
+            Assert.False(channel.StartClip(Path.GetTempFileName(), 1, 2, 300, new ClipTiming()));
+        }
     }
 }
