@@ -59,12 +59,14 @@ namespace StartlePPI
             SendMessage(pkt, "PrepareAndSendSettingPacket", pkt.Length);
         }
 
+        private byte[] RxBuffer(int cubicle) => new[] { rxBuffer0, rxBuffer1, rxBuffer2, rxBuffer3 }[cubicle];
+
         /// <summary>Appends what a cubicle's FTDI unit has received to that cubicle's buffer.</summary>
         private void FTDI_DataReceived(object sender, EventArgs e, int cubicle)
         {
             uint available = 0, read = 0;
             if (ftdi[cubicle].GetRxBytesAvailable(ref available) != FTDI.FT_STATUS.FT_OK || available == 0) return;
-            var buffer = new[] { rxBuffer0, rxBuffer1, rxBuffer2, rxBuffer3 }[cubicle];
+            var buffer = RxBuffer(cubicle);
             var data = new byte[available];
             ftdi[cubicle].Read(data, available, ref read);
             if (rxBufPtr[cubicle] + read > buffer.Length) rxBufPtr[cubicle] = 0;
@@ -88,7 +90,7 @@ namespace StartlePPI
                     short[] samples = null;
                     try
                     {
-                        samples = TrialData.Parse(new[] { rxBuffer0, rxBuffer1, rxBuffer2, rxBuffer3 }[i], rxBufPtr[i], out _);
+                        samples = TrialData.Parse(RxBuffer(i), rxBufPtr[i], out _);
                     }
                     catch (InvalidDataException ex)
                     {

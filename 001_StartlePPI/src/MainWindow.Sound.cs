@@ -29,7 +29,10 @@ namespace StartlePPI
     public partial class MainWindow : MetroWindow
     {
         /// <summary>Whether cubicle (0–3) is connected with a firmware that plays continuous sound.</summary>
-        internal bool HasContinuousSound(int cubicle) => cubicle >= 0 && cubicle < 4 && blnDeviceIsConnected[cubicle] && dblFwVersion[cubicle] >= 1.25;
+        internal bool HasContinuousSound(int cubicle) => IsConnected(cubicle + 1) && dblFwVersion[cubicle] >= 1.25;
+
+        /// <summary>Whether cubicle (1–4) is connected.</summary>
+        private bool IsConnected(int cubicle) => cubicle >= 1 && cubicle <= 4 && blnDeviceIsConnected[cubicle - 1];
 
         /// <summary>
         /// Queues a continuous sound packet for cubicle (1–4), which the connection poll sends.
@@ -39,17 +42,26 @@ namespace StartlePPI
         {
             if (!HasContinuousSound(cubicle - 1)) return false;
             myViewModel.BlnBroadCastTestSentFC = false;
+            QueueContinuousSound((byte)cubicle, toneMode, pot0, pot1, frequency, wnMode, wnPot0, wnPot1, 0, 0, false);
+            return true;
+        }
+
+        /// <summary>Fills BroadCastFC_pkt; the address byte goes last, as it marks the packet pending.</summary>
+        private void QueueContinuousSound(byte address, byte toneMode, int pot0, int pot1, int frequency, byte wnMode, int wnPot0, int wnPot1,
+                                          int soundPct, int wnPct, bool percent)
+        {
             BroadCastFC_pkt[1] = 0x19;
             BroadCastFC_pkt[3] = toneMode;
-            BroadCastFC_pkt[4] = pot0;
-            BroadCastFC_pkt[5] = pot1;
+            BroadCastFC_pkt[4] = (byte)pot0;
+            BroadCastFC_pkt[5] = (byte)pot1;
             PutWord(BroadCastFC_pkt, 6, frequency);
             BroadCastFC_pkt[8] = wnMode;
-            BroadCastFC_pkt[9] = wnPot0;
-            BroadCastFC_pkt[10] = wnPot1;
-            BroadCastFC_pkt[11] = BroadCastFC_pkt[12] = BroadCastFC_pkt[13] = 0;
-            BroadCastFC_pkt[0] = (byte)cubicle;
-            return true;
+            BroadCastFC_pkt[9] = (byte)wnPot0;
+            BroadCastFC_pkt[10] = (byte)wnPot1;
+            BroadCastFC_pkt[11] = (byte)soundPct;
+            BroadCastFC_pkt[12] = (byte)wnPct;
+            BroadCastFC_pkt[13] = (byte)(percent ? 1 : 0);
+            BroadCastFC_pkt[0] = address;
         }
 
         /// <summary>Waits up to 8 s for the poll to send the queued continuous sound.</summary>
@@ -63,17 +75,16 @@ namespace StartlePPI
 
         internal bool SoundCheckPlayContinuous(int cubicle, SoundCheckItem item)
         {
-            ushort tone = item.IsPotLevel ? (ushort)(item.Pot1 << 8 | item.Pot0) : CalibrationData.ConvertDecibelToWord(0, item.ToneDb, item.ToneFrequency);
+            ushort tone = item.IsPotLevel ? (ushort)Word(item.Pot1, item.Pot0) : CalibrationData.ConvertDecibelToWord(0, item.ToneDb, item.ToneFrequency);
             ushort noise = item.IsPotLevel ? tone : CalibrationData.ConvertDecibelToWord(0, item.WnDb, 0);
-            bool hasTone = item.HasTone, hasNoise = item.HasWhiteNoise;
-            return PrepareContinuousSound(cubicle, (byte)(hasTone ? 255 : 0), (byte)tone, (byte)(tone >> 8), item.ToneFrequency,
-                                          (byte)(hasNoise ? 255 : 0), (byte)noise, (byte)(noise >> 8)) && ContinuousSoundSent();
+            return PrepareContinuousSound(cubicle, (byte)(item.HasTone ? 255 : 0), (byte)tone, (byte)(tone >> 8), item.ToneFrequency,
+                                          (byte)(item.HasWhiteNoise ? 255 : 0), (byte)noise, (byte)(noise >> 8)) && ContinuousSoundSent();
         }
 
         /// <summary>Plays item for durationMs in cubicle (1–4); false when the cubicle is not connected.</summary>
         internal bool SoundCheckPlay(int cubicle, SoundCheckItem item, ushort durationMs)
         {
-            if (cubicle < 1 || cubicle > 4 || !blnDeviceIsConnected[cubicle - 1]) return false;
+            if (!IsConnected(cubicle)) return false;
             ushort tone = CalibrationData.ConvertDecibelToWord(0, item.ToneDb, item.ToneFrequency), noise = CalibrationData.ConvertDecibelToWord(0, item.WnDb, 0);
             byte[] pkt;
             if (item.IsBackground)
@@ -104,7 +115,7 @@ namespace StartlePPI
         /// <summary>Stops every sound of cubicle (1–4); false when the cubicle is not connected.</summary>
         internal bool SoundCheckSilence(int cubicle)
         {
-            if (cubicle < 1 || cubicle > 4 || !blnDeviceIsConnected[cubicle - 1]) return false;
+            if (!IsConnected(cubicle)) return false;
             if (PrepareContinuousSound(cubicle, 0, 0, 0, 0)) ContinuousSoundSent();
             SendMessage(NewOutputPacket((byte)cubicle, 0, 0, 0), "SoundCheckSilence", 35);
             return true;
@@ -123,7 +134,6 @@ namespace StartlePPI
                 if (!items.ContainsKey(key)) items[key] = new SoundCheckItem(background, frequency, toneDb, wnDb);
                 if (!items[key].Roles.Split(new[] { ", " }, System.StringSplitOptions.None).Contains(role)) items[key].AddRole(role);
             }
-            int Value(object node, string name) => System.Convert.ToInt32(node.GetType().GetProperty(name).GetValue(node));
             bool IsOn(object node, string name) => System.Convert.ToBoolean(node.GetType().GetProperty(name).GetValue(node));
 
             VisitProtocol(node =>
@@ -131,10 +141,10 @@ namespace StartlePPI
                 switch (node?.GetType().Name)
                 {
                     case "ToneStart":
-                        Add("Background tone", true, Value(node, "ToneFrequency"), Value(node, "Amplitude"), 0);
+                        Add("Background tone", true, NodeValue(node, "ToneFrequency"), NodeValue(node, "Amplitude"), 0);
                         break;
                     case "WhiteNoiseStart":
-                        Add("Background noise", true, 0, 0, Value(node, "Amplitude"));
+                        Add("Background noise", true, 0, 0, NodeValue(node, "Amplitude"));
                         break;
                     case "PrepulsePulse":
                     case "PrePulseAlone":
@@ -142,8 +152,8 @@ namespace StartlePPI
                         foreach (var (role, prefix, frequency) in new[] { ("Prepulse", "PP", "PPSoundFrequency"), ("Pulse", "", "SoundFrequency") })
                         {
                             if (node.GetType().GetProperty(prefix + "Sound") == null) continue;
-                            if (IsOn(node, prefix + "Sound")) Add(role, false, Value(node, frequency), Value(node, prefix + "SoundAmplitude"), 0);
-                            if (IsOn(node, prefix + "WhiteNoise")) Add(role, false, 0, 0, Value(node, prefix + "WNAmplitude"));
+                            if (IsOn(node, prefix + "Sound")) Add(role, false, NodeValue(node, frequency), NodeValue(node, prefix + "SoundAmplitude"), 0);
+                            if (IsOn(node, prefix + "WhiteNoise")) Add(role, false, 0, 0, NodeValue(node, prefix + "WNAmplitude"));
                         }
                         break;
                 }
@@ -159,6 +169,9 @@ namespace StartlePPI
             if (RunScriptEditor?.Script != null) engine.Execute(RunScriptEditor.Script);
         }
 
+        /// <summary>A block's number input by its property name, as the run reads them.</summary>
+        private static int NodeValue(object node, string name) => System.Convert.ToInt32(node.GetType().GetProperty(name).GetValue(node));
+
         /// <summary>The tone frequency of the loaded protocol's first background tone, which FC calibration uses; 3000 Hz without one.</summary>
         internal int FcToneCalibrationFrequency()
         {
@@ -166,7 +179,7 @@ namespace StartlePPI
             VisitProtocol(node =>
             {
                 if (frequency == 0 && node?.GetType().Name == "ToneStart")
-                    frequency = System.Convert.ToInt32(node.GetType().GetProperty("ToneFrequency").GetValue(node));
+                    frequency = NodeValue(node, "ToneFrequency");
             });
             return frequency > 0 ? frequency : 3000;
         }
@@ -225,18 +238,9 @@ namespace StartlePPI
         private void FillFCCalibrationPacket()
         {
             var vm = myViewModel;
-            BroadCastFC_pkt[1] = 0x19;
-            BroadCastFC_pkt[3] = (byte)(vm.TestFCSoundActive ? 255 : 0);
-            BroadCastFC_pkt[4] = (byte)vm.TestFCSoundAmplitudePot0Cal;
-            BroadCastFC_pkt[5] = (byte)vm.TestFCSoundAmplitudePot1Cal;
-            PutWord(BroadCastFC_pkt, 6, vm.TestSoundFrequencyCal);
-            BroadCastFC_pkt[8] = (byte)(vm.TestFCWNoiseActive ? 255 : 0);
-            BroadCastFC_pkt[9] = (byte)vm.TestFCWNoiseAmplitudePot0Cal;
-            BroadCastFC_pkt[10] = (byte)vm.TestFCWNoiseAmplitudePot1Cal;
-            BroadCastFC_pkt[11] = (byte)vm.TestFCSoundAmplitudePercentCal;
-            BroadCastFC_pkt[12] = (byte)vm.TestFCWNoiseAmplitudePercentCal;
-            BroadCastFC_pkt[13] = (byte)(vm.UseAmpliValuesPercent ? 1 : 0);
-            BroadCastFC_pkt[0] = 0x05;
+            QueueContinuousSound(0x05, (byte)(vm.TestFCSoundActive ? 255 : 0), vm.TestFCSoundAmplitudePot0Cal, vm.TestFCSoundAmplitudePot1Cal, vm.TestSoundFrequencyCal,
+                                 (byte)(vm.TestFCWNoiseActive ? 255 : 0), vm.TestFCWNoiseAmplitudePot0Cal, vm.TestFCWNoiseAmplitudePot1Cal,
+                                 vm.TestFCSoundAmplitudePercentCal, vm.TestFCWNoiseAmplitudePercentCal, vm.UseAmpliValuesPercent);
         }
 
         private void BtnAutoCal_Click(object sender, RoutedEventArgs e) => new AutoCalibrationPPI { Owner = this }.ShowDialog();
