@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using ClosedXML.Excel;
+using OxyPlot.Series;
 using System.IO;
 using System.Linq;
 using StartlePPI.Classes;
@@ -72,6 +73,30 @@ namespace StartlePPI.Tests
             string file = FilePath.LastDBFolder + "\\PlatformGain.xml";
             File.WriteAllText(file, File.ReadAllText(file).Replace("<GainTolerance>120</GainTolerance>", "<GainTolerance>1,2x</GainTolerance>"));
             Assert.Equal(0, ScaleGainConfigManager.LoadConfig().GainTolerance);
+        }
+
+        [Fact]
+        public void CalibrationPlotPinsReadingsToItsScaleAndKeepsOneSavedPointAStep()
+        {
+            var plot = new CalibrationDiffPlot("White Noise", "Target (dB)", 62, 120, 0.5);
+            var readings = (ScatterSeries)plot.Model.Series[0];
+            var saved = (ScatterSeries)plot.Model.Series[1];
+            var outside = (ScatterSeries)plot.Model.Series[2];
+
+            plot.AddReading(70, 4.2);
+            plot.AddReading(71, double.NaN);
+            Assert.Equal(new[] { (70.0, 3.0) }, readings.Points.Select(p => (p.X, p.Y)));
+
+            plot.SetSaved(70, 2.5, false);
+            plot.SetSaved(80, -0.2, true);
+            plot.SetSaved(70, 0.4, true);
+            Assert.Equal(new[] { (70.0, 0.4), (80.0, -0.2) }, saved.Points.Select(p => (p.X, p.Y)));
+            Assert.Empty(outside.Points);
+
+            plot.Clear();
+            plot.SetSaved(90, -5, false);
+            Assert.Empty(saved.Points);
+            Assert.Equal(new[] { (90.0, -3.0) }, outside.Points.Select(p => (p.X, p.Y)));
         }
     }
 }
