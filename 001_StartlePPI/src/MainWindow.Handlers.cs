@@ -137,6 +137,9 @@ namespace StartlePPI
 
         private string SelectedSession => (ComboBoxTestRecord.SelectedItem as DataRowView)?["ExperimentName"].ToString();
 
+        /// <summary>Every session that the list shows, or null before the list is loaded.</summary>
+        private List<string> AllSessions => (ComboBoxTestRecord.ItemsSource as DataView)?.Cast<DataRowView>().Select(r => r["ExperimentName"].ToString()).ToList();
+
         private void ComboBoxTestRecord_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (!(ComboBoxTestRecord.SelectedItem is DataRowView header)) return;
@@ -276,8 +279,8 @@ namespace StartlePPI
 
         private void BtnExportAll_click(object sender, RoutedEventArgs e)
         {
-            if (ComboBoxTestRecord.ItemsSource is DataView sessions)
-                ExportSessions(sessions.Cast<DataRowView>().Select(r => r["ExperimentName"].ToString()).ToList());
+            var sessions = AllSessions;
+            if (sessions != null) ExportSessions(sessions);
         }
 
         /// <summary>Lets the user tick the result columns that the exports write.</summary>
@@ -319,8 +322,8 @@ namespace StartlePPI
 
         private void BtnDeleteAll_click(object sender, RoutedEventArgs e)
         {
-            if (ComboBoxTestRecord.ItemsSource is DataView sessions)
-                DeleteSessions(sessions.Cast<DataRowView>().Select(r => r["ExperimentName"].ToString()).ToList(), "Delete every session of " + FilePath.ActiveDBName + "?");
+            var sessions = AllSessions;
+            if (sessions != null) DeleteSessions(sessions, "Delete every session of " + FilePath.ActiveDBName + "?");
         }
 
         private void PrintResults(IEnumerable<string> columns, string title)

@@ -132,7 +132,7 @@ namespace StartlePPI
             {
                 string key = background + ";" + frequency + ";" + toneDb + ";" + wnDb;
                 if (!items.ContainsKey(key)) items[key] = new SoundCheckItem(background, frequency, toneDb, wnDb);
-                if (!items[key].Roles.Split(new[] { ", " }, System.StringSplitOptions.None).Contains(role)) items[key].AddRole(role);
+                items[key].AddRole(role);
             }
             bool IsOn(object node, string name) => System.Convert.ToBoolean(node.GetType().GetProperty(name).GetValue(node));
 

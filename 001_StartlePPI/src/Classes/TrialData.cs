@@ -30,6 +30,9 @@ namespace StartlePPI.Classes
         /// <summary>Names of the stimulus types 0–4, as the run log shows them and the Stimulus column stores them.</summary>
         internal static readonly string[] StimulusNames = { "Not a stimulus", "PREPULSE ALONE", "PULSE ALONE", "PREPULSE-PULSE", "NO-STIMULUS" };
 
+        /// <summary>The name of a stimulus type, "undefined" outside 0–4.</summary>
+        internal static string StimulusName(int type) => type >= 0 && type < StimulusNames.Length ? StimulusNames[type] : "undefined";
+
         /// <summary>
         /// Reads the trial data packet at the start of buffer[0..length). Returns null while it has
         /// not all arrived; throws InvalidDataException for another command or a wrong checksum.
@@ -84,7 +87,7 @@ namespace StartlePPI.Classes
         {
             Number = s.Progressive,
             Timer = s.StartleStart_ms / 1000.0,
-            Stimulus = s.StimulusType >= 0 && s.StimulusType < StimulusNames.Length ? StimulusNames[s.StimulusType] : "undefined",
+            Stimulus = StimulusName(s.StimulusType),
             PrePulseDuration = s.PrePulseDuration,
             PrePulseWN = s.PrePulseWNoiseActive,
             PrePulseSound = s.PrePulseSoundActive,

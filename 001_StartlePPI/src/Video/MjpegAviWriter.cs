@@ -27,10 +27,10 @@ namespace StartlePPI.Video
             _height = height;
             _out = new BinaryWriter(new FileStream(path, FileMode.Create, FileAccess.Write));
             WriteHeaders(0);
-            _out.Write(Encoding.ASCII.GetBytes("LIST"));
+            FourCC("LIST");
             _out.Write(0);
             _moviStart = _out.BaseStream.Position;
-            _out.Write(Encoding.ASCII.GetBytes("movi"));
+            FourCC("movi");
         }
 
         private void FourCC(string code) => _out.Write(Encoding.ASCII.GetBytes(code));
@@ -117,7 +117,7 @@ namespace StartlePPI.Video
             }
             _out.Seek(0, SeekOrigin.Begin);
             WriteHeaders(fps);
-            _out.Write(Encoding.ASCII.GetBytes("LIST"));
+            FourCC("LIST");
             _out.Write((int)(moviEnd - _moviStart));
             _out.Close();
         }

@@ -67,8 +67,7 @@ namespace StartlePPI.Video
             }
         }
 
-        public static string StimulusTypeName(int stimulusType) =>
-            stimulusType >= 0 && stimulusType < TrialData.StimulusNames.Length ? TrialData.StimulusNames[stimulusType] : "undefined";
+        public static string StimulusTypeName(int stimulusType) => TrialData.StimulusName(stimulusType);
 
         public static void AssignCamera(int cubicle, CameraDevice device)
         {
