@@ -40,7 +40,7 @@ namespace StartlePPI
         private void BtnFirmware_Click(object sender, RoutedEventArgs e)
         {
             int cubicle = (int)UpdateableCubicles.SelectedValue;
-            FWUpdateClass.Read_S19(_firmwareFile, isCboard01: true);
+            FWUpdateClass.Read_S19(_firmwareFile, isCboard01: new[] { CPD1, CPD2, CPD3, CPD4 }[cubicle].IsCBOARD01);
             if (FWUpdateClass.CRC_Error || FWUpdateClass.File_Error)
             {
                 txbMessageBar.Text = "The firmware file is not valid; nothing was sent.";
@@ -48,6 +48,8 @@ namespace StartlePPI
             }
             var packets = FirmwareBlocks.Packets(FWUpdateClass.image, FWUpdateClass.BASE_ADDRESS, (byte)(cubicle + 1));
             BtnFirmware.IsEnabled = false;
+            prgWriting.Maximum = packets.Count;
+            prgWriting.Value = 0;
             StopCubiclesPoll();
             Task.Run(() =>
             {
@@ -61,6 +63,7 @@ namespace StartlePPI
                         result = "Firmware update of cubicle " + (cubicle + 1) + " stopped: the board " + (reply == null ? "did not answer" : "refused") + " " + what + ".";
                         break;
                     }
+                    Dispatcher.InvokeAsync(() => prgWriting.Value++);
                 }
                 Dispatcher.Invoke(() =>
                 {

@@ -41,6 +41,24 @@ namespace StartlePPI.Tests
         }
 
         [Fact]
+        public void ClipSettingsComeFromTheVideoSectionOfTheOptionsFile()
+        {
+            string saved = StartlePPI.Classes.IniFile.FileName;
+            StartlePPI.Classes.IniFile.FileName = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllLines(StartlePPI.Classes.IniFile.FileName, new[] { "[CamerasWindow]", "TargetFps=5", "[Video]", "TargetFps=30", "Overlay=0", "PreMarginMs=150.5", "JpegQuality=high" });
+                int quality = VideoManager.Settings.JpegQuality;
+                VideoManager.LoadSettings();
+                Assert.Equal(30, VideoManager.Settings.TargetFps);
+                Assert.False(VideoManager.Settings.Overlay);
+                Assert.Equal(150.5, VideoManager.Settings.PreMarginMs);
+                Assert.Equal(quality, VideoManager.Settings.JpegQuality);
+            }
+            finally { StartlePPI.Classes.IniFile.FileName = saved; }
+        }
+
+        [Fact]
         public void ACubicleWithoutACameraRecordsNoClip()
         {
             var channel = new CameraChannel(0, new VideoSettings());

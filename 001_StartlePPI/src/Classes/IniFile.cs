@@ -1,5 +1,5 @@
 /*
- * The program's options file, StartlePPI.ini in the StartlePPI folder under the user's Documents:
+ * The program's options file, StartlePPI.config in the StartlePPI folder under the user's Documents:
  * "[Section]" lines, each followed by its "Key=Value" lines.
  */
 using System;
@@ -11,7 +11,7 @@ namespace StartlePPI.Classes
 {
     internal static class IniFile
     {
-        internal static string FileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "StartlePPI", "StartlePPI.ini");
+        internal static string FileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "StartlePPI", "StartlePPI.config");
 
         private static List<string> Lines() => File.Exists(FileName) ? File.ReadAllLines(FileName).ToList() : new List<string>();
 

@@ -4,7 +4,7 @@
  * S1, S2 and S3 data records into image.d, flags each written byte in image.f, verifies each
  * record's checksum and stops at the first S7, S8 or S9 record. It reports problems through
  * CRC_Error and File_Error, which are reset on each call, and through AddFWLog, which appends
- * coloured lines to the view model's message list. The image is not cleared between calls.
+ * coloured lines to the view model's message list. Each call starts from an empty image.
  */
 using System;
 using System.IO;
@@ -40,8 +40,7 @@ namespace StartlePPI.Main
         
 
         /// <summary>
-        /// These are static and shared by all calls: once a call with isCboard01 sets them, later
-        /// calls keep 0x0807FFFF and 0x08000000.
+        /// Set by each call from its isCboard01.
         /// </summary>
         public static uint MAX_ADDRESS = 0x01000000;
         public static uint BASE_ADDRESS = 0x00000000;   // or 0x08000000
@@ -58,6 +57,7 @@ namespace StartlePPI.Main
 
             CRC_Error = false;
             File_Error = false;
+            image = new BOARD_MEM();
 
             if (!Directory.Exists(downloadLocation))
             {
@@ -68,12 +68,9 @@ namespace StartlePPI.Main
             FileStream fs = new FileStream(downloadLocation, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             StreamReader sr = new StreamReader(fs, Encoding.UTF8, true, 128);
 
-            if (isCboard01)
-            {
-                MAX_ADDRESS =   0x0807FFFF;
-                BASE_ADDRESS =  0x08000000;
-            }
-            
+            MAX_ADDRESS = isCboard01 ? 0x0807FFFFu : 0x01000000u;
+            BASE_ADDRESS = isCboard01 ? 0x08000000u : 0u;
+
 
             bool done = false;
 
@@ -122,6 +119,11 @@ namespace StartlePPI.Main
                     if (length != 0)
                     {
                         // This line contains a data, and not S0 comment
+                        if (str.Length < 4 + length)
+                        {
+                            RecordError("S-record is truncated at line ", lineNo);
+                            continue;
+                        }
 
                         uint intRecordLength = Convert.ToUInt32("0x" + str[2] + str[3], 16); // Record length
 
@@ -152,9 +154,28 @@ namespace StartlePPI.Main
                         for (int i = 0; i < 4; i++)
                             checksum += (intAdress >> i * 8) & 0xFF;
 
+                        // A count below address bytes plus checksum would underflow the
+                        // subtraction that follows, so such a record is rejected.
+                        if (intRecordLength < (uint)length / 2 + 1)
+                        {
+                            RecordError("S-record length is invalid at line ", lineNo);
+                            continue;
+                        }
                         // For example, an S1 count of 0x13 (19) minus 2 address bytes and 1
                         // checksum byte leaves 16 data bytes.
                         intRecordLength -= ((uint)length / 2) + 1;	// Subtract out the address and checksum bytes
+                        // 2 hex characters per data byte plus 2 for the checksum.
+                        if (str.Length < strIndex + 2 * intRecordLength + 2)
+                        {
+                            RecordError("S-record is truncated at line ", lineNo);
+                            continue;
+                        }
+                        // The whole record must lie in the image, relative to BASE_ADDRESS.
+                        if (intAdress < BASE_ADDRESS || (ulong)(intAdress - BASE_ADDRESS) + intRecordLength > (ulong)image.d.Length)
+                        {
+                            RecordError("S-record address out of range at line ", lineNo, ": 0x" + intAdress.ToString("X8"));
+                            continue;
+                        }
                         if (intRecordLength > intDownstreamMaxAddress)
                         {
                             // Despite its name, this keeps the largest data-byte count of any
@@ -260,6 +281,14 @@ namespace StartlePPI.Main
 
             sr.Close();
             fs.Close();
+        }
+
+        /// <summary>A record that cannot be loaded makes the whole file invalid.</summary>
+        private static void RecordError(string message, int lineNo, string detail = "")
+        {
+            Console.WriteLine(message + lineNo + detail);
+            AddFWLog(message + lineNo + detail, MessageType.Error);
+            File_Error = true;
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 /*
  * The run's video: one camera channel per cubicle, the settings they share and the log of what
- * they report. Init makes the channels when the main window starts (Available stays false, with
+ * they report. Init reads the settings from the [Video] section of the options file (IniFile) and
+ * makes the channels when the main window starts (Available stays false, with
  * InitError, when OpenCV cannot be loaded). BeginSession names the session folder at the start of
  * each run; StartClips has every streaming camera record a clip around a stimulus, and
  * SubmitTrace hands a cubicle's load-cell trace to its clip's overlay.
@@ -50,6 +51,7 @@ namespace StartlePPI.Video
         public static void Init(ICubicleLights lights)
         {
             Lights = lights;
+            LoadSettings();
             try
             {
                 Log("OpenCV " + Cv2.GetVersionString());
@@ -64,6 +66,24 @@ namespace StartlePPI.Video
             catch (Exception e)
             {
                 InitError = (e.InnerException ?? e).Message;
+            }
+        }
+
+        /// <summary>Each field of Settings that the [Video] section of the options file names, as "Field=value".</summary>
+        internal static void LoadSettings()
+        {
+            foreach (var field in typeof(VideoSettings).GetFields())
+            {
+                string value = IniFile.ReadValue("Video", field.Name)?.Trim();
+                if (string.IsNullOrEmpty(value)) continue;
+                try
+                {
+                    // Flags are written "1"/"0" as in the camera monitor's own section.
+                    object v = field.FieldType == typeof(bool) ? value == "1" || value != "0" && bool.Parse(value)
+                        : Convert.ChangeType(value, field.FieldType, System.Globalization.CultureInfo.InvariantCulture);
+                    field.SetValue(Settings, v);
+                }
+                catch (FormatException) { Log("[Video] " + field.Name + ": not a value, default kept: " + value); }
             }
         }
 
