@@ -93,6 +93,9 @@ namespace StartlePPI
 
             }
 
+            // Pause holds the run here, before its next step, until Pause or Stop is pressed.
+            while (!blnProtocolHandlerEnabled && ThreadSleepIfActive(50)) { }
+
             // Location is read with ?. here, so a null location prints an empty name at this line;
             // the reflection step below has no such guard.
             WriteToConsole("[RunEngine_EnterRunNode] ENTER NODE ------------> arg.Location: " + arg.Location?.ToString());
@@ -1100,6 +1103,7 @@ namespace StartlePPI
                         // With PreRecording 100, Duration 20 and capture window 500, the sleep is
                         // 100 + 20 + 500 + 100 = 720 ms, and the estimates below drop by 620.
                         Thread.Sleep(myViewModel.RunPreRecording + myViewModel.CurrentStimulus.PrePulseDuration + myViewModel.RunCaptureWindow + 100);
+                        StoreTrialResults();
 
                         myViewModel.LngRemainingMinimumTime -= myViewModel.RunPreRecording + myViewModel.CurrentStimulus.PrePulseDuration + myViewModel.RunCaptureWindow;
                         myViewModel.LngRemainingMaximumTime -= myViewModel.RunPreRecording + myViewModel.CurrentStimulus.PrePulseDuration + myViewModel.RunCaptureWindow;
@@ -1226,6 +1230,7 @@ namespace StartlePPI
                         // For example, PreRecording 100, pulse 40 and capture window 500 give a
                         // sleep of 740 ms, and the estimates below drop by 640.
                         Thread.Sleep(myViewModel.RunPreRecording + myViewModel.CurrentStimulus.PulseDuration + myViewModel.RunCaptureWindow + 100);
+                        StoreTrialResults();
 
                         myViewModel.LngRemainingMinimumTime -= myViewModel.RunPreRecording + myViewModel.CurrentStimulus.PulseDuration + myViewModel.RunCaptureWindow;
                         myViewModel.LngRemainingMaximumTime -= myViewModel.RunPreRecording + myViewModel.CurrentStimulus.PulseDuration + myViewModel.RunCaptureWindow;
@@ -1298,6 +1303,7 @@ namespace StartlePPI
                         // For example, PreRecording 100, Duration 300 and capture window 500 give
                         // a sleep of 1000 ms, and the estimates below drop by 900.
                         Thread.Sleep(myViewModel.RunPreRecording + myViewModel.CurrentStimulus.PrePulseDuration + myViewModel.RunCaptureWindow + 100);
+                        StoreTrialResults();
 
                         myViewModel.LngRemainingMinimumTime -= myViewModel.RunPreRecording + myViewModel.CurrentStimulus.PrePulseDuration + myViewModel.RunCaptureWindow;
                         myViewModel.LngRemainingMaximumTime -= myViewModel.RunPreRecording + myViewModel.CurrentStimulus.PrePulseDuration + myViewModel.RunCaptureWindow;

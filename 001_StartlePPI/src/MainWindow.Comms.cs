@@ -90,7 +90,7 @@ namespace StartlePPI
                     short[] samples = null;
                     try
                     {
-                        samples = TrialData.Parse(RxBuffer(i), rxBufPtr[i], out _);
+                        samples = TrialData.ParseFor(s, RxBuffer(i), rxBufPtr[i]);
                     }
                     catch (InvalidDataException ex)
                     {

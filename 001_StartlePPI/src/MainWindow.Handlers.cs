@@ -255,8 +255,14 @@ namespace StartlePPI
             var names = columns.ToList();
             var table = ReadSessionResults(con, session);
             var csv = new StringBuilder(string.Join(";", names)).AppendLine();
+            // A field that holds the separator (RawData, StartleData), a quote or a line break is quoted.
+            string Field(object value)
+            {
+                string text = Convert.ToString(value, CultureInfo.InvariantCulture);
+                return text.IndexOfAny(new[] { ';', '"', '\r', '\n' }) < 0 ? text : "\"" + text.Replace("\"", "\"\"") + "\"";
+            }
             foreach (DataRow row in table.Rows)
-                csv.AppendLine(string.Join(";", names.Select(n => Convert.ToString(row[n], CultureInfo.InvariantCulture))));
+                csv.AppendLine(string.Join(";", names.Select(n => Field(row[n]))));
             var file = Path.Combine(folder, session + ".csv");
             File.WriteAllText(file, csv.ToString());
             return file;
@@ -479,7 +485,7 @@ namespace StartlePPI
         private void SaveFtdiOrder_Click(object sender, RoutedEventArgs e)
         {
             SaveMappingsToFile(FTDIdeviceMappings);
-            Task.Run(() => { COM_Initialization(); UpdateSettingsPage(); });
+            Task.Run(() => { COM_Initialization(); StartCubiclesPoll(); UpdateSettingsPage(); });
         }
 
         private int BoardSetupCubicle => cboBoardSetupCubicle.SelectedValue is int cubicle ? cubicle : -1;

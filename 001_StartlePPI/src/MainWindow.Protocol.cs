@@ -51,7 +51,7 @@ namespace StartlePPI
             ReBindDataGrids();
             blnCommsEnabled = true;
             LoadMappingsFromFile();
-            Task.Run(() => COM_Initialization());
+            Task.Run(() => { COM_Initialization(); StartCubiclesPoll(); });
         }
 
         private void Window_resize(object sender, SizeChangedEventArgs e)
@@ -156,7 +156,7 @@ namespace StartlePPI
         private void BtnLoadExperimentToRun_Click(object sender, RoutedEventArgs e)
         {
             BtnOpenExperiment_Click(sender, e);
-            myViewModel.Treatment[0] = myViewModel.Stage[0] = myViewModel.Trial[0] = null;
+            ShowRunGroup(0);
         }
 
         private void BtnPauseTest_Click(object sender, RoutedEventArgs e)
@@ -194,7 +194,11 @@ namespace StartlePPI
             tmrUpdateTime?.Dispose();
             sW.Stop();
             for (int i = 0; i < 4; i++) if (blnDeviceIsConnected[i]) StopListening(i);
-            using (var con = OpenDb()) TrialData.UpdateStartlePercent(con, FilePath.CurrentSessionName);
+            using (var con = OpenDb())
+            {
+                TrialData.UpdateStartlePercent(con, FilePath.CurrentSessionName);
+                Execute(con, "UPDATE Headers SET Result = @result WHERE ExperimentName = @name", ("@result", message), ("@name", FilePath.CurrentSessionName));
+            }
             RestoreDefaultLightsAfterRun();
             StartCubiclesPoll();
             RunScriptEditor.IsEnabled = true;

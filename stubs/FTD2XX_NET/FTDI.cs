@@ -46,7 +46,7 @@ namespace FTD2XX_NET
         public FT_STATUS GetDeviceList(FT_DEVICE_INFO_NODE[] list)
         {
             for (int i = 0; i < Math.Min(list.Length, Count); i++)
-                list[i] = new FT_DEVICE_INFO_NODE { SerialNumber = "SIM" + (i + 1), Description = "Stand-in chamber" };
+                list[i] = new FT_DEVICE_INFO_NODE { SerialNumber = "SIM" + (i + 1), Description = "StartlePPI" };
             return FT_STATUS.FT_OK;
         }
 

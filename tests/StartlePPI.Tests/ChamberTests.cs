@@ -64,8 +64,10 @@ namespace StartlePPI.Tests
                     var pkt = CubiclePackets.NewOutputPacket(0x05, CubiclePackets.Flags(false, false, false, false, false, false, true, true), 0, 0);
                     CubiclePackets.PutStimulus(pkt, s);
                     Send(unit, pkt);
-                    var samples = TrialData.Parse(Receive(unit, out uint read), (int)read, out int progressive);
-                    Assert.Equal(s.Progressive, progressive);
+                    var reply = Receive(unit, out uint read);
+                    // The packet of another stimulus (a stale one) is not taken as this trial's.
+                    Assert.Null(TrialData.ParseFor(new StartleStimuli(s) { Progressive = s.Progressive + 1 }, reply, (int)read));
+                    var samples = TrialData.ParseFor(s, reply, (int)read);
                     var row = TrialData.FromStimulus(s);
                     row.Cubicle = 1;
                     row.ExperimentName = "PPI_20261225_120000";

@@ -44,6 +44,24 @@ namespace StartlePPI.Tests
         }
 
         [Fact]
+        public void AnAnimalRemovedFromAnOpenedExperimentLeavesItsTable()
+        {
+            // Experiment's constructor adds its first stage through a WPF message box path, which
+            // Mono cannot load; the Animals table is made as the constructor makes it.
+            var experiment = (Experiment)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(Experiment));
+            experiment.ExperimentDS = new DataSet();
+            experiment.InitAnimalsTable();
+            var animals = experiment.ExperimentDS.Tables["Animals"];
+            animals.Rows.Add("1", "M1");
+            animals.Rows.Add("2", "M2");
+            experiment.ExperimentDS.AcceptChanges();
+
+            experiment.RemoveAnimal(0);
+
+            Assert.Equal("2", Assert.Single(animals.Rows.Cast<DataRow>())["AnimalID"]);
+        }
+
+        [Fact]
         public void CalibrationTableDecidesTheWordSentForALevel()
         {
             FilePath.LastCalibrationFolder = TempDir();

@@ -556,10 +556,11 @@ namespace StartlePPI.Classes
         {
             try
             {
-                // Without AcceptChanges, a row added since the last AcceptChanges is removed at
-                // once. An unchanged or modified row stays in Rows marked Deleted and keeps its
-                // index.
-                ExperimentDS.Tables[ "Animals" ].Rows[ indexRow ].Delete();
+                // As for treatments and stages, AcceptChanges removes the row from Rows at once,
+                // also for a row of an opened experiment.
+                DataRow existingRow = ExperimentDS.Tables[ "Animals" ].Rows[ indexRow ];
+                existingRow.Delete();
+                existingRow.AcceptChanges();
             }
             catch ( Exception ex )
             {

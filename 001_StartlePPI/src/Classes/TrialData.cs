@@ -54,6 +54,16 @@ namespace StartlePPI.Classes
             return samples;
         }
 
+        /// <summary>
+        /// The samples of the trial data in buffer when the packet is the one of stimulus s (its
+        /// progressive number's low byte, as sent); null for an incomplete or stale packet.
+        /// </summary>
+        internal static short[] ParseFor(StartleStimuli s, byte[] buffer, int length)
+        {
+            var samples = Parse(buffer, length, out int progressive);
+            return progressive == (byte)s.Progressive ? samples : null;
+        }
+
         /// <summary>Milliseconds from the start of the recording to the pulse.</summary>
         internal static int PulseOnset(StartleStimuli s, int preRecordingMs) => preRecordingMs + s.PrePulseDuration + s.IPIduration;
 
