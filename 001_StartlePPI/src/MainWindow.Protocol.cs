@@ -25,7 +25,17 @@ namespace StartlePPI
         /// <summary>Blocks that the protocol editor offers.</summary>
         private IEnumerable<Node> CreateToolbar()
         {
-            return new List<Node> { new ToneStart(), new ToneStop() };
+            return new List<Node>
+            {
+                new FunctionDeclaration(), new RecordingStart(), new RecordingStop(),
+                new PulseAlone(), new PrePulseAlone(), new PrepulsePulse(), new NoStimulus(),
+                new Repeat(), new Randomize(),
+                new WaitExact(), new WaitRandomRange(), new WaitRandomFromValues(),
+                new WhiteNoiseStart(), new WhiteNoiseStop(), new ToneStart(), new ToneStop(),
+                new FanStart(), new FanStop(), new AuxStart(), new AuxStop(),
+                new VisibleLightStart(), new VisibleLightStop(), new IRLightStart(), new IRLightStop(),
+                new StepNameStatement(), new CommentStatement(), new StopAll(), new ProtocolEnd(),
+            };
         }
 
         /// <summary>Lets queued UI work run while the caller waits.</summary>
@@ -101,10 +111,12 @@ namespace StartlePPI
         {
             if (Editor.IsModified && MessageBox.Show("The protocol has changed. Discard the changes?", "Startle PPI", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
                 return;
-            Editor.Script = new Script();
+            Editor.Script = new Script { Body = { new FunctionDeclaration() } };
             FilePath.ProtocolFile = "";
             txbProtocolName.Text = "New protocol";
             Editor.IsModified = false;
+            Editor.IsEnabled = true;
+            btnSaveProtocol.IsEnabled = btnSaveProtocolAs.IsEnabled = btnVerifyProtocol.IsEnabled = btnPrintProtocol.IsEnabled = true;
         }
 
         private ExecutionEnvironment NewVerifyEngine(Action<object, ExecutionEnterEventArgs> enter, EventHandler<Completion> completed, EventHandler<Completion> aborted)
@@ -113,9 +125,35 @@ namespace StartlePPI
             stackTrace.Clear();
             var verifyEngine = new ExecutionEnvironment { IsVerifyOnly = true };
             verifyEngine.EnterNode += enter;
+            verifyEngine.LeaveNode += Engine_LeaveVerifyNode;
             verifyEngine.ExecutionCompleted += completed;
             verifyEngine.ExecutionAborted += aborted;
             return verifyEngine;
+        }
+
+        /// <summary>
+        /// Closes the Repeat or Randomize block that a verify pass leaves. A Repeat's body, walked
+        /// once, counts as many times as its count (the totals stored when its count was read); a
+        /// Randomize adds the pause after each of its randomized presentations.
+        /// </summary>
+        private void Engine_LeaveVerifyNode(object sender, ExecutionLeaveEventArgs arg)
+        {
+            string block = arg.Location.GetType().Name;
+            if (block != "Repeat" && block != "Randomize" || Analyzer.NodeStack.Count == 0) return;
+            int level = Analyzer.NodeStack.Count - 1;
+            Analyzer.NodeStack.Pop();
+            int repetitions = Analyzer.RepetitionsStack.Count > 0 ? Analyzer.RepetitionsStack.Pop() : 0;
+            if (block == "Repeat")
+            {
+                Analyzer.TotalMinimumTime = lngTemporaryMinValue[level] + (Analyzer.TotalMinimumTime - lngTemporaryMinValue[level]) * repetitions;
+                Analyzer.TotalMaximumTime = lngTemporaryMaxValue[level] + (Analyzer.TotalMaximumTime - lngTemporaryMaxValue[level]) * repetitions;
+            }
+            else
+            {
+                Analyzer.TotalMinimumTime += (long)Analyzer.RandomMinTime * Analyzer.TotalRandEventsQuantity;
+                Analyzer.TotalMaximumTime += (long)Analyzer.RandomMaxTime * Analyzer.TotalRandEventsQuantity;
+                Analyzer.TotalRandEventsQuantity = 0;
+            }
         }
 
         /// <summary>Checks the protocol in the editor without running it.</summary>
@@ -136,7 +174,7 @@ namespace StartlePPI
         /// <summary>Opens a protocol for the run tab and verifies it; a valid one can be run.</summary>
         private void BtnLoadProtocolToRun_Click(object sender, RoutedEventArgs e)
         {
-            var dlg = new OpenFileDialog { Filter = "Protocol Files (*.xml)|*.xml", InitialDirectory = FilePath.LastProtocolFolder };
+            var dlg = new OpenFileDialog { Filter = "PPI Protocol Files (*.ppi)|*.ppi", InitialDirectory = FilePath.LastProtocolFolder };
             if (dlg.ShowDialog() != true) return;
             try
             {

@@ -139,6 +139,20 @@ namespace ScratchNet
         }
     }
 
+    /// <summary>A free text input, such as a step name or a comment.</summary>
+    public class TextInputDescriptor : InputDescriptor
+    {
+        public TextInputDescriptor(object source, string name)
+            : base(source, name)
+        {
+        }
+
+        protected override object Convert(object value)
+        {
+            return System.Convert.ToString(value, CultureInfo.InvariantCulture) ?? string.Empty;
+        }
+    }
+
     public class BooleanInputDescriptor : InputDescriptor
     {
         public BooleanInputDescriptor(object source, string name)

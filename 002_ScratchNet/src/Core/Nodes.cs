@@ -29,7 +29,7 @@ namespace ScratchNet
 
         public abstract bool IsClosing { get; }
 
-        public Completion Execute(ExecutionEnvironment environment)
+        public virtual Completion Execute(ExecutionEnvironment environment)
         {
             return environment.Run(this, () => ExecuteImpl(environment));
         }
@@ -37,8 +37,48 @@ namespace ScratchNet
         protected abstract Completion ExecuteImpl(ExecutionEnvironment enviroment);
     }
 
+    /// <summary>
+    /// A statement whose body is a list of blocks: the START function, Repeat and Randomize.
+    /// </summary>
+    public interface IBodyStatement
+    {
+        BlockStatement Body { get; }
+    }
+
+    /// <summary>
+    /// Holds an expression block (a stimulus) in a list of statements. It is not announced itself:
+    /// running it runs its expression, so the program sees only the stimulus.
+    /// </summary>
+    public class ExpressionStatement : Statement
+    {
+        public Expression Expression { get; set; }
+
+        public override string ReturnType => "";
+
+        public override Descriptor Descriptor => Expression?.Descriptor ?? new Descriptor();
+
+        public override string Type => "ExpressionStatement";
+
+        public override BlockDescriptor BlockDescriptor => null;
+
+        public override bool IsClosing => false;
+
+        public override Completion Execute(ExecutionEnvironment environment)
+        {
+            return Expression == null ? Completion.Void : Expression.Execute(environment);
+        }
+
+        protected override Completion ExecuteImpl(ExecutionEnvironment enviroment)
+        {
+            return Completion.Void;
+        }
+    }
+
     public abstract class Expression : Node
     {
+        /// <summary>The card of the block; a plain value has none.</summary>
+        public virtual Descriptor Descriptor => new Descriptor();
+
         public Completion Execute(ExecutionEnvironment environment)
         {
             return environment.Run(this, () => ExecuteImpl(environment));
@@ -99,15 +139,18 @@ namespace ScratchNet
         }
     }
 
-    public class FunctionDeclaration : Statement, IClass
+    /// <summary>
+    /// The START block: the verifiers accept the function named "main" as the protocol's start.
+    /// </summary>
+    public class FunctionDeclaration : Statement, IClass, IBodyStatement
     {
-        public string Name { get; set; } = "START";
+        public string Name { get; set; } = "main";
 
         public BlockStatement Body { get; set; } = new BlockStatement();
 
         public override string ReturnType => "";
 
-        public override Descriptor Descriptor => new Descriptor { new TextItemDescriptor(this, Name + " ", mandatory: true) };
+        public override Descriptor Descriptor => new Descriptor { new TextItemDescriptor(this, "START ", mandatory: true) };
 
         public override string Type => "FunctionDeclaration";
 
