@@ -553,6 +553,15 @@ namespace StartlePPI
             // new experiment's data.
             ReBindDataGrids();
             RefreshDataGridHeaders();
+            EnableExperimentEditing();
+        }
+
+        /// <summary>
+        /// Makes the experiment editable and savable: after New, after Open and at start, where
+        /// the temporary experiment is shown.
+        /// </summary>
+        private void EnableExperimentEditing()
+        {
             //Make it able to add
             BtnNewTreatment.IsEnabled = true;
             BtnRemoveTreatment.IsEnabled = true;
@@ -609,6 +618,7 @@ namespace StartlePPI
                     RecalculateTrials();
                     RefreshDataGridHeaders();
                     blnExperimentChanged = true;
+                    EnableExperimentEditing();
                 }
             }
 
@@ -699,6 +709,9 @@ namespace StartlePPI
             DgStages.DataContext = ExperimentSession.MyExperiment.ExperimentDS.Tables["Stages"].DefaultView;
             DgTrials.DataContext = ExperimentSession.MyExperiment.ExperimentDS.Tables["Trials"].DefaultView;
             DgAnimals.DataContext = ExperimentSession.MyExperiment.ExperimentDS.Tables["Animals"].DefaultView;
+            // The animals' combo columns offer the genders and the treatments of this experiment.
+            CbGender.ItemsSource = ExperimentSession.MyExperiment.ExperimentDS.Tables["Genders"].DefaultView;
+            TreatmentDgccAnimals.ItemsSource = ExperimentSession.MyExperiment.ExperimentDS.Tables["Treatments"].DefaultView;
         }
 
         /// <summary>

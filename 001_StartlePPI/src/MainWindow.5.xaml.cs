@@ -728,7 +728,10 @@ namespace StartlePPI
                                 SendMessage(BroadCastTest_pkt, "CheckCubiclesConnectionHandler.BroadCastTest_pkt", 35, false);
                                 BroadCastTest_pkt[0] = 0;
                                 myViewModel.BlnBroadCastTestSent = true;
-                                if (!myViewModel.IsInControlPage)
+                                // While a calibration or verification window, or a calibration
+                                // tab's manual sound, plays the test sound, the idle lights'
+                                // packet (white noise off) would silence it.
+                                if (!myViewModel.IsInControlPage && !myViewModel.IsRunningCalibration && !myViewModel.IsVerify && !myViewModel.EnableCalibrationBroadcast)
                                 {
                                     // Flag idle lights on all cages; sent by SendPendingIdleLights below.
                                     for (int i = 0; i < 4; i++) _idleLightsPending[i] = true;

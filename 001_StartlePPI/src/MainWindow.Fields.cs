@@ -1,7 +1,5 @@
 /*
- * The main window's shared state (devices, polling, run and verification state), its start, and
- * the view of its eight tabs: the controls that MainWindow.7 names and ConnectLayoutEvents hooks
- * are made here and placed on their tabs in the order that MainWindow.7 declares them.
+ * The main window's shared state (devices, polling, run and verification state) and its start.
  */
 using System;
 using System.Collections.Generic;
@@ -26,7 +24,6 @@ namespace StartlePPI
         private ProtocolAnalyzer Analyzer = new ProtocolAnalyzer();
         private ExecutionEnvironment engine;
         private ExecutionEnvironment RunEngine;
-        internal GraphicScriptEditor RunScriptEditor;
         internal static readonly ProgramInfoViewModel myViewModel = new ProgramInfoViewModel();
         private Session ExperimentSession = new Session();
         private RunManager runManager = new RunManager();
@@ -101,7 +98,7 @@ namespace StartlePPI
         public MainWindow()
         {
             InitializeComponent();
-            BuildLayout();
+            cbTreatments = TreatmentDgccAnimals;
             ConnectLayoutEvents();
             DataContext = myViewModel;
             lstMessages.ItemsSource = myViewModel.ListRunLogMessages;
@@ -109,54 +106,6 @@ namespace StartlePPI
             myViewModel.CalibrationBroadcastRequested += FillCalibrationTestPacket;
             myViewModel.FCCalibrationBroadcastRequested += FillFCCalibrationPacket;
             VideoManager.Init(new CubicleLightsAdapter(this));
-        }
-
-        /// <summary>
-        /// Makes each control that MainWindow.7 names and the XAML does not, and places it on the
-        /// tab declared before it; the column fields go to the animals grid.
-        /// </summary>
-        private void BuildLayout()
-        {
-            Panel page = null;
-            foreach (FieldInfo f in typeof(MainWindow).GetFields(BindingFlags.Instance | BindingFlags.NonPublic))
-            {
-                if (f.GetValue(this) != null || f.FieldType.GetConstructor(Type.EmptyTypes) == null
-                    || !(typeof(FrameworkElement).IsAssignableFrom(f.FieldType) || typeof(DataGridColumn).IsAssignableFrom(f.FieldType)))
-                    continue;
-                object control = Activator.CreateInstance(f.FieldType);
-                f.SetValue(this, control);
-                if (control is DataGridColumn column)
-                {
-                    column.Header = f.Name;
-                    DgAnimals.Columns.Add(column);
-                    continue;
-                }
-                var element = (FrameworkElement)control;
-                element.Name = f.Name;
-                if (element is MetroTabControl tabs)
-                {
-                    Grid_Main.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-                    Grid_Main.RowDefinitions.Add(new RowDefinition());
-                    Grid.SetRow(tabs, 1);
-                    Grid_Main.Children.Add(tabs);
-                }
-                else if (element is MetroTabItem tab)
-                {
-                    page = new WrapPanel();
-                    tab.Header = f.Name;
-                    tab.Content = new ScrollViewer { Content = page };
-                    TabMain.Items.Add(tab);
-                }
-                else if (element is ContentControl content && content.Content == null && !(element is ScrollViewer))
-                {
-                    content.Content = f.Name;
-                    page?.Children.Add(element);
-                }
-                else
-                {
-                    page?.Children.Add(element);
-                }
-            }
         }
     }
 }

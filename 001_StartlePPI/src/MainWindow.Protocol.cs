@@ -56,9 +56,11 @@ namespace StartlePPI
         {
             SetupScriptToolbar();
             RunScriptEditor.SetToolBar(CreateToolbar());
-            ExperimentSession.CreateNewExperiment("temporary");
+            // The session already holds the temporary experiment.
             LblExperimentName.Content = ExperimentSession.MyExperiment.ExperimentName;
             ReBindDataGrids();
+            RecalculateTrials();
+            EnableExperimentEditing();
             blnCommsEnabled = true;
             LoadMappingsFromFile();
             Task.Run(() => { COM_Initialization(); StartCubiclesPoll(); });
@@ -85,8 +87,18 @@ namespace StartlePPI
         private void TabControl_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (e.Source != TabMain || !(TabMain.SelectedItem is TabItem tab)) return;
-            myViewModel.CurrentSection = tab == Tab5Control ? "CONTROL" : tab == Tab3Run ? "RUN" : tab.Name.ToUpperInvariant();
+            // The tabs that the poll looks for carry their section name in Tag (RUN, CONTROL,
+            // PPI-CAL, FC-CAL, SETTINGS).
+            myViewModel.CurrentSection = tab.Tag as string ?? tab.Name.ToUpperInvariant();
             myViewModel.IsInControlPage = tab == Tab5Control;
+            bool calibrationTab = tab == Tab6CalibratePPI || tab == Tab7CalibrateFC;
+            if (myViewModel.EnableCalibrationBroadcast && !calibrationTab)
+            {
+                // Leaving a calibration tab silences its manual sound.
+                QueueContinuousSound(0x05, 0, 0, 0, 0, 0, 0, 0, 0, 0, false);
+                for (int i = 0; i < 4; i++) _idleLightsPending[i] = true;
+            }
+            myViewModel.EnableCalibrationBroadcast = calibrationTab;
             if (tab == Tab8Settings) UpdateSettingsPage();
             if (tab == Tab4View) LoadSessionList();
         }
@@ -319,6 +331,13 @@ namespace StartlePPI
         private void DgTreatments_AutoGeneratingColumn(object sender, DataGridAutoGeneratingColumnEventArgs e)
         {
             if (e.PropertyName == "TreatmentID" || e.PropertyName == "Animals") e.Column.IsReadOnly = true;
+        }
+
+        /// <summary>Gender and treatment are chosen in the animals grid's combo columns, and the key is the program's.</summary>
+        private void DgAnimals_AutoGeneratingColumn(object sender, DataGridAutoGeneratingColumnEventArgs e)
+        {
+            if (e.PropertyName == "Gender" || e.PropertyName == "TreatmentID") e.Cancel = true;
+            if (e.PropertyName == "AnimalID") e.Column.IsReadOnly = true;
         }
 
         private void DataGridTreatments_PreviewKeyUp(object sender, KeyEventArgs e)

@@ -75,8 +75,8 @@ namespace StartlePPI
 
         internal bool SoundCheckPlayContinuous(int cubicle, SoundCheckItem item)
         {
-            ushort tone = item.IsPotLevel ? (ushort)Word(item.Pot1, item.Pot0) : CalibrationData.ConvertDecibelToWord(0, item.ToneDb, item.ToneFrequency);
-            ushort noise = item.IsPotLevel ? tone : CalibrationData.ConvertDecibelToWord(0, item.WnDb, 0);
+            ushort tone = item.IsPotLevel ? (ushort)Word(item.Pot1, item.Pot0) : CalibrationData.ConvertDecibelToWord(0, item.ToneDb, item.ToneFrequency, cubicle - 1);
+            ushort noise = item.IsPotLevel ? tone : CalibrationData.ConvertDecibelToWord(0, item.WnDb, 0, cubicle - 1);
             return PrepareContinuousSound(cubicle, (byte)(item.HasTone ? 255 : 0), (byte)tone, (byte)(tone >> 8), item.ToneFrequency,
                                           (byte)(item.HasWhiteNoise ? 255 : 0), (byte)noise, (byte)(noise >> 8)) && ContinuousSoundSent();
         }
@@ -85,7 +85,7 @@ namespace StartlePPI
         internal bool SoundCheckPlay(int cubicle, SoundCheckItem item, ushort durationMs)
         {
             if (!IsConnected(cubicle)) return false;
-            ushort tone = CalibrationData.ConvertDecibelToWord(0, item.ToneDb, item.ToneFrequency), noise = CalibrationData.ConvertDecibelToWord(0, item.WnDb, 0);
+            ushort tone = CalibrationData.ConvertDecibelToWord(0, item.ToneDb, item.ToneFrequency, cubicle - 1), noise = CalibrationData.ConvertDecibelToWord(0, item.WnDb, 0, cubicle - 1);
             byte[] pkt;
             if (item.IsBackground)
             {
@@ -185,7 +185,7 @@ namespace StartlePPI
         }
 
         /// <summary>
-        /// The level codes of a PCM5102A sound generator, (high byte, low byte, expected dB) in
+        /// The level codes of a PCM5102A sound generator, (low byte, high byte, expected dB) in
         /// ascending level, one a 0.05 dB step, on the same scale as the pots: full scale is
         /// 20·log10(5) + 120 dB.
         /// </summary>
@@ -196,7 +196,7 @@ namespace StartlePPI
             for (int code = 1; code < 0x10000; code++)
             {
                 double db = 20.0 * System.Math.Log10(5.0 * code / 0xFFFF) + 120.0;
-                if (seen.Add((int)System.Math.Round(db * 20))) table.Add((code >> 8, code & 0xFF, db));
+                if (seen.Add((int)System.Math.Round(db * 20))) table.Add((code & 0xFF, code >> 8, db));
             }
             return table;
         }
@@ -243,13 +243,44 @@ namespace StartlePPI
                                  vm.TestFCSoundAmplitudePercentCal, vm.TestFCWNoiseAmplitudePercentCal, vm.UseAmpliValuesPercent);
         }
 
-        private void BtnAutoCal_Click(object sender, RoutedEventArgs e) => new AutoCalibrationPPI { Owner = this }.ShowDialog();
+        /// <summary>
+        /// The calibration tabs' manual controls write the Test…Cal values through their bindings;
+        /// while EnableCalibrationBroadcast is set, the tab's packet is built from them and the
+        /// poll sends it: the test packet (the sound as a pulse) on the PPI tab, the continuous
+        /// sound on the FC tab.
+        /// </summary>
+        private void ManualCalibrationSound_Changed(object sender, RoutedEventArgs e)
+        {
+            Dispatcher.InvokeAsync(() =>
+            {
+                if (!myViewModel.EnableCalibrationBroadcast) return;
+                if (myViewModel.CurrentSection == "PPI-CAL")
+                {
+                    myViewModel.TestPulseEnabled = myViewModel.TestSoundActiveInPulse;
+                    FillCalibrationTestPacket();
+                }
+                else if (myViewModel.CurrentSection == "FC-CAL")
+                {
+                    FillFCCalibrationPacket();
+                }
+            });
+        }
 
-        private void BtnAutoCalFC_Click(object sender, RoutedEventArgs e) => new AutoCalibrationFC { Owner = this }.ShowDialog();
+        /// <summary>Runs a calibration or verification window; the tab's manual sound is usable again after it.</summary>
+        private void ShowCalibrationWindow(Window window)
+        {
+            window.Owner = this;
+            window.ShowDialog();
+            myViewModel.EnableCalibrationBroadcast = true;
+        }
 
-        private void BtnVerifyPPI_Click(object sender, RoutedEventArgs e) => new AutoVerificationPPI { Owner = this }.ShowDialog();
+        private void BtnAutoCal_Click(object sender, RoutedEventArgs e) => ShowCalibrationWindow(new AutoCalibrationPPI());
 
-        private void BtnVerifyFC_Click(object sender, RoutedEventArgs e) => new AutoVerificationFC { Owner = this }.ShowDialog();
+        private void BtnAutoCalFC_Click(object sender, RoutedEventArgs e) => ShowCalibrationWindow(new AutoCalibrationFC());
+
+        private void BtnVerifyPPI_Click(object sender, RoutedEventArgs e) => ShowCalibrationWindow(new AutoVerificationPPI());
+
+        private void BtnVerifyFC_Click(object sender, RoutedEventArgs e) => ShowCalibrationWindow(new AutoVerificationFC());
 
         private void BtnCheckSound_Click(object sender, RoutedEventArgs e)
         {

@@ -138,6 +138,8 @@ namespace StartlePPI
             // 创建XmlSerializer实例
             var serializer = new XmlSerializer(typeof(ScaleGainConfig));
 
+            // The folder (Documents\StartlePPI) may not exist yet on a fresh machine.
+            Directory.CreateDirectory(Path.GetDirectoryName(configFilePath));
             // 将序列化的数据写入本地PlatformGain.xml
             using (var writer = new StreamWriter(configFilePath))
             {

@@ -74,6 +74,12 @@ namespace StartlePPI.Tests
             // Levels outside 1..120 dB use the nearest end of the table.
             Assert.Equal((ushort)((10 + 119) << 8 | 119), CalibrationData.ConvertDecibelToWord(5, 118, 0));
 
+            // Each cubicle's level comes from its own table.
+            CalibrationData.SaveCalData("FT02", Table(40), Table(50), Table(60), Table(70));
+            Assert.Equal(0, CalibrationData.InitDecibelToWordArraysPPI(2, "FT02"));
+            Assert.Equal((ushort)((50 + 89) << 8 | (40 + 89)), CalibrationData.ConvertDecibelToWord(0, 90, 0, 2));
+            Assert.Equal((ushort)((10 + 89) << 8 | 89), CalibrationData.ConvertDecibelToWord(0, 90, 0));
+
             Assert.Equal(1, CalibrationData.InitDecibelToWordArraysPPI(1, "missing"));
         }
 

@@ -70,15 +70,15 @@ namespace StartlePPI.Classes
 
         /// <summary>
         /// The word sent to the controller for a level in dB: pot 1 in the high byte and pot 0 in
-        /// the low byte, from the first cubicle's PPI table, white noise when freq is 0 and sound
-        /// otherwise. tol is added to dB; the level is kept inside 1..120.
+        /// the low byte, from the PPI table of cubicle (0-3, the first unless given), white noise
+        /// when freq is 0 and sound otherwise. tol is added to dB; the level is kept inside 1..120.
         /// </summary>
-        public static ushort ConvertDecibelToWord(int tol, int dB, int freq)
+        public static ushort ConvertDecibelToWord(int tol, int dB, int freq, int cubicle = 0)
         {
             int index = Math.Max(1, Math.Min(120, dB + tol)) - 1;
             return freq == 0
-                ? (ushort)((WNdBPot1_PPI[0, index] << 8) | (WNdBPot0_PPI[0, index] & 0xFF))
-                : (ushort)((SNDdBPot1_PPI[0, index] << 8) | (SNDdBPot0_PPI[0, index] & 0xFF));
+                ? (ushort)((WNdBPot1_PPI[cubicle, index] << 8) | (WNdBPot0_PPI[cubicle, index] & 0xFF))
+                : (ushort)((SNDdBPot1_PPI[cubicle, index] << 8) | (SNDdBPot0_PPI[cubicle, index] & 0xFF));
         }
     }
 }
