@@ -32,6 +32,12 @@ namespace ScratchNet
         public GraphicScriptEditor()
         {
             SBCanvas.Children.Add(cards);
+            // A canvas takes no size from its children, so it follows the cards' size to scroll.
+            cards.SizeChanged += (s, e) =>
+            {
+                SBCanvas.Width = cards.ActualWidth;
+                SBCanvas.Height = cards.ActualHeight;
+            };
             scroller.Content = SBCanvas;
             var add = new Button { Content = "Add", Margin = new Thickness(2), Padding = new Thickness(8, 0, 8, 0) };
             var remove = new Button { Content = "Remove", Margin = new Thickness(2), Padding = new Thickness(8, 0, 8, 0) };
@@ -115,11 +121,11 @@ namespace ScratchNet
             }
         }
 
-        /// <summary>The words of a block's card that come before its inputs, such as "FAN Start".</summary>
+        /// <summary>The name of a block in the palette: a statement's word and action, such as "FAN Start", or a stimulus's name.</summary>
         private static string Title(Node block)
         {
             Descriptor card = (block as Statement)?.Descriptor ?? (block as Expression)?.Descriptor ?? new Descriptor();
-            return string.Concat(card.TakeWhile(i => i is TextItemDescriptor).Take(2).Select(i => ((TextItemDescriptor)i).Text)).Trim();
+            return string.Concat(card.TakeWhile(i => i is TextItemDescriptor).Take(block is Statement ? 2 : 1).Select(i => ((TextItemDescriptor)i).Text)).Trim();
         }
 
         /// <summary>The list of blocks that holds statement: its parent's body, or the script's.</summary>
