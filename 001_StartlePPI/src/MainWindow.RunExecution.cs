@@ -554,6 +554,9 @@ namespace StartlePPI
                     // the stimuli not yet delivered stay in the list.
                     while (myViewModel.ListRandomizedStimuli.Count > 0 && RunEngine != null && !RunEngine.IsCompleted)
                     {
+                        // Pause holds the run before each randomized stimulus too.
+                        while (!blnProtocolHandlerEnabled && ThreadSleepIfActive(50)) { }
+                        if (RunEngine == null || RunEngine.IsCompleted) break;
                         Dispatcher.Invoke(() =>
                         {
                             myViewModel.ListRunLogMessages.Add(new ProgramInfoViewModel.RunLogMessage()
