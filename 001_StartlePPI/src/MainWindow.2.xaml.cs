@@ -688,15 +688,7 @@ namespace StartlePPI
 
             ReBindDataGrids();
             RefreshDataGridHeaders();
-            //Make it able to add
-            BtnNewTreatment.IsEnabled = true;
-            BtnRemoveTreatment.IsEnabled = true;
-            BtnAddStage.IsEnabled = true;
-            BtnRemoveStage.IsEnabled = true;
-            BtnAddAnimals.IsEnabled = true;
-            BtnRemoveAnimal.IsEnabled = true;
-            BtnSaveExperiment.IsEnabled = true;
-            BtnPrintExperiment.IsEnabled = true;
+            EnableExperimentEditing();
         }
 
         /// <summary>

@@ -93,8 +93,8 @@ namespace StartlePPI
 
             }
 
-            // Pause holds the run here, before its next step, until Pause or Stop is pressed.
-            while (!blnProtocolHandlerEnabled && ThreadSleepIfActive(50)) { }
+            // Pause holds the run here, before its next step.
+            HoldWhilePaused();
 
             // Location is read with ?. here, so a null location prints an empty name at this line;
             // the reflection step below has no such guard.

@@ -234,6 +234,12 @@ namespace StartlePPI
             return true;
         }
 
+        /// <summary>Waits while the run is paused, until Pause is pressed again or the run stops.</summary>
+        private void HoldWhilePaused()
+        {
+            while (!blnProtocolHandlerEnabled && ThreadSleepIfActive(50)) { }
+        }
+
         private void RunEngine_RunCompleted(object sender, Completion e) => Dispatcher.Invoke(() => EndRun("Protocol completed"));
 
         private void RunEngine_RunAborted(object sender, Completion e) => Dispatcher.Invoke(() => EndRun("Protocol aborted: " + e.ReturnValue));

@@ -555,7 +555,7 @@ namespace StartlePPI
                     while (myViewModel.ListRandomizedStimuli.Count > 0 && RunEngine != null && !RunEngine.IsCompleted)
                     {
                         // Pause holds the run before each randomized stimulus too.
-                        while (!blnProtocolHandlerEnabled && ThreadSleepIfActive(50)) { }
+                        HoldWhilePaused();
                         if (RunEngine == null || RunEngine.IsCompleted) break;
                         Dispatcher.Invoke(() =>
                         {
