@@ -424,12 +424,17 @@ namespace StartlePPI
                 MainWindow.DoEvents();
             }
 
-            // Switches the noise off and zeroes its calibration before the tone sweep, so the
-            // noise cannot add to the 3 kHz readings.
+            // Switches the noise off and zeroes its calibration, and sends that before the tone
+            // sweep, so the noise cannot add to the 3 kHz readings.
             _myViewModel.TestEnvWNoiseActive = false;
             _myViewModel.TestEnvWNoiseAmplitudePot1Cal = 0;
             _myViewModel.TestEnvWNoiseAmplitudePot0Cal = 0;
             _myViewModel.TestEnvWNoiseActive_dB = false;
+            _myViewModel.ForceCalibrationBroadcast();
+            do
+            {
+                MainWindow.DoEvents();
+            } while (_myViewModel.BlnBroadCastTestSent == false && _blnCancelLoop == false);
             WriteToConsole("");
 
             Dispatcher.BeginInvoke(new Action(() =>

@@ -197,7 +197,7 @@ namespace StartlePPI
 
             if (arg != null)
             {
-                Dispatcher.InvokeAsync((() =>
+                Dispatcher.Invoke((() =>
                 {
                     Analyzer.Errors.Add("A value is non valid or missing, please check the values in the protocol.");
                     txbMessageBar.Text = "Protocol verification failed";

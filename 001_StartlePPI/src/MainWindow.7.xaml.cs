@@ -119,6 +119,16 @@ namespace StartlePPI
             var colEnabledStyle = new Style(typeof(CheckBox));
             colEnabledStyle.Setters.Add(new EventSetter(UIElement.PreviewMouseDownEvent, new MouseButtonEventHandler(ColEnabled_Preview)));
             ResultGrid.Resources[typeof(CheckBox)] = colEnabledStyle;
+            // The Enabled column drops its own style (not hit-testable) so the implicit one reaches
+            // its box, and is read-only so no editing box toggles it unsaved.
+            ResultGrid.AutoGeneratingColumn += (s, e) =>
+            {
+                if (e.PropertyName == "Enabled" && e.Column is DataGridCheckBoxColumn enabled)
+                {
+                    enabled.ElementStyle = null;
+                    enabled.IsReadOnly = true;
+                }
+            };
 
             // SourceUpdated bubbles up from each binding that has NotifyOnSourceUpdated set.
             // Catching it on the panel covers every such control inside with one handler; bindings
@@ -133,6 +143,8 @@ namespace StartlePPI
 
             // Control tab
             btnStartle.Click += BtnStartle_Click;
+            foreach (var output in new[] { tglFan, tglAuxOut2, tglWNbg, tglVis, tglIR }) output.Click += ControlOutputs_Changed;
+            foreach (var level in new[] { sldWNbgIntensity, sldVisIntensity, sldIrIntensity }) level.ValueChanged += ControlOutputs_Changed;
             // Index mapping as on the field declarations: ledCubicle1 goes to BtnLedCubicle0, and
             // so on through ledCubicle4 to BtnLedCubicle3.
             ledCubicle1.Click += BtnLedCubicle0;

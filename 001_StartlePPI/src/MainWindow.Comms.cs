@@ -76,7 +76,7 @@ namespace StartlePPI
         }
 
         /// <summary>
-        /// After a recorded stimulus: turns the trial data of each connected cubicle into a Results
+        /// After a recorded stimulus: turns the trial data of each connected cubicle of the group into a Results
         /// row of the session, with the cubicle's animal, treatment and stage from the run group.
         /// </summary>
         private void StoreTrialResults()
@@ -86,7 +86,7 @@ namespace StartlePPI
             using (var con = OpenDb())
                 for (int i = 0; i < 4; i++)
                 {
-                    if (!blnDeviceIsConnected[i]) continue;
+                    if (!blnDeviceIsConnected[i] || i >= _runLanes) continue;
                     short[] samples = null;
                     try
                     {
@@ -111,7 +111,7 @@ namespace StartlePPI
                     row.StageId = myViewModel.Stage[i];
                     int.TryParse(myViewModel.Trial[i], out int trial);
                     row.Trial = trial;
-                    int index = _runGroup * 4 + i;
+                    int index = _runGroup * _runLanes + i;
                     if (trials != null && index < trials.Rows.Count)
                     {
                         row.AnimalId = trials.Rows[index]["AnimalID"].ToString();

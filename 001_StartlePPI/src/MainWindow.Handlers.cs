@@ -35,6 +35,7 @@ namespace StartlePPI
     public partial class MainWindow : MetroWindow
     {
         private int _runGroup;
+        private int _runLanes = 4;
         private DataTable _resultsTable;
         private readonly ExperimentDb _exportDb = new ExperimentDb();
         private ScaleGainConfig _gainConfig;
@@ -79,16 +80,20 @@ namespace StartlePPI
 
         // ---------------------------------------------------------------- Run tab
 
-        /// <summary>Sets the treatment, stage and trial of each cubicle from the group's four trial rows.</summary>
+        /// <summary>
+        /// Sets the treatment, stage and trial of each cubicle from the group's trial rows, one row
+        /// for each of the first "Cubicles per group" cubicles.
+        /// </summary>
         private void ShowRunGroup(int group)
         {
             var trials = ExperimentSession.MyExperiment.ExperimentDS.Tables["Trials"];
-            int groups = Math.Max(1, (trials.Rows.Count + 3) / 4);
+            _runLanes = CboLanes.SelectedIndex + 1;
+            int groups = Math.Max(1, (trials.Rows.Count + _runLanes - 1) / _runLanes);
             _runGroup = Math.Max(0, Math.Min(groups - 1, group));
             for (int i = 0; i < 4; i++)
             {
-                int row = _runGroup * 4 + i;
-                bool has = row < trials.Rows.Count;
+                int row = _runGroup * _runLanes + i;
+                bool has = i < _runLanes && row < trials.Rows.Count;
                 myViewModel.Treatment[i] = has ? trials.Rows[row]["Treatment"].ToString() : null;
                 myViewModel.Stage[i] = has ? trials.Rows[row]["Stage"].ToString() : null;
                 myViewModel.Trial[i] = has ? trials.Rows[row]["Trial"].ToString() : null;
@@ -125,9 +130,15 @@ namespace StartlePPI
         {
             try
             {
+                // Filled item by item, as ProtocolEnd inserts a finished run's session; the session
+                // that was selected, or that a run has just added, stays selected.
+                var selected = ComboBoxTestRecord.SelectedItem is DataRowView current ? current["ExperimentName"].ToString() : ComboBoxTestRecord.SelectedItem as string;
+                ComboBoxTestRecord.Items.Clear();
                 using (var con = OpenDb())
-                    ComboBoxTestRecord.ItemsSource = Query(con, "SELECT ExperimentName, StartDateTime, Protocol, Treatment, Stage, Trial, Result FROM Headers ORDER BY StartDateTime DESC").DefaultView;
+                    foreach (DataRowView header in Query(con, "SELECT ExperimentName, StartDateTime, Protocol, Treatment, Stage, Trial, Result FROM Headers ORDER BY StartDateTime DESC").DefaultView)
+                        ComboBoxTestRecord.Items.Add(header);
                 ComboBoxTestRecord.DisplayMemberPath = "ExperimentName";
+                ComboBoxTestRecord.SelectedItem = ComboBoxTestRecord.Items.Cast<DataRowView>().FirstOrDefault(h => h["ExperimentName"].ToString() == selected);
             }
             catch (Exception ex)
             {
@@ -137,8 +148,8 @@ namespace StartlePPI
 
         private string SelectedSession => (ComboBoxTestRecord.SelectedItem as DataRowView)?["ExperimentName"].ToString();
 
-        /// <summary>Every session that the list shows, or null before the list is loaded.</summary>
-        private List<string> AllSessions => (ComboBoxTestRecord.ItemsSource as DataView)?.Cast<DataRowView>().Select(r => r["ExperimentName"].ToString()).ToList();
+        /// <summary>Every session that the list shows.</summary>
+        private List<string> AllSessions => ComboBoxTestRecord.Items.OfType<DataRowView>().Select(r => r["ExperimentName"].ToString()).ToList();
 
         private void ComboBoxTestRecord_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
@@ -369,7 +380,35 @@ namespace StartlePPI
                 PulseAirPuffActive = tglAirPuff.IsChecked == true,
                 PulseOut1Active = tglAuxOut1.IsChecked == true
             };
+            if (!_protocolRunning) SetControlOutputs();
             PrepareAndSendPacketToMicro(true);
+        }
+
+        /// <summary>
+        /// Sets the outputs that the output packet carries to the Control tab's environment
+        /// controls, with tone and recording off. The fan direction has no place in the packet.
+        /// </summary>
+        private void SetControlOutputs()
+        {
+            var vm = myViewModel;
+            vm.RunFanActive = tglFan.IsChecked == true;
+            vm.RunAuxActive = tglAuxOut2.IsChecked == true;
+            vm.RunWNoiseActive = tglWNbg.IsChecked == true;
+            vm.RunWNoiseAmplitude_dB = (int)sldWNbgIntensity.Value;
+            vm.RunWNoiseAmplitude = vm.RunWNoiseActive ? CalibrationData.ConvertDecibelToWord(0, vm.RunWNoiseAmplitude_dB, 0) : (ushort)0;
+            vm.RunVisLightActive = tglVis.IsChecked == true;
+            vm.RunVisLightIntensity = (int)sldVisIntensity.Value;
+            vm.RunIrLightActive = tglIR.IsChecked == true;
+            vm.RunIrLightIntensity = (int)sldIrIntensity.Value;
+            vm.RunToneActive = vm.RunRecordingActive = false;
+        }
+
+        /// <summary>Sends the Control tab's environment outputs when one of them changes; a run keeps its own.</summary>
+        private void ControlOutputs_Changed(object sender, RoutedEventArgs e)
+        {
+            if (_protocolRunning) return;
+            SetControlOutputs();
+            PrepareAndSendPacketToMicro(false);
         }
 
         /// <summary>Flashes the visible light of one cubicle for a second so the user can find it.</summary>

@@ -92,7 +92,7 @@ namespace StartlePPI
             myViewModel.CurrentSection = tab.Tag as string ?? tab.Name.ToUpperInvariant();
             myViewModel.IsInControlPage = tab == Tab5Control;
             bool calibrationTab = tab == Tab6CalibratePPI || tab == Tab7CalibrateFC;
-            if (myViewModel.EnableCalibrationBroadcast && !calibrationTab)
+            if (myViewModel.EnableCalibrationBroadcast && (e.RemovedItems.Contains(Tab6CalibratePPI) || e.RemovedItems.Contains(Tab7CalibrateFC)))
             {
                 // Leaving a calibration tab silences its manual sound.
                 QueueContinuousSound(0x05, 0, 0, 0, 0, 0, 0, 0, 0, 0, false);
@@ -283,36 +283,44 @@ namespace StartlePPI
 
         /// <summary>
         /// Builds the trials table again: each stage gives its number of trials for every animal,
-        /// in the animal's treatment; each stage's rows share one background color.
+        /// in the animal's treatment, ordered by stage or by animal as "Order of the trials" says;
+        /// each stage's (or animal's) rows share one background color.
         /// </summary>
         private void RecalculateTrials()
         {
             DataSet ds = ExperimentSession.MyExperiment.ExperimentDS;
             DataTable trials = ds.Tables["Trials"];
             trials.Clear();
-            bool backColor = false;
+            // Each trial gets its stage's number, or its animal's when the trials go by animal; a
+            // stable sort on that number gives the order.
+            bool byAnimal = CboSorting.SelectedIndex == 1;
+            var order = new List<(int group, DataRow stage, ulong trial, DataRow animal)>();
+            int stageNumber = 0;
             foreach (DataRow stage in ds.Tables["Stages"].Rows)
             {
                 ulong count = Convert.ToUInt64(stage["Trials"] == DBNull.Value ? 0 : stage["Trials"]);
                 for (ulong trial = 1; trial <= count; trial++)
                 {
+                    int animalNumber = 0;
                     foreach (DataRow animal in ds.Tables["Animals"].Rows)
-                    {
-                        DataRow row = trials.NewRow();
-                        row["AnimalID"] = animal["NameID"];
-                        row["AnimalColor"] = animal["Color"];
-                        row["AnimalGender"] = animal["Gender"];
-                        row["AnimalWeight"] = animal["Weight"] == DBNull.Value ? (object)DBNull.Value : Convert.ToUInt16(animal["Weight"]);
-                        row["Treatment"] = animal["TreatmentID"];
-                        row["Protocol"] = stage["Protocol"];
-                        row["Stage"] = stage["StageID"];
-                        row["Trial"] = trial;
-                        row["BackColor"] = backColor;
-                        row["Run"] = (ushort)0;
-                        trials.Rows.Add(row);
-                    }
+                        order.Add((byAnimal ? animalNumber++ : stageNumber, stage, trial, animal));
                 }
-                backColor = !backColor;
+                stageNumber++;
+            }
+            foreach (var (group, stage, trial, animal) in order.OrderBy(t => t.group))
+            {
+                DataRow row = trials.NewRow();
+                row["AnimalID"] = animal["NameID"];
+                row["AnimalColor"] = animal["Color"];
+                row["AnimalGender"] = animal["Gender"];
+                row["AnimalWeight"] = animal["Weight"] == DBNull.Value ? (object)DBNull.Value : Convert.ToUInt16(animal["Weight"]);
+                row["Treatment"] = animal["TreatmentID"];
+                row["Protocol"] = stage["Protocol"];
+                row["Stage"] = stage["StageID"];
+                row["Trial"] = trial;
+                row["BackColor"] = group % 2 == 1;
+                row["Run"] = (ushort)0;
+                trials.Rows.Add(row);
             }
             RefreshDataGridHeaders();
         }

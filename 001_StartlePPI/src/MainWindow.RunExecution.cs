@@ -394,11 +394,12 @@ namespace StartlePPI
                 WriteToConsole("[btnRunTest_Click] Video BeginSession: " + ex.Message);
             }
             // The database file is LastDBFolder\ActiveDBName. Opening a SQLite connection to a
-            // file that doesn't exist creates an empty database, and the CREATE TABLE IF NOT
+            // file that doesn't exist, in a folder made first, creates an empty database, and the CREATE TABLE IF NOT
             // EXISTS statements then build its tables.
             var dbResults = new ExperimentDb { DbName = FilePath.ActiveDBName };
             var dbHeaders = new HeadersDb();
             var route = FilePath.LastDBFolder + "\\" + dbResults.DbName;
+            Directory.CreateDirectory(FilePath.LastDBFolder);
 
             var createResults = "CREATE TABLE IF NOT EXISTS Results " + dbResults.CreateTableFields();
             var createHeaders = "CREATE TABLE IF NOT EXISTS Headers " + dbHeaders.CreateTableFields();

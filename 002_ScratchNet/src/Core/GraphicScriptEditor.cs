@@ -205,8 +205,10 @@ namespace ScratchNet
                 line.Children.Add(Render(item));
             }
 
-            var card = new ContentControl
+            // A Label draws its border and background, so the selected and highlighted cards show.
+            var card = new Label
             {
+                Padding = new Thickness(2),
                 Content = line,
                 BorderBrush = Brushes.Gray,
                 BorderThickness = new Thickness(statement == selected ? 3 : 1),
