@@ -94,8 +94,7 @@ namespace StartlePPI
             }
 
             // Pause holds the run here, before its next step; a Stop during the pause ends it here.
-            HoldWhilePaused();
-            if (RunEngine == null || RunEngine.IsCompleted) return;
+            if (!HoldWhilePaused()) return;
 
             // Location is read with ?. here, so a null location prints an empty name at this line;
             // the reflection step below has no such guard.

@@ -145,8 +145,7 @@ namespace StartlePPI
             btnStartle.Click += BtnStartle_Click;
             foreach (var output in new[] { tglFan, tglAuxOut2, tglWNbg, tglVis, tglIR }) output.Click += ControlOutputs_Changed;
             foreach (var level in new[] { sldWNbgIntensity, sldVisIntensity, sldIrIntensity }) level.ValueChanged += ControlOutputs_Changed;
-            // Index mapping as on the field declarations: ledCubicle1 goes to BtnLedCubicle0, and
-            // so on through ledCubicle4 to BtnLedCubicle3.
+            // ledCubicle1 goes to BtnLedCubicle0, and so on through ledCubicle4 to BtnLedCubicle3.
             ledCubicle1.Click += BtnLedCubicle0;
             ledCubicle2.Click += BtnLedCubicle1;
             ledCubicle3.Click += BtnLedCubicle2;

@@ -76,8 +76,8 @@ namespace StartlePPI
         }
 
         /// <summary>
-        /// After a recorded stimulus: turns the trial data of each connected cubicle of the group into a Results
-        /// row of the session, with the cubicle's animal, treatment and stage from the run group.
+        /// After a recorded stimulus: turns the trial data of each connected cubicle of the run group
+        /// into a Results row of the session, with the cubicle's animal, treatment and stage.
         /// </summary>
         private void StoreTrialResults()
         {

@@ -92,9 +92,10 @@ namespace StartlePPI
             myViewModel.CurrentSection = tab.Tag as string ?? tab.Name.ToUpperInvariant();
             myViewModel.IsInControlPage = tab == Tab5Control;
             bool calibrationTab = tab == Tab6CalibratePPI || tab == Tab7CalibrateFC;
-            if (myViewModel.EnableCalibrationBroadcast && (e.RemovedItems.Contains(Tab6CalibratePPI) || e.RemovedItems.Contains(Tab7CalibrateFC)))
+            if (myViewModel.EnableCalibrationBroadcast)
             {
-                // Leaving a calibration tab silences its manual sound.
+                // The flag is set only on a calibration tab, so leaving one, also for the other
+                // calibration tab, silences its manual sound.
                 QueueContinuousSound(0x05, 0, 0, 0, 0, 0, 0, 0, 0, 0, false);
                 for (int i = 0; i < 4; i++) _idleLightsPending[i] = true;
             }
@@ -234,10 +235,14 @@ namespace StartlePPI
             return true;
         }
 
-        /// <summary>Waits while the run is paused, until Pause is pressed again or the run stops.</summary>
-        private void HoldWhilePaused()
+        /// <summary>
+        /// Waits while the run is paused, until Pause is pressed again or the run stops; returns
+        /// whether the run goes on.
+        /// </summary>
+        private bool HoldWhilePaused()
         {
             while (!blnProtocolHandlerEnabled && ThreadSleepIfActive(50)) { }
+            return RunEngine != null && !RunEngine.IsCompleted;
         }
 
         private void RunEngine_RunCompleted(object sender, Completion e) => Dispatcher.Invoke(() => EndRun("Protocol completed"));

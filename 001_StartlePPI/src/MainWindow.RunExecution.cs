@@ -394,8 +394,8 @@ namespace StartlePPI
                 WriteToConsole("[btnRunTest_Click] Video BeginSession: " + ex.Message);
             }
             // The database file is LastDBFolder\ActiveDBName. Opening a SQLite connection to a
-            // file that doesn't exist, in a folder made first, creates an empty database, and the CREATE TABLE IF NOT
-            // EXISTS statements then build its tables.
+            // file that doesn't exist, in a folder made first, creates an empty database, and the
+            // CREATE TABLE IF NOT EXISTS statements then build its tables.
             var dbResults = new ExperimentDb { DbName = FilePath.ActiveDBName };
             var dbHeaders = new HeadersDb();
             var route = FilePath.LastDBFolder + "\\" + dbResults.DbName;
@@ -556,8 +556,7 @@ namespace StartlePPI
                     while (myViewModel.ListRandomizedStimuli.Count > 0 && RunEngine != null && !RunEngine.IsCompleted)
                     {
                         // Pause holds the run before each randomized stimulus too.
-                        HoldWhilePaused();
-                        if (RunEngine == null || RunEngine.IsCompleted) break;
+                        if (!HoldWhilePaused()) break;
                         Dispatcher.Invoke(() =>
                         {
                             myViewModel.ListRunLogMessages.Add(new ProgramInfoViewModel.RunLogMessage()
