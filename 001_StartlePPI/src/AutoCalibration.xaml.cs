@@ -139,9 +139,12 @@ namespace StartlePPI
                     Console.WriteLine("Send: " + strMessage + " to port " + port.ToString());
                     _SerialDevice.Write(strMessage);
                     long startTicks = DateTime.Now.Ticks;
+                    long probeStart = startTicks;
                     string strResp = string.Empty;
-                    // Same 2000 ms idle timeout as the readers, reset on each received chunk.
-                    while (((DateTime.Now.Ticks - startTicks) / 10000) < 2000)
+                    // Same 2000 ms idle timeout as the readers, reset on each received chunk; the
+                    // probe also ends 2000 ms after it began.
+                    while (((DateTime.Now.Ticks - startTicks) / 10000) < 2000
+                        && ((DateTime.Now.Ticks - probeStart) / 10000) < 2000)
                     {
                         if (_SerialDevice.BytesToRead > 0)
                         {
@@ -319,6 +322,7 @@ namespace StartlePPI
         /// </summary>
         private void BtnCalibrate_Click(object sender, RoutedEventArgs e)
         {
+            startTime = DateTime.UtcNow;
             lstData.Items.Clear();
             _cc.ClearCellCollection();
             ClearAllValueArrays();
@@ -416,8 +420,7 @@ namespace StartlePPI
             SearchSNDMissingValues("3", _dblMaxGap);
             SearchSNDMissingValues("4", _dblExtraGap); // Last try for missing values with the extra gap
 
-            // startTime is set when the window is created, so this total includes the time before
-            // CALIBRATE was pressed.
+            // startTime is set when CALIBRATE is pressed, so this total covers only this run.
             TimeSpan result = DateTime.UtcNow - startTime;
             DisplayMessage("Calibration total time: " + Math.Ceiling(result.TotalMinutes).ToString() + " minutes.");
 
@@ -473,6 +476,9 @@ namespace StartlePPI
 
         private void SearchWNWithAmpli1()
         {
+            minIndex = 0;
+            maxIndex = 255;
+
             // Wake up SLM and set dB scale
             StartSLM();
             startSLMTime = DateTime.UtcNow;
@@ -494,8 +500,10 @@ namespace StartlePPI
                     DisplayMessage("Phase 1: Searching WN at " + targetdB.ToString() + "dB with Ampli1");
 
                     maxIndex = 255;
-                    // With bounds 0 and 255 the first probe is (0 + 255) / 2 = 127. Ampli2 is held
-                    // at 0, so all probes of this phase lie on the ampli2 = 0 row of the cache.
+                    // The phase starts with bounds 0 and 255, so its first probe is (0 + 255) / 2 =
+                    // 127; later targets keep the lower bound that the previous one reached. Ampli2
+                    // is held at 0, so all probes of this phase lie on the ampli2 = 0 row of the
+                    // cache.
                     ampli1 = (minIndex + maxIndex) / 2;
                     ampli2 = 0;
                     bool satisfiesTarget = false;
