@@ -48,7 +48,6 @@ namespace StartlePPI
 
         private readonly double[,] _dbValues = new double[256, 256];
 
-        private readonly DateTime startTime = DateTime.UtcNow;
         private int minIndex = 0;
         private int maxIndex = 255;
         private Model3DGroup myModelWN = new Model3DGroup();
@@ -145,10 +144,12 @@ namespace StartlePPI
 
                     // wait for reply
                     var startTime = DateTime.Now.Ticks;
-                    // The 2000 ms window is an idle timeout rather than a total one: each chunk of
-                    // data restarts it, so a port that keeps sending is listened to for as long as
-                    // it keeps sending.
-                    while ((DateTime.Now.Ticks - startTime) / TimeSpan.TicksPerMillisecond < 2000)
+                    var probeStart = startTime;
+                    // The 2000 ms window is an idle timeout, restarted by each chunk of data, and
+                    // the probe also ends 2000 ms after it began, so a port that keeps sending
+                    // without a frame is given up.
+                    while ((DateTime.Now.Ticks - startTime) / TimeSpan.TicksPerMillisecond < 2000
+                        && (DateTime.Now.Ticks - probeStart) / TimeSpan.TicksPerMillisecond < 2000)
                     {
                         if (_SerialDevice.BytesToRead > 0)
                         {
@@ -310,6 +311,7 @@ namespace StartlePPI
         /// </summary>
         private void BtnCalibrate_Click(object sender, RoutedEventArgs e)
         {
+            var calibrationStart = DateTime.UtcNow;
             lstDataWN.Items.Clear();
             lstDataSND.Items.Clear();
             _cc.ClearCellCollectionFC();
@@ -428,9 +430,8 @@ namespace StartlePPI
                 }
             }
 
-            // startTime is set when the window is created, so this total also counts the time
-            // before CALIBRATE was pressed.
-            var elapsedTime = DateTime.UtcNow - startTime;
+            // calibrationStart is set when CALIBRATE is pressed, so this total covers only this run.
+            var elapsedTime = DateTime.UtcNow - calibrationStart;
             DisplayMessage("Calibration total time: " + Math.Ceiling(elapsedTime.TotalMinutes) + " minutes.");
 
             _myViewModel.TestFCSoundActive = false;  
@@ -543,6 +544,7 @@ namespace StartlePPI
                             {
                                 dblLastValue = SetFCWNAmpliAndRead_db(pot0, pot1, TargetdB, curPerc);
                                 _dbValues[pot0, pot1] = dblLastValue;
+                                AddValueToChartWN(myModelWN, pot0, pot1, dblLastValue);
                                 WriteToConsole("[SearchWNWithPot0] dbValue(" + pot0.ToString() + ", " + pot1.ToString() + ") = " + dblLastValue.ToString("F2"));
                             }
 
@@ -1336,6 +1338,8 @@ namespace StartlePPI
             do
             {
                 // wait for answer start
+                if (_blnCancelLoop) return dblResult;
+                if (_SerialDevice.BytesToRead == 0) { MainWindow.DoEvents(); Thread.Sleep(10); }
             } while (_SerialDevice.BytesToRead == 0 || Convert.ToChar(_SerialDevice.ReadByte()) != '[');
 
             strValue = string.Empty;
