@@ -95,8 +95,8 @@ namespace StartlePPI
         private DateTime startSLMTime;
 
         /// <summary>
-        /// Set when the window object is created, so the total time reported after a run counts
-        /// from construction, not from the CALIBRATE click.
+        /// Set when CALIBRATE is clicked, so the total time reported after a run counts from that
+        /// click.
         /// </summary>
         private DateTime startTime = DateTime.UtcNow;
         /// <summary>
@@ -232,9 +232,11 @@ namespace StartlePPI
                     _SerialDevice.DiscardInBuffer();
                     var message = string.Empty;
                     long time = DateTime.Now.Ticks;
-                    // Probe window: the start time is reset on each received chunk, so it ends
-                    // after 2 s without new data or on a match.
-                    while ((DateTime.Now.Ticks - time) / TimeSpan.TicksPerMillisecond < 2000)
+                    long probeStart = time;
+                    // Probe window: it ends after 2 s without new data, 2 s after it began, or on
+                    // a match.
+                    while ((DateTime.Now.Ticks - time) / TimeSpan.TicksPerMillisecond < 2000
+                        && (DateTime.Now.Ticks - probeStart) / TimeSpan.TicksPerMillisecond < 2000)
                     {
                         if (_SerialDevice.BytesToRead > 0)
                         {
@@ -396,6 +398,7 @@ namespace StartlePPI
         /// </summary>
         private void BtnCalibrate_Click(object sender, RoutedEventArgs e)
         {
+            startTime = DateTime.UtcNow;
             lstDataWN.Items.Clear();
             lstDataSND.Items.Clear();
             _cc.ClearCellCollectionFC();
@@ -627,7 +630,7 @@ namespace StartlePPI
                             {
                                 dblLastValue = SetFCWNAmpliAndRead_db(pot0, pot1, newWNLevel, percent);
                                 dbValues[pot0, pot1] = dblLastValue;
-
+                                AddValueToChartWN(pot0, pot1, dblLastValue);
                                 WriteToConsole("[SearchWNWithPot0] dbValue(" + pot0 + ", " + pot1 + ") = " + dblLastValue.ToString("F2"));
                             }
 
@@ -1197,7 +1200,7 @@ namespace StartlePPI
         /// <summary>
         /// Discards queued input, waits byte by byte for the next '[', then gathers text until a
         /// chunk ends with a newline or 2 s pass without new data. The wait for '[' has no time
-        /// limit and reopens the port when a read throws with the port closed. Only the last frame
+        /// limit, ends on Cancel and reopens the port when a read throws with the port closed. Only the last frame
         /// in the gathered text is parsed; with exactly four ';' fields the first is the level,
         /// e.g. '63.20;a;b;c' gives 63.2. Any other shape returns 0, which callers treat as no
         /// reading.
@@ -1208,6 +1211,8 @@ namespace StartlePPI
             _SerialDevice.DiscardInBuffer();
             while (true)
             {
+                if (_blnCancelLoop)
+                    break;
                 try
                 {
                     if (_SerialDevice.BytesToRead > 0)
@@ -1220,6 +1225,11 @@ namespace StartlePPI
                             break;
                         }
                     }
+                    else
+                    {
+                        MainWindow.DoEvents();
+                        Thread.Sleep(10);
+                    }
                 }
                 catch
                 {
@@ -1227,6 +1237,8 @@ namespace StartlePPI
                     {
                         _SerialDevice.Open();
                     }
+                    MainWindow.DoEvents();
+                    Thread.Sleep(10);
                     continue;
                 }
             }
