@@ -38,7 +38,6 @@ namespace StartlePPI
 		public ushort[] SNDdBPot1_PPI = new ushort[120];
 		public double[] SNDdBReal = new double[120];
 		private readonly double[,] _dbValues = new double[256, 256];
-		private readonly DateTime startTime = DateTime.UtcNow;
 		private int maxIndex = 255;
 		private Model3DGroup myModelWN = new Model3DGroup();
 		private Model3DGroup myModelSND = new Model3DGroup();
@@ -122,10 +121,11 @@ namespace StartlePPI
                         this._SerialDevice.DiscardInBuffer();
                         string text = string.Empty;
                         long num = DateTime.Now.Ticks;
+                        long probeStart = num;
                         // Ticks / 10000 gives milliseconds, so this is a 2000 ms idle window. It
-                        // restarts whenever data arrives, so a chatty port is held only until a
-                        // full frame shows up.
-                        while ((DateTime.Now.Ticks - num)/10000L < 2000L)
+                        // restarts whenever data arrives, and the probe also ends 2000 ms after it
+                        // began, so a chatty port without a full frame is given up.
+                        while ((DateTime.Now.Ticks - num)/10000L < 2000L && (DateTime.Now.Ticks - probeStart)/10000L < 2000L)
                         {
                             if (this._SerialDevice.BytesToRead > 0)
                             {
@@ -311,6 +311,7 @@ namespace StartlePPI
         /// </summary>
         private void BtnCalibrate_Click(object sender, RoutedEventArgs e)
         {
+            DateTime runStartTime = DateTime.UtcNow;
             this.lstDataWN.Items.Clear();
             this.lstDataSND.Items.Clear();
             this._cc.ClearCellCollection();
@@ -453,9 +454,8 @@ namespace StartlePPI
 					}
 				}
 			}
-			// startTime is set when the window is constructed, so this total also includes the
-			// port scan and any time before the button was pressed.
-			TimeSpan dt = DateTime.UtcNow - this.startTime;
+			// The total is measured from the moment the button was pressed for this run.
+			TimeSpan dt = DateTime.UtcNow - runStartTime;
             this.DisplayMessage("Calibration total time: " + Math.Ceiling(dt.TotalMinutes).ToString() + " minutes.");
             this._myViewModel.TestSoundAmplitudePot1Cal = 0;
 			this._myViewModel.TestSoundActiveInPulse = false;
@@ -1514,8 +1514,8 @@ namespace StartlePPI
 		}
 
 		/// <summary>
-		/// Returns one meter value taken from a "[value;" frame. Text that fails to parse yields
-		/// 0.0, which the search then treats like any other reading.
+		/// Returns one meter value taken from a "[value;" frame. Text that fails to parse is read
+		/// again, and 0.0 is returned only after Cancel.
 		/// </summary>
 		private double ReadCurrent_dB()
 		{
@@ -1523,7 +1523,7 @@ namespace StartlePPI
 			// Clean input buffer
             this._SerialDevice.DiscardInBuffer();
 			// Wait until get measuring start character
-            do { } while (this._SerialDevice.BytesToRead == 0 || Convert.ToChar(this._SerialDevice.ReadByte()) != '[');
+            do { MainWindow.DoEvents(); } while (!this._blnCancelLoop && (this._SerialDevice.BytesToRead == 0 || Convert.ToChar(this._SerialDevice.ReadByte()) != '['));
 
 			string acLvALine = string.Empty;
             WriteToConsole("[ReadCurrent_dB] Wait reply... ");
@@ -1544,13 +1544,17 @@ namespace StartlePPI
             WriteToConsole("[ReadCurrent_Esp32 dB] >>>>>>>>>>>>>>>>>>>>>> Received: " + acLvALine);
             // Remove Value
             string val = acLvALine;
-			// Throws if nothing arrived within the idle window, because Substring needs at least
-			// one character.
-			if (val.Substring(val.Length - 1) == ";") { val = val.Substring(0, val.Length - 1);}
+			// Nothing may have arrived within the idle window, so the text can be empty.
+			if (val.Length > 0 && val.Substring(val.Length - 1) == ";") { val = val.Substring(0, val.Length - 1);}
+			// Only the first frame of a chunk is kept.
+			if (val.IndexOf(';') >= 0) { val = val.Substring(0, val.IndexOf(';')); }
 
 			// The value is parsed with the invariant culture, so the meter must send '.' as the
 			// decimal separator whatever the PC locale is.
-			double.TryParse(val, NumberStyles.Number, (IFormatProvider)CultureInfo.InvariantCulture, out _dblFmValue);
+			if (!double.TryParse(val, NumberStyles.Number, (IFormatProvider)CultureInfo.InvariantCulture, out _dblFmValue) && !this._blnCancelLoop)
+			{
+				return this.ReadCurrent_dB();
+			}
 			// tbkReading is written directly, so this must run on the UI thread, as it does during
 			// calibration.
 			this.tbkReading.Text = _dblFmValue.ToString("F2") + "dB";
