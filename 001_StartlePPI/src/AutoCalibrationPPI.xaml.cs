@@ -85,7 +85,6 @@ namespace StartlePPI
         /// Pot2.
         /// </summary>
         private int pot1, pot0;
-        private readonly DateTime startTime = DateTime.UtcNow;
         /// <summary>
         /// Time of the last StartSLM call; readPair and CoolDownPause call it again once more than
         /// 60 s have passed.
@@ -228,9 +227,12 @@ namespace StartlePPI
 
                     string temporanea = string.Empty;
                     long startTime = System.DateTime.Now.Ticks;
-                    // The timeout is two seconds of silence rather than total time: startTime is
-                    // reset on every chunk received, and ticks divided by 10000 give milliseconds.
-                    while ((System.DateTime.Now.Ticks - startTime) / 10000 < 2000)
+                    long probeStart = startTime;
+                    // The timeout is two seconds of silence, startTime being reset on every chunk
+                    // received, or two seconds after the probe began; ticks divided by 10000 give
+                    // milliseconds.
+                    while ((System.DateTime.Now.Ticks - startTime) / 10000 < 2000
+                        && (System.DateTime.Now.Ticks - probeStart) / 10000 < 2000)
                     {
                         if (_SerialDevice.BytesToRead > 0)
                         {
@@ -397,6 +399,7 @@ namespace StartlePPI
         {
             // The whole calibration runs synchronously in this handler; between steps its loops
             // call MainWindow.DoEvents and test _blnCancelLoop.
+            var calibrationStart = DateTime.UtcNow;
             lstDataWN.Items.Clear();
             lstDataSND.Items.Clear();
             _cc.ClearCellCollection();
@@ -497,10 +500,9 @@ namespace StartlePPI
             _plotSND.Clear();
             SearchSND_PPI_SortedList(62, 120);  //search for Db values between 62 and 120 inclusive 
 
-            // startTime is set when the window is constructed, so the reported total, rounded up
-            // to whole minutes, includes the port search and any time before CALIBRATE was
-            // pressed.
-            var runtime = DateTime.UtcNow - startTime;
+            // calibrationStart is set when CALIBRATE is pressed, so the reported total, rounded up
+            // to whole minutes, covers only this run.
+            var runtime = DateTime.UtcNow - calibrationStart;
             DisplayMessage("Calibration total time: " + Math.Ceiling(runtime.TotalMinutes) + " minutes.");
 
             // Runs only when the last tone readings used continuous mode; the pulse-mode fields
@@ -1376,10 +1378,10 @@ namespace StartlePPI
 
         /// <summary>
         /// Discards buffered bytes so the value comes from a frame begun after the call, waits for
-        /// a '[' byte, then collects text until it ends with a newline or two seconds pass without
-        /// new data. The text after the last '[' and before ']' must split on ';' into exactly four
-        /// fields; the first, parsed with the invariant culture, is returned. Any other shape
-        /// returns 0, which callers treat as no reading.
+        /// a '[' byte (returning 0 on Cancel), then collects text until it ends with a newline or
+        /// two seconds pass without new data. The text after the last '[' and before ']' must
+        /// split on ';' into exactly four fields; the first, parsed with the invariant culture, is
+        /// returned. Any other shape returns 0, which callers treat as no reading.
         /// </summary>
         private double ReadCurrent_dB()
         {
@@ -1387,6 +1389,7 @@ namespace StartlePPI
             _SerialDevice.DiscardInBuffer();
             while (true)
             {
+                if (_blnCancelLoop) return 0;
                 try
                 {
                     // The first '[' is consumed here, so the collected text starts inside the
@@ -1400,6 +1403,7 @@ namespace StartlePPI
                     // frame start.
                     if (!_SerialDevice.IsOpen) _SerialDevice.Open();
                 }
+                MainWindow.DoEvents();
             }
 
             string temporanea = string.Empty;
