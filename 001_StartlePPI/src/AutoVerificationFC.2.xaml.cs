@@ -754,13 +754,15 @@ namespace StartlePPI
 
             SerialDevice.DiscardInBuffer();
             // Reading starts only after a '[' byte arrives, so the text parsed later holds just
-            // what follows the bracket. This loop has no timeout and spins without sleeping, so a
-            // silent meter holds the caller here until a byte arrives.
+            // what follows the bracket. This loop has no timeout but pumps UI messages while it
+            // waits, so a silent meter holds the caller here until a byte arrives or the user cancels.
             do
             {
+                MainWindow.DoEvents();
+                Thread.Sleep(10);
             }
 
-            while (!(SerialDevice.BytesToRead > 0 && Convert.ToChar(SerialDevice.ReadByte()) == '['));
+            while (!_blnCancelLoop && !(SerialDevice.BytesToRead > 0 && Convert.ToChar(SerialDevice.ReadByte()) == '['));
 
             string strIn = string.Empty;
 
@@ -774,8 +776,8 @@ namespace StartlePPI
                 {
                     strIn += SerialDevice.ReadExisting();
                     startTime = DateTime.Now.Ticks;
-                    // If nothing arrives within 2 s, strIn stays empty and Substring(-1, 1)
-                    // throws, so the caller gets an exception rather than a zero reading.
+                    // If nothing arrives within 2 s, strIn stays empty and the reading below is
+                    // reported as 0 dB.
                     if (strIn.Substring(strIn.Length - 1, 1) == ";")
                     {
                         break;
@@ -789,7 +791,7 @@ namespace StartlePPI
 
 
             string strDetectVal = strIn;
-            if (strDetectVal.Substring(strDetectVal.Length - 1) == ";")
+            if (strDetectVal.Length > 0 && strDetectVal.Substring(strDetectVal.Length - 1) == ";")
             {
                 strDetectVal = strDetectVal.Substring(0, strDetectVal.Length - 1);
             }
