@@ -164,11 +164,12 @@ namespace StartlePPI
 
                     string strResult = string.Empty;
                     long startTime = DateTime.Now.Ticks;
-                    // startTime is reset on every read, so the loop ends only after 2000 ms with
-                    // no new bytes or on a match. Example: bytes at 0 ms and 1500 ms, then
-                    // silence, gives an exit at about 3500 ms; a port that keeps sending unmatched
-                    // text keeps the loop running.
-                    while ((DateTime.Now.Ticks - startTime) / TimeSpan.TicksPerMillisecond < 2000)
+                    long probeStart = startTime;
+                    // startTime is reset on every read, so the loop ends after 2000 ms with no new
+                    // bytes, on a match, or 2000 ms after the probe began, whichever comes first.
+                    // A port that keeps sending unmatched text is given up after that time.
+                    while ((DateTime.Now.Ticks - startTime) / TimeSpan.TicksPerMillisecond < 2000 &&
+                           (DateTime.Now.Ticks - probeStart) / TimeSpan.TicksPerMillisecond < 2000)
                     {
                         if (SerialDevice.BytesToRead > 0)
                         {
@@ -679,11 +680,13 @@ namespace StartlePPI
             // Discarding buffered bytes makes the value come from a frame that starts after this
             // call, not from stale data.
             SerialDevice.DiscardInBuffer();
-            // Reads one byte at a time, with no timeout, until a '[' arrives, so this method
-            // returns only once the device sends a frame start. If the read fails and the port has
-            // closed, it is reopened.
+            // Reads one byte at a time, with no timeout, until a '[' arrives or cancel is
+            // requested; on cancel it returns 0. If the read fails and the port has closed, it is
+            // reopened.
             while (true)
             {
+                DoEvents();
+                if (_blnCancelLoop) return resultVal;
                 try
                 {
                     if (SerialDevice.BytesToRead != 0 && Convert.ToChar(SerialDevice.ReadByte()) == '[')
