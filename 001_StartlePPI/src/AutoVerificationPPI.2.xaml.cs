@@ -108,8 +108,10 @@ namespace StartlePPI
                     SerialDevice.DiscardInBuffer();
                     String readBuffer = string.Empty;
                     long start = DateTime.Now.Ticks;
-                    // Read reply
-                    while ((DateTime.Now.Ticks - start) / TimeSpan.TicksPerMillisecond < 2000)
+                    long probeStart = start;
+                    // Read reply, for at most 2000 ms after the last chunk and after the probe began
+                    while ((DateTime.Now.Ticks - start) / TimeSpan.TicksPerMillisecond < 2000
+                        && (DateTime.Now.Ticks - probeStart) / TimeSpan.TicksPerMillisecond < 2000)
                     {
                         if (SerialDevice.BytesToRead > 0)
                         {
@@ -177,14 +179,13 @@ namespace StartlePPI
         private void PrintResultValuesToConsole()
         {
             WriteToConsole("WN Result values for cage SN " + this._myViewModel.SerialNumberCage1);
-            // Index i holds level i + 1, so this prints levels 63..120. The value for level 62, at
-            // index 61, is not printed.
-            for (int i = 62; i < 120; i++)
+            // Index i holds level i + 1, so this prints levels 62..120.
+            for (int i = 61; i < 120; i++)
             {
                 WriteToConsole("WN dB " + ((i + 1)).ToString() + " Diff: " + WNdBdiff[i].ToString());
             }
             WriteToConsole("SND Result values for cage SN " + this._myViewModel.SerialNumberCage1);
-            for (int i = 62; i < 120; i++)
+            for (int i = 61; i < 120; i++)
             {
                 WriteToConsole("SND dB " + ((i + 1)).ToString() + " Diff: " + SNDdBdiff[i].ToString());
             }
@@ -291,9 +292,8 @@ namespace StartlePPI
                 // comes from the heat map alone. Any gap of 1 dB or more shows as full red, and a
                 // gap of 0.5 dB shows as yellow.
                 foreColor = new SolidColorBrush(HeatMapColor(Math.Abs(gap), 0, 1));
-                // Column index i is used as-is for levels 62..120, and those are outside the 59
-                // columns built in InitializeGrid. The bounds checking is left to
-                // ChangeToSnakeStyle.
+                // ChangeToSnakeStyle maps levels 62..120 to the columns 0..58 built in
+                // InitializeGrid.
                 this._cc.ChangeToSnakeStyle(i, 0, foreColor, gap.ToString("F2"));
                 
                 MainWindow.DoEvents();
@@ -626,11 +626,13 @@ namespace StartlePPI
         {
             double db = 0;
             SerialDevice.DiscardInBuffer();
-            // Busy-waits with no timeout, dropping bytes until a '[' arrives. If the meter stops
-            // sending, this blocks the calling thread forever.
+            // Waits with no timeout, pumping UI messages and dropping bytes until a '[' arrives
+            // or the run is cancelled.
             do
             {
-            } while (SerialDevice.BytesToRead == 0 || Convert.ToChar(SerialDevice.ReadByte()) != '[');
+                MainWindow.DoEvents();
+            } while (_blnCancelLoop == false && (SerialDevice.BytesToRead == 0 || Convert.ToChar(SerialDevice.ReadByte()) != '['));
+            if (_blnCancelLoop == true) { return 0; }
             string data = string.Empty;
 
 
