@@ -176,10 +176,12 @@ namespace StartlePPI
                  SerialDevice.DiscardInBuffer();
                  string strDevReceived = string.Empty;
                  long iTick = System.DateTime.Now.Ticks;
+                 long probeStart = iTick;
                  // The 2 s window restarts whenever bytes arrive. The loop therefore ends after 2
-                 // s of silence, or once '[' and ';' have both appeared anywhere in the gathered
-                 // text.
-                 while ((System.DateTime.Now.Ticks - iTick) / TimeSpan.TicksPerMillisecond < 2000)
+                 // s of silence, 2 s after the probe began, or once '[' and ';' have both appeared
+                 // anywhere in the gathered text.
+                 while ((System.DateTime.Now.Ticks - iTick) / TimeSpan.TicksPerMillisecond < 2000
+                     && (System.DateTime.Now.Ticks - probeStart) / TimeSpan.TicksPerMillisecond < 2000)
                  {
                      if (SerialDevice.BytesToRead > 0)
                      {
@@ -260,7 +262,7 @@ namespace StartlePPI
             // WN
             WriteToConsole("WN Result values for cage SN " + _myViewModel.SerialNumberCage1);
 
-            for (int index = 62; index < 120; index ++)
+            for (int index = 61; index < 120; index ++)
             {
                 WriteToConsole("WN dB " + (index + 1).ToString() + " Diff: " + WNdBdiff[index]);
             }
@@ -268,7 +270,7 @@ namespace StartlePPI
             // SND
             WriteToConsole("SND Result values for cage SN " + _myViewModel.SerialNumberCage1);
            
-            for (int index = 62; index < 120; index++)
+            for (int index = 61; index < 120; index++)
             {
                 WriteToConsole("SND dB " + (index + 1).ToString() + " Diff: " + SNDdBdiff[index]);
             }
@@ -955,8 +957,8 @@ namespace StartlePPI
             // ESPERO ECUALIZACION: Hasta que no recibe "[" no comienzo la lectura.
             while (true)
             {
-                // This wait has no timeout: it returns only once a '[' byte arrives. A read error
-                // reopens the port if it is closed, and the wait goes on.
+                // This wait has no timeout: it returns once a '[' byte arrives or the run is
+                // cancelled. A read error reopens the port if it is closed, and the wait goes on.
                 try
                 {
                     if (SerialDevice.BytesToRead != 0)
@@ -968,6 +970,10 @@ namespace StartlePPI
                     if (!SerialDevice.IsOpen)
                         SerialDevice.Open();
                 }
+                // Lets a CANCEL click through while waiting; a cancel returns 0 as for an unparsed frame.
+                MainWindow.DoEvents();
+                if (_blnCancelLoop)
+                    return 0;
             }
 
 
