@@ -80,11 +80,11 @@ namespace StartlePPI.Classes
             dbFields.Add(new ColumnsProperties { ColumnName = "PrePulseWN", ColumnType = "BOOLEAN", Required = false, Selected = false, DbColumnIndex = 29, DataGridColumnIndex = 33 });
             dbFields.Add(new ColumnsProperties { ColumnName = "PrePulseSound", ColumnType = "BOOLEAN", Required = false, Selected = false, DbColumnIndex = 30, DataGridColumnIndex = 34 });
             dbFields.Add(new ColumnsProperties { ColumnName = "PrePulseLight", ColumnType = "BOOLEAN", Required = false, Selected = false, DbColumnIndex = 31, DataGridColumnIndex = 35 });
-            dbFields.Add(new ColumnsProperties { ColumnName = "PrePulseAirPuff", ColumnType = "BOOLEAN", Required = false, Selected = false, DbColumnIndex = 31, DataGridColumnIndex = 36 });
+            dbFields.Add(new ColumnsProperties { ColumnName = "PrePulseAirPuff", ColumnType = "BOOLEAN", Required = false, Selected = false, DbColumnIndex = 32, DataGridColumnIndex = 36 });
             dbFields.Add(new ColumnsProperties { ColumnName = "PrePulseOut1", ColumnType = "BOOLEAN", Required = false, Selected = false, DbColumnIndex = 33, DataGridColumnIndex = 37 });
             dbFields.Add(new ColumnsProperties { ColumnName = "PrePulseWNIntensity", ColumnType = "DOUBLE", Required = false, Selected = false, DbColumnIndex = 34, DataGridColumnIndex = 38 });
             dbFields.Add(new ColumnsProperties { ColumnName = "PrePulseSoundIntensity", ColumnType = "DOUBLE", Required = false, Selected = false, DbColumnIndex = 35, DataGridColumnIndex = 39 });
-            dbFields.Add(new ColumnsProperties { ColumnName = "PrePulseSoundFrequency", ColumnType = "DOUBLE", Required = false, Selected = false, DbColumnIndex = 37, DataGridColumnIndex = 40 });
+            dbFields.Add(new ColumnsProperties { ColumnName = "PrePulseSoundFrequency", ColumnType = "DOUBLE", Required = false, Selected = false, DbColumnIndex = 36, DataGridColumnIndex = 40 });
             dbFields.Add(new ColumnsProperties { ColumnName = "IPI", ColumnType = "DOUBLE", Required = false, Selected = false, DbColumnIndex = 37, DataGridColumnIndex = 41 });
             dbFields.Add(new ColumnsProperties { ColumnName = "PulseDuration", ColumnType = "DOUBLE", Required = false, Selected = false, DbColumnIndex = 38, DataGridColumnIndex = 42 });
             dbFields.Add(new ColumnsProperties { ColumnName = "PulseWN", ColumnType = "BOOLEAN", Required = false, Selected = false, DbColumnIndex = 39, DataGridColumnIndex = 43 });
