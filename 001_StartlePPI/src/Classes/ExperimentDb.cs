@@ -128,8 +128,8 @@ namespace StartlePPI.Classes
             dbFields.Add(new ColumnsProperties { ColumnName = "ScaleGain", ColumnType = "INT", Required = false, Selected = false, DbColumnIndex = 55, DataGridColumnIndex = 55 });
             dbFields.Add(new ColumnsProperties { ColumnName = "ScaleOffset", ColumnType = "INT", Required = false, Selected = false, DbColumnIndex = 56, DataGridColumnIndex = 56 });
             dbFields.Add(new ColumnsProperties { ColumnName = "ADCResolution", ColumnType = "INT", Required = false, Selected = false, DbColumnIndex = 57, DataGridColumnIndex = 57 });
-            dbFields.Add(new ColumnsProperties { ColumnName = "ScaleInputOffset", ColumnType = "INT", Required = false, Selected = false, DbColumnIndex = 58, DataGridColumnIndex = 58 });
-            dbFields.Add(new ColumnsProperties { ColumnName = "StepPerGramDC", ColumnType = "DOUBLE", Required = false, Selected = false, DbColumnIndex = 59, DataGridColumnIndex = 59 });
+            dbFields.Add(new ColumnsProperties { ColumnName = "ScaleInputOffset", ColumnType = "INT", Required = false, Selected = false, DbColumnIndex = 58, DataGridColumnIndex = 51 });
+            dbFields.Add(new ColumnsProperties { ColumnName = "StepPerGramDC", ColumnType = "DOUBLE", Required = false, Selected = false, DbColumnIndex = 59, DataGridColumnIndex = 52 });
             dbFields.Add(new ColumnsProperties { ColumnName = "CAL_GRAM", ColumnType = "DOUBLE", Required = false, Selected = false, DbColumnIndex = GRID_RAWDATA_INDEX, DataGridColumnIndex = GRID_RAWDATA_INDEX });
             dbFields.Add(new ColumnsProperties { ColumnName = "TotalWeight", ColumnType = "INT", Required = false, Selected = false, DbColumnIndex = GRID_STARTLEDATA_INDEX, DataGridColumnIndex = GRID_STARTLEDATA_INDEX });
         }
