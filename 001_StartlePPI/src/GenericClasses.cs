@@ -47,7 +47,11 @@ namespace StartlePPI
 
             // Resets to null, the normal cursor, rather than to whatever override was active
             // before construction.
-            Mouse.OverrideCursor = null;
+            Application.Current.Dispatcher.Invoke(
+                   new Action(() =>
+                   {
+                       Mouse.OverrideCursor = null;
+                   }));
         }
 
     }
