@@ -206,9 +206,8 @@ namespace StartlePPI
             // there. This check only decides whether the generic error is queued.
             if (arg != null)
             {
-                // The error is added on the dispatcher, while DisplayVerifyResults below runs
-                // straight away on the calling thread. That means the error may not yet be in
-                // Analyzer.Errors when the results are shown.
+                // The error is added on the dispatcher, and DisplayVerifyResults below is posted
+                // after it, so the error is already in Analyzer.Errors when the results are shown.
                 _ = this.Dispatcher.InvokeAsync(() =>
                 {
                     this.Analyzer.Errors.Add("A value is non valid or missing, please check the values in the protocol.");
@@ -218,7 +217,7 @@ namespace StartlePPI
 
             // checkAll is false here, so an aborted run reports only the START check together with
             // errors already collected, not the end, environment and recording checks.
-            DisplayVerifyResults();
+            _ = this.Dispatcher.InvokeAsync(() => this.DisplayVerifyResults());
 
             _ = this.Dispatcher.InvokeAsync(() =>
             {
@@ -332,8 +331,10 @@ namespace StartlePPI
             // without it the cursor change could only show after loading had finished.
             DoEvents(); // ...also allows cursor to be immediately unset at end of method, even before Script has loaded
 
-            // The editor is cleared before the load. If the load fails, the editor is left without
-            // a script, but it is enabled again by the finally block.
+            // The editor is cleared before the load. If the load fails, the previous script and
+            // file are restored, and the editor is enabled again by the finally block.
+            var previousScript = this.Editor.Script;
+            var previousFile = FilePath.ProtocolFile;
             this.Editor.Script = null;
             this.Editor.IsEnabled = false; // disable editing
 
@@ -363,6 +364,8 @@ namespace StartlePPI
                 // Catching exception here, allows user to keep on using the editor while he corrects the issue
                 // with the new one. They can still read the errormessage again as well.
                 ShowMessage(this.toast.ShowWarning, string.Format("Error: " + ex.Message + " loading protocol {0}", FilePath.ProtocolFile));
+                FilePath.ProtocolFile = previousFile;
+                this.Editor.Script = previousScript;
                 return;
             }
             finally
@@ -491,12 +494,17 @@ namespace StartlePPI
                         DefaultExt = ".xml",
                         InitialDirectory = FilePath.LastExperimentFolder
                     };
-                    // If the save dialog is dismissed after answering Yes, the experiment is still
-                    // cleared below without being saved.
+                    // If the save dialog is dismissed after answering Yes, the experiment is kept
+                    // and nothing is created.
                     if (save.ShowDialog().GetValueOrDefault())
                     {
                         this.ExperimentSession.SaveExperimentToFile(save.FileName);
                         FilePath.LastExperimentFolder = new FileInfo(save.FileName).DirectoryName;
+                    }
+                    else
+                    {
+                        this.blnCreateExperimentCanceled = true;
+                        return;
                     }
                 }
 
