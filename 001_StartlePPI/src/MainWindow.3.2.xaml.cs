@@ -67,7 +67,7 @@ namespace StartlePPI
                 // Descriptor is skipped in the property dump, and every other public property is
                 // logged.
                 if (propertyInfo.Name != "Descriptor")
-                { WriteToConsole("[RunEngine_EnterVerifyNode] " + propertyInfo.Name + " : " + propertyInfo.GetValue(arg.Location) + " -> " + propertyInfo.GetType().ToString()); }
+                { WriteToConsole("[RunEngine_EnterVerifyNode] " + propertyInfo.Name + " : " + propertyInfo.GetValue(arg.Location) + " -> " + propertyInfo.PropertyType.ToString()); }
             }
             #endregion
             #region --- Var definition
