@@ -74,7 +74,7 @@ namespace StartlePPI
             foreach (var prop in targetType.GetProperties())
             {
                 if (prop.Name != "Descriptor")
-                    WriteToConsole("[RunEngine_EnterVerifyNode] " + prop.Name + " : " + prop.GetValue(arg.Location) + " -> " + prop.GetType().ToString());
+                    WriteToConsole("[RunEngine_EnterVerifyNode] " + prop.Name + " : " + prop.GetValue(arg.Location) + " -> " + prop.PropertyType.ToString());
             }
 
             // Cases match the simple class name of the node. A block type whose name is not listed
