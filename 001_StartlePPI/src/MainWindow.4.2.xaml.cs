@@ -129,12 +129,12 @@ namespace StartlePPI
                     // Send the first message to stop eveything. Then the PERIOD timer is setup, to send all settings periodically
                     runManager.StartTimerTicks = DateTime.Now.Ticks;
 
-                    // Unlike ProtocolEnd and StopAll, this reset leaves RunVisLightActive
-                    // unchanged, so a visible light left on from before the run stays in the first
-                    // packet.
+                    // Like ProtocolEnd and StopAll, this reset clears RunVisLightActive, so the
+                    // first packet turns off a visible light left on from before the run.
                     myViewModel.RunFanActive = false;
                     myViewModel.RunAuxActive = false;
                     myViewModel.RunIrLightActive = false;
+                    myViewModel.RunVisLightActive = false;
                     myViewModel.RunStimulusType = ProgramInfoViewModel.StimulusType.NOTHING; // Nessuna visualizzazione di stimoli
                     myViewModel.RunWNoiseActive = false;
                     myViewModel.RunWNoiseAmplitude = 0;
@@ -782,7 +782,7 @@ namespace StartlePPI
 
                     intPPAmplitude = Convert.ToInt32(arg.Location.GetType().GetProperty("Duration").GetValue(arg.Location));
                     // Prepulse alone stores its duration in PrePulseDuration, which drives the
-                    // sleep. The log and console lines show PulseDuration instead.
+                    // sleep. The console line shows PulseDuration instead.
                     myViewModel.CurrentStimulus.PrePulseDuration = (UInt16)intPPAmplitude;
 
                     if (Convert.ToBoolean(arg.Location.GetType().GetProperty("WhiteNoise").GetValue(arg.Location)))
@@ -843,7 +843,7 @@ namespace StartlePPI
                         {
                             myViewModel.ListRunLogMessages.Add(new ProgramInfoViewModel.RunLogMessage
                             {
-                                Message = GetNestingBars() + "PrePulse alone Stimulus, total duration " + myViewModel.CurrentStimulus.PulseDuration.ToString() + "ms [" + strInfo + "]",
+                                Message = GetNestingBars() + "PrePulse alone Stimulus, total duration " + myViewModel.CurrentStimulus.PrePulseDuration.ToString() + "ms [" + strInfo + "]",
                                 ForeColor = new SolidColorBrush((Color)System.Windows.Media.ColorConverter.ConvertFromString("#81acd4"))
                             });
                         }));
