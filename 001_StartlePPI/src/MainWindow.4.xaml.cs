@@ -480,6 +480,8 @@ namespace StartlePPI
                     myViewModel.RunStimulusType = ProgramInfoViewModel.StimulusType.NOTHING;
                     myViewModel.RunWNoiseActive = false;
                     myViewModel.RunWNoiseAmplitude = 0;
+                    myViewModel.RunToneActive = false;
+                    myViewModel.RunToneAmplitude = 0;
                     // Recording is marked as off here even if the protocol had no RecordingStop
                     // node.
                     myViewModel.RunRecordingActive = false;
@@ -1343,11 +1345,12 @@ namespace StartlePPI
                     // from stopwatch sW, which is restarted below.
                     runManager.StartTimerTicks = DateTime.Now.Ticks;
 
-                    // Fan, aux, IR, white noise and recording are all cleared before the first
-                    // packet of the run.
+                    // Fan, aux, IR and visible light, white noise and recording are all cleared
+                    // before the first packet of the run.
                     myViewModel.RunFanActive = false;
                     myViewModel.RunAuxActive = false;
                     myViewModel.RunIrLightActive = false;
+                    myViewModel.RunVisLightActive = false;
                     myViewModel.RunStimulusType = ProgramInfoViewModel.StimulusType.NOTHING;
                     myViewModel.RunWNoiseActive = false;
                     myViewModel.RunWNoiseAmplitude = 0;
