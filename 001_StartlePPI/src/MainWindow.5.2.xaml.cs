@@ -14,6 +14,9 @@ namespace StartlePPI
     /// </summary>
     public partial class MainWindow : MetroWindow
     {
+        // Handlers currently subscribed to FTDIDataReceived0..3, kept so they can be removed later.
+        private EventHandler[] ftdiReceivedHandlers = new EventHandler[4];
+
         //Function to initialize Cubicle boxes
         public bool COM_Initialization(int baudRate = 256000)           // Baudrate since v2p2 now has two UARTs, set to 115200 bps for BreakoutBox
         {
@@ -55,16 +58,16 @@ namespace StartlePPI
                 switch (i)
                 {
                     case 0:
-                        FTDIDataReceived0 -= new EventHandler((s, e) => FTDI_DataReceived(s, e, 0));
+                        FTDIDataReceived0 -= ftdiReceivedHandlers[0];
                         break;
                     case 1:
-                        FTDIDataReceived1 -= new EventHandler((s, e) => FTDI_DataReceived(s, e, 1));
+                        FTDIDataReceived1 -= ftdiReceivedHandlers[1];
                         break;
                     case 2:
-                        FTDIDataReceived2 -= new EventHandler((s, e) => FTDI_DataReceived(s, e, 2));
+                        FTDIDataReceived2 -= ftdiReceivedHandlers[2];
                         break;
                     case 3:
-                        FTDIDataReceived3 -= new EventHandler((s, e) => FTDI_DataReceived(s, e, 3));
+                        FTDIDataReceived3 -= ftdiReceivedHandlers[3];
                         break;
                 }
                 FTDI.FT_STATUS ftStatus = FTDI.FT_STATUS.FT_OK;
@@ -214,6 +217,11 @@ namespace StartlePPI
                                         }
                                     }
                                     }
+                                if (intDeviceNewIndex == -1)
+                                {
+                                    WriteToConsole("[COM_Initialization] No free slot for device " + myserial);
+                                    break;
+                                }
                                 mySerialDescriptions[intDeviceNewIndex] = mydesc;
                                 mySerialNumbers[intDeviceNewIndex] = myserial;
                                 blnFoundDevice[intDeviceNewIndex] = true;
@@ -346,16 +354,16 @@ namespace StartlePPI
                             switch (i)
                             {
                                 case 0:
-                                    FTDIDataReceived0 += new EventHandler((s, e) => FTDI_DataReceived(s, e, 0));
+                                    FTDIDataReceived0 += ftdiReceivedHandlers[0] = new EventHandler((s, e) => FTDI_DataReceived(s, e, 0));
                                     break;
                                 case 1:
-                                    FTDIDataReceived1 += new EventHandler((s, e) => FTDI_DataReceived(s, e, 1));
+                                    FTDIDataReceived1 += ftdiReceivedHandlers[1] = new EventHandler((s, e) => FTDI_DataReceived(s, e, 1));
                                     break;
                                 case 2:
-                                    FTDIDataReceived2 += new EventHandler((s, e) => FTDI_DataReceived(s, e, 2));
+                                    FTDIDataReceived2 += ftdiReceivedHandlers[2] = new EventHandler((s, e) => FTDI_DataReceived(s, e, 2));
                                     break;
                                 case 3:
-                                    FTDIDataReceived3 += new EventHandler((s, e) => FTDI_DataReceived(s, e, 3));
+                                    FTDIDataReceived3 += ftdiReceivedHandlers[3] = new EventHandler((s, e) => FTDI_DataReceived(s, e, 3));
                                     break;
                             }
                         }
