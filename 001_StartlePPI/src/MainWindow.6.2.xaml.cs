@@ -116,10 +116,13 @@ namespace StartlePPI
 
         public void Dispose()
         {
-            // Dispose runs on the calling thread without the dispatcher and always clears to null,
+            // Dispose marshals through the application dispatcher and always clears to null,
             // so nesting two instances drops the outer cursor as soon as the inner one is
             // disposed.
-            Mouse.OverrideCursor = null;
+            Application.Current.Dispatcher.Invoke(() =>
+            {
+                Mouse.OverrideCursor = null;
+            });
         }
     }
 }
