@@ -69,16 +69,16 @@ public partial class MainWindow : MetroWindow, IRibbonWindow
             switch (index)
             {
                 case 0:
-                    FTDIDataReceived0 -= (s, e) => FTDI_DataReceived(s, e, 0);
+                    FTDIDataReceived0 = null;
                     break;
                 case 1:
-                    FTDIDataReceived1 -= (s, e) => FTDI_DataReceived(s, e, 1);
+                    FTDIDataReceived1 = null;
                     break;
                 case 2:
-                    FTDIDataReceived2 -= (s, e) => FTDI_DataReceived(s, e, 2);
+                    FTDIDataReceived2 = null;
                     break;
                 case 3:
-                    FTDIDataReceived3 -= (s, e) => FTDI_DataReceived(s, e, 3);
+                    FTDIDataReceived3 = null;
                     break;
                 default:
                     break;
@@ -220,6 +220,7 @@ public partial class MainWindow : MetroWindow, IRibbonWindow
                                     }
                                 }
                             }
+                            if (deviceIndex == -1) break;
                             strFoundDescription[deviceIndex] = tempFoundDescription;
                             strFoundSerialNumber[deviceIndex] = tempFoundSerialNumber;
                             blnFoundDevice[deviceIndex] = true;     // only found devices have attempted initializations
