@@ -703,7 +703,7 @@ namespace StartlePPI
 
 						// Compare Enviroment state
 						if (Analyzer.EnvWNActive)
-							if (PPTime < Analyzer.EnvWNAmplitude)
+							if (PPTime <= Analyzer.EnvWNAmplitude)
 								Analyzer.Errors.Add("PPI Pulse White Noise lower than (or equal to) Environment White Noise");
 					}
 					// Sound amplitude and frequency check
