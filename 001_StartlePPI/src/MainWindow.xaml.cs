@@ -80,7 +80,7 @@ namespace StartlePPI
                 // its value.
                 if (prop.Name != "Descriptor")
                 {
-                    WriteToConsole($"[Engine_EnterVerifyNode] {prop.Name} : {prop.GetValue(arg.Location)} -> {prop.GetType().ToString()}");
+                    WriteToConsole($"[Engine_EnterVerifyNode] {prop.Name} : {prop.GetValue(arg.Location)} -> {prop.PropertyType.ToString()}");
                 }
             }
 
