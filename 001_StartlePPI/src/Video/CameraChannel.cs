@@ -890,7 +890,12 @@ namespace StartlePPI.Video
                 // frame or a zero span falls back to TargetFps or 30.
                 double fps = n >= 2 && spanMs > 0 ? (n - 1) * 1000.0 / spanMs : (_settings.TargetFps > 0 ? _settings.TargetFps : 30);
                 // The rate is supplied only at Close, after every frame has been written.
-                c.Writer.Close(fps);
+                try { c.Writer.Close(fps); }
+                catch (Exception e)
+                {
+                    LastError = e.Message;
+                    if (r.Error == null) r.Error = e.Message;
+                }
                 c.Writer = null;
 
                 r.Frames = n;
@@ -1047,7 +1052,8 @@ namespace StartlePPI.Video
             if (handler != null)
             {
                 // Runs synchronously on the capture thread, so a slow handler delays capture.
-                handler(this, _previewBuf, _width, _height);
+                try { handler(this, _previewBuf, _width, _height); }
+                catch { Interlocked.Exchange(ref _previewBusy, 0); }
             }
             else
             {
