@@ -299,9 +299,9 @@ namespace StartlePPI
         }
 
         /// <summary>
-        /// Loads a .ppi script into the editor under a wait cursor. The editor stays disabled until
-        /// a load succeeds. The cursor override is cleared on every exit inside the dialog branch:
-        /// null script, exception or success.
+        /// Loads a .ppi script into the editor under a wait cursor. A load that fails puts the
+        /// previous script and file back. The cursor override is cleared on every exit inside the
+        /// dialog branch: null script, exception or success.
         /// </summary>
         private void BtnOpenProtocol_Click(object sender, RoutedEventArgs e)
         {
@@ -319,6 +319,8 @@ namespace StartlePPI
                 //Change cursor to wait
                 Mouse.OverrideCursor = Cursors.Wait;
                 DoEvents();
+                var previousScript = Editor.Script;
+                var previousFile = FilePath.ProtocolFile;
                 //Temporaly set a null script to the editor (Prevent Xaml Parser Hung On Slow Machines)
                 Editor.Script = null;
 
@@ -341,10 +343,13 @@ namespace StartlePPI
 
                     Editor.Script = loadedScript;
 
-                    // A null result returns silently, leaving the editor disabled, the protocol
-                    // name unchanged and no toast shown.
+                    // A null result returns silently with the previous script and file back in
+                    // place, the protocol name unchanged and no toast shown.
                     if (loadedScript == null)
                     {
+                        FilePath.ProtocolFile = previousFile;
+                        Editor.Script = previousScript;
+                        Editor.IsEnabled = previousScript != null;
                         Mouse.OverrideCursor = null;
                         return;
                     }
@@ -357,9 +362,12 @@ namespace StartlePPI
                 }
                 catch (Exception ex)
                 {
-                    // A load error shows a warning and returns with the editor disabled and its
-                    // script still null.
+                    // A load error shows a warning and returns with the previous script and file
+                    // back in place, and the editor enabled if it holds a script.
                     ShowMessage(toast.ShowWarning, string.Format("Error: " + ex.Message + " loading protocol {0}", FilePath.ProtocolFile));
+                    FilePath.ProtocolFile = previousFile;
+                    Editor.Script = previousScript;
+                    Editor.IsEnabled = previousScript != null;
                     Mouse.OverrideCursor = null;
 
                     return;
@@ -492,8 +500,8 @@ namespace StartlePPI
         /// <summary>
         /// Starts a new experiment. When blnExperimentChanged is set, the user chooses Yes, No or
         /// Cancel. Yes offers a save dialog, No discards, and Cancel sets
-        /// blnCreateExperimentCanceled and stops. Choosing Yes but cancelling the file dialog still
-        /// goes on to ClearExperiment. The experiment is cleared again just before creation.
+        /// blnCreateExperimentCanceled and stops, as does cancelling the save dialog after Yes. The
+        /// experiment is cleared again just before creation.
         /// </summary>
         private void BtnNewExperiment_Click(object sender, RoutedEventArgs e)
         {
@@ -515,6 +523,11 @@ namespace StartlePPI
                     {
                         ExperimentSession.SaveExperimentToFile(expDialog.FileName);
                         FilePath.LastExperimentFolder = new FileInfo(expDialog.FileName).DirectoryName;
+                    }
+                    else
+                    {
+                        blnCreateExperimentCanceled = true;
+                        return;
                     }
                 }
                 if (result == MessageBoxResult.Cancel)
@@ -659,6 +672,11 @@ namespace StartlePPI
                     {
                         ExperimentSession.SaveExperimentToFile(expDialog.FileName);
                         FilePath.LastExperimentFolder = new FileInfo(expDialog.FileName).DirectoryName;
+                    }
+                    else
+                    {
+                        blnCreateExperimentCanceled = true;
+                        return;
                     }
                 }
                 if (result == MessageBoxResult.Cancel)
