@@ -29,8 +29,14 @@ namespace StartlePPI
 
         private void BtnDialogOk_Click(object sender, RoutedEventArgs e)
         {
-            quantityValue = (uint)int.Parse(txtQuantity.Text);
-            weightValue = (uint)int.Parse(txtWeight.Text);
+            int quantity;
+            int weight;
+            if (!int.TryParse(txtQuantity.Text, out quantity) || !int.TryParse(txtWeight.Text, out weight))
+            {
+                return;
+            }
+            quantityValue = (uint)quantity;
+            weightValue = (uint)weight;
             colorValue = txtColor.Text;
             // Display and value paths are both GenderDesc, so the shown text is the value.
             genderValue = cboGender.Text;
