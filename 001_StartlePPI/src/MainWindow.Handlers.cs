@@ -1,6 +1,6 @@
 /*
- * The handlers that ConnectLayoutEvents (MainWindow.7) hooks on the Run, View, Control and
- * Settings tabs: run groups, the results database view (sessions, trials, thresholds, export,
+ * The handlers that ConnectLayoutEvents (MainWindow.LayoutEvents) hooks on the Run, View, Control
+ * and Settings tabs: run groups, the results database view (sessions, trials, thresholds, export,
  * delete, print), the Control tab's startle and cubicle LEDs, and the Settings tab's database,
  * FTDI order, board setup and gain configuration.
  */
