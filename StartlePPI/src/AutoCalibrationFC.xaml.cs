@@ -861,7 +861,7 @@ namespace StartlePPI
             startSLMTime = DateTime.UtcNow;
 
             DisplayMessage("Checking levels: background noise...");
-            Thread.Sleep((int)_myViewModel.SlmIntegrationTime);
+            Thread.Sleep(_myViewModel.SlmIntegrationTime);
             // Two readings averaged, e.g. 42.0 and 43.0 give 42.5 dB.
             double background = (ReadCurrent_dB() + ReadCurrent_dB()) / 2;
 
@@ -1083,7 +1083,7 @@ namespace StartlePPI
             WriteToConsole("[SetWNAmpliAndRead_db] Waiting " + (_myViewModel.SlmIntegrationTime / 1000).ToString("F0") + "s...");
 
             // wait for the slm average stabilization
-            Thread.Sleep((int)_myViewModel.SlmIntegrationTime);
+            Thread.Sleep(_myViewModel.SlmIntegrationTime);
 
             // The loop ends only once two consecutive readings agree within the tolerance.
             int nTimesIdentical = 2;

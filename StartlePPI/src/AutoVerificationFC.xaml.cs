@@ -578,7 +578,7 @@ namespace StartlePPI
             WriteToConsole("\n\r[SetWNAmpliAndRead_db] -------------> Setting WN percentage to " + percent.ToString() + " % ");
             do { DoEvents(); } while (!_myViewModel.BlnBroadCastTestSentFC && !_blnCancelLoop);
             // SlmIntegrationTime is used as milliseconds of settling time before the reading.
-            System.Threading.Thread.Sleep((int)_myViewModel.SlmIntegrationTime);
+            System.Threading.Thread.Sleep(_myViewModel.SlmIntegrationTime);
             WriteToConsole("\n\r[SetWNAmpliAndRead_db] -------------> Delay Elapsed, measuring dB... ");
 
             double val = 0, prevVal = 0, tot = 0;
@@ -624,7 +624,7 @@ namespace StartlePPI
             WriteToConsole("[SetSNDAmpliAndRead_db] -------------> Waiting 3s...");
             // The settling wait is 2000 ms shorter than the white noise wait; the caller then
             // sleeps 2 s after the step.
-            System.Threading.Thread.Sleep((int)_myViewModel.SlmIntegrationTime - 2000); // FC: ridotto delay
+            System.Threading.Thread.Sleep(_myViewModel.SlmIntegrationTime - 2000); // FC: ridotto delay
             WriteToConsole("[SetSNDAmpliAndRead_db] -------------> Waiting n identical results...");
 
             double val = 0, prevVal = 0, tot = 0;

@@ -699,7 +699,7 @@ namespace StartlePPI
                 MainWindow.DoEvents();
             } while(_myViewModel.BlnBroadCastTestSent == false && this._blnCancelLoop == false);
 
-            System.Threading.Thread.Sleep((int)_myViewModel.SlmIntegrationTime);
+            System.Threading.Thread.Sleep(_myViewModel.SlmIntegrationTime);
          
             WriteToConsole("\n\r[SetWNAmpliAndRead_db] -------------> Delay Elapsed, measuring dB... ");
 
