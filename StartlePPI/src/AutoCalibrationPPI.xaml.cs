@@ -225,7 +225,7 @@ namespace StartlePPI
                     _SerialDevice.Open();
                     _SerialDevice.DiscardInBuffer();
 
-                    string temporanea = string.Empty;
+                    string received = string.Empty;
                     long startTime = System.DateTime.Now.Ticks;
                     long probeStart = startTime;
                     // The timeout is two seconds of silence, startTime being reset on every chunk
@@ -236,9 +236,9 @@ namespace StartlePPI
                     {
                         if (_SerialDevice.BytesToRead > 0)
                         {
-                            temporanea = temporanea + _SerialDevice.ReadExisting();
+                            received = received + _SerialDevice.ReadExisting();
                             startTime = System.DateTime.Now.Ticks;
-                            if (temporanea.Contains('[')  && temporanea.Contains(';'))
+                            if (received.Contains('[')  && received.Contains(';'))
                             {
                                 _strPort = port;
                                 break;
@@ -1215,8 +1215,8 @@ namespace StartlePPI
             WriteToConsole($"\n\r[SetWNAmpliAndRead_db] -------------> Setting Ampli({Pot0}, {Pot1})");
             do  {MainWindow.DoEvents();}
             while (!_myViewModel.BlnBroadCastTestSent && !_blnCancelLoop);
-            WriteToConsole($"[SetWNAmpliAndRead_db] Waiting {((int)_myViewModel.SlmIntegrationTime / 1000).ToString("F0")}s...");
-            Thread.Sleep((int)_myViewModel.SlmIntegrationTime); //wait sound stabilize
+            WriteToConsole($"[SetWNAmpliAndRead_db] Waiting {(_myViewModel.SlmIntegrationTime / 1000).ToString("F0")}s...");
+            Thread.Sleep(_myViewModel.SlmIntegrationTime); //wait sound stabilize
             double curr_db = 0, last_db = 0, lastRead = 0;
             for (int i = 0; i < numberReads; i++)
             {
@@ -1325,8 +1325,8 @@ namespace StartlePPI
 
             WriteToConsole("[SetSNDAmpliAndRead_db] -------------> Waiting broadcast sent...");
             do {MainWindow.DoEvents();} while (!_myViewModel.BlnBroadCastTestSent && !_blnCancelLoop);
-            WriteToConsole("[SetSNDAmpliAndRead_db] -------------> Waiting " + ( (int)_myViewModel.SlmIntegrationTime / 1000 - 2) + "s...");
-            Thread.Sleep((int)_myViewModel.SlmIntegrationTime - 2000); //wait sound stabilize
+            WriteToConsole("[SetSNDAmpliAndRead_db] -------------> Waiting " + (_myViewModel.SlmIntegrationTime / 1000 - 2) + "s...");
+            Thread.Sleep(_myViewModel.SlmIntegrationTime - 2000); //wait sound stabilize
 
             WriteToConsole("[SetSNDAmpliAndRead_db] -------------> Waiting 5 identical results...");
             double curr_db = 0, last_db = 0, lastRead = 0;
@@ -1406,16 +1406,16 @@ namespace StartlePPI
                 MainWindow.DoEvents();
             }
 
-            string temporanea = string.Empty;
+            string received = string.Empty;
             long startTime = System.DateTime.Now.Ticks;
             while ((System.DateTime.Now.Ticks - startTime) / 10000 < 2000)
             {
                 if (!_SerialDevice.IsOpen) _SerialDevice.Open();
                 if (_SerialDevice.BytesToRead > 0)
                 {
-                    temporanea = temporanea + _SerialDevice.ReadExisting();
+                    received = received + _SerialDevice.ReadExisting();
                     startTime = System.DateTime.Now.Ticks;
-                    if (temporanea.EndsWith("\n"))
+                    if (received.EndsWith("\n"))
                         break;
                 }
                 Thread.Sleep(10);
@@ -1423,22 +1423,22 @@ namespace StartlePPI
 
             // take the data only after the last '[' separator, so that any stray
             // bytes before it do not shift the parsed value fields
-            int separatorPos = temporanea.LastIndexOf('[');
-            string message = separatorPos >= 0 ? temporanea.Substring(separatorPos + 1) : temporanea;
+            int separatorPos = received.LastIndexOf('[');
+            string message = separatorPos >= 0 ? received.Substring(separatorPos + 1) : received;
             int endPos = message.IndexOf(']');
             if (endPos >= 0) message = message.Substring(0, endPos);
 
             message = message.Trim();
-            string[] priceArray = message.Split(';');
-            if (priceArray.Length == 4)
+            string[] fields = message.Split(';');
+            if (fields.Length == 4)
             {
                 WriteToConsole("                                                                [ReadESP32_dB] received: " + message);
-                double.TryParse(priceArray[0].Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out laeq_dB);
+                double.TryParse(fields[0].Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out laeq_dB);
             }
             else
             {
                 // error: malformed packet or timeout
-                WriteToConsole("                                                                [ReadESP32_dB] Error, received: " + temporanea);
+                WriteToConsole("                                                                [ReadESP32_dB] Error, received: " + received);
             }
 
             // The footer text is set directly, so this method must run on the UI thread, as it
