@@ -139,17 +139,14 @@ namespace StartlePPI
                     Console.WriteLine("Send: " + strMessage + " to port " + port.ToString());
                     _SerialDevice.Write(strMessage);
                     long startTicks = DateTime.Now.Ticks;
-                    long probeStart = startTicks;
                     string strResp = string.Empty;
-                    // Same 2000 ms idle timeout as the readers, reset on each received chunk; the
-                    // probe also ends 2000 ms after it began.
-                    while (((DateTime.Now.Ticks - startTicks) / 10000) < 2000
-                        && ((DateTime.Now.Ticks - probeStart) / 10000) < 2000)
+                    // The probe ends 2000 ms after it began, so a port that keeps sending without
+                    // a ';' is given up.
+                    while (((DateTime.Now.Ticks - startTicks) / 10000) < 2000)
                     {
                         if (_SerialDevice.BytesToRead > 0)
                         {
                             strResp += _SerialDevice.ReadExisting();
-                            startTicks = DateTime.Now.Ticks;
                             if (strResp.Substring(strResp.Length - 1, 1) == ";")
                                 break;
                         }

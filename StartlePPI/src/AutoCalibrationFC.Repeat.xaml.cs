@@ -144,20 +144,14 @@ namespace StartlePPI
 
                     // wait for reply
                     var startTime = DateTime.Now.Ticks;
-                    var probeStart = startTime;
-                    // The 2000 ms window is an idle timeout, restarted by each chunk of data, and
-                    // the probe also ends 2000 ms after it began, so a port that keeps sending
-                    // without a frame is given up.
-                    while ((DateTime.Now.Ticks - startTime) / TimeSpan.TicksPerMillisecond < 2000
-                        && (DateTime.Now.Ticks - probeStart) / TimeSpan.TicksPerMillisecond < 2000)
+                    // The probe ends 2000 ms after it began, so a port that keeps sending without
+                    // a frame is given up.
+                    while ((DateTime.Now.Ticks - startTime) / TimeSpan.TicksPerMillisecond < 2000)
                     {
                         if (_SerialDevice.BytesToRead > 0)
                         {
                             // Keep reading available characters
                             strValue += _SerialDevice.ReadExisting();
-                            // Restarting the timer here is what makes the wait above an idle
-                            // timeout.
-                            startTime = DateTime.Now.Ticks;
 
                             // Check for complete response
                             if (strValue.Contains('[') && strValue.Contains(';') ) //Find initial and end char.

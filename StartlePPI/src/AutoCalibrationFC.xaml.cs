@@ -232,16 +232,12 @@ namespace StartlePPI
                     _SerialDevice.DiscardInBuffer();
                     var message = string.Empty;
                     long time = DateTime.Now.Ticks;
-                    long probeStart = time;
-                    // Probe window: it ends after 2 s without new data, 2 s after it began, or on
-                    // a match.
-                    while ((DateTime.Now.Ticks - time) / TimeSpan.TicksPerMillisecond < 2000
-                        && (DateTime.Now.Ticks - probeStart) / TimeSpan.TicksPerMillisecond < 2000)
+                    // Probe window: it ends 2 s after it began, or on a match.
+                    while ((DateTime.Now.Ticks - time) / TimeSpan.TicksPerMillisecond < 2000)
                     {
                         if (_SerialDevice.BytesToRead > 0)
                         {
                             message += _SerialDevice.ReadExisting();
-                            time = DateTime.Now.Ticks;
                             // A meter frame is recognised only by containing both characters; the
                             // first port whose accumulated text holds them wins.
                             if (message.Contains('[') && message.Contains(';'))

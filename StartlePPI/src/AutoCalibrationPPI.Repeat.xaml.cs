@@ -121,17 +121,14 @@ namespace StartlePPI
                         this._SerialDevice.DiscardInBuffer();
                         string text = string.Empty;
                         long num = DateTime.Now.Ticks;
-                        long probeStart = num;
-                        // Ticks / 10000 gives milliseconds, so this is a 2000 ms idle window. It
-                        // restarts whenever data arrives, and the probe also ends 2000 ms after it
-                        // began, so a chatty port without a full frame is given up.
-                        while ((DateTime.Now.Ticks - num)/10000L < 2000L && (DateTime.Now.Ticks - probeStart)/10000L < 2000L)
+                        // Ticks / 10000 gives milliseconds, so the probe ends 2000 ms after it
+                        // began, and a chatty port without a full frame is given up.
+                        while ((DateTime.Now.Ticks - num)/10000L < 2000L)
                         {
                             if (this._SerialDevice.BytesToRead > 0)
                             {
                                 string s = this._SerialDevice.ReadExisting();
                                 text += s;
-                                num = DateTime.Now.Ticks;
                                 // Both characters must have arrived, but they can come in separate
                                 // chunks because the text accumulates across reads.
                                 if (text.Contains('[') && text.Contains(';'))

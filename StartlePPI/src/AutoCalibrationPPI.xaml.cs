@@ -227,17 +227,13 @@ namespace StartlePPI
 
                     string received = string.Empty;
                     long startTime = System.DateTime.Now.Ticks;
-                    long probeStart = startTime;
-                    // The timeout is two seconds of silence, startTime being reset on every chunk
-                    // received, or two seconds after the probe began; ticks divided by 10000 give
-                    // milliseconds.
-                    while ((System.DateTime.Now.Ticks - startTime) / 10000 < 2000
-                        && (System.DateTime.Now.Ticks - probeStart) / 10000 < 2000)
+                    // The probe ends two seconds after it began, so a port that keeps sending
+                    // without a frame is given up; ticks divided by 10000 give milliseconds.
+                    while ((System.DateTime.Now.Ticks - startTime) / 10000 < 2000)
                     {
                         if (_SerialDevice.BytesToRead > 0)
                         {
                             received = received + _SerialDevice.ReadExisting();
-                            startTime = System.DateTime.Now.Ticks;
                             if (received.Contains('[')  && received.Contains(';'))
                             {
                                 _strPort = port;

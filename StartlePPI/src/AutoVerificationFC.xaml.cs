@@ -164,17 +164,13 @@ namespace StartlePPI
 
                     string strResult = string.Empty;
                     long startTime = DateTime.Now.Ticks;
-                    long probeStart = startTime;
-                    // startTime is reset on every read, so the loop ends after 2000 ms with no new
-                    // bytes, on a match, or 2000 ms after the probe began, whichever comes first.
-                    // A port that keeps sending unmatched text is given up after that time.
-                    while ((DateTime.Now.Ticks - startTime) / TimeSpan.TicksPerMillisecond < 2000 &&
-                           (DateTime.Now.Ticks - probeStart) / TimeSpan.TicksPerMillisecond < 2000)
+                    // The loop ends on a match or 2000 ms after the probe began, so a port that
+                    // keeps sending unmatched text is given up after that time.
+                    while ((DateTime.Now.Ticks - startTime) / TimeSpan.TicksPerMillisecond < 2000)
                     {
                         if (SerialDevice.BytesToRead > 0)
                         {
                             strResult += SerialDevice.ReadExisting();
-                            startTime = DateTime.Now.Ticks;
                             // The accumulated text matches as soon as it holds both characters
                             // anywhere, even across separate reads.
                             if (strResult.Contains('[') && strResult.Contains(';'))

@@ -108,15 +108,12 @@ namespace StartlePPI
                     SerialDevice.DiscardInBuffer();
                     String readBuffer = string.Empty;
                     long start = DateTime.Now.Ticks;
-                    long probeStart = start;
-                    // Read reply, for at most 2000 ms after the last chunk and after the probe began
-                    while ((DateTime.Now.Ticks - start) / TimeSpan.TicksPerMillisecond < 2000
-                        && (DateTime.Now.Ticks - probeStart) / TimeSpan.TicksPerMillisecond < 2000)
+                    // Read reply, for at most 2000 ms after the probe began
+                    while ((DateTime.Now.Ticks - start) / TimeSpan.TicksPerMillisecond < 2000)
                     {
                         if (SerialDevice.BytesToRead > 0)
                         {
                             readBuffer = readBuffer + SerialDevice.ReadExisting();
-                            start = DateTime.Now.Ticks;
                             if (readBuffer.Contains("[") && readBuffer.Contains(";"))
                             {
                                 strPort = port;

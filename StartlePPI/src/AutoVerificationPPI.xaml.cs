@@ -176,17 +176,13 @@ namespace StartlePPI
                  SerialDevice.DiscardInBuffer();
                  string strDevReceived = string.Empty;
                  long iTick = System.DateTime.Now.Ticks;
-                 long probeStart = iTick;
-                 // The 2 s window restarts whenever bytes arrive. The loop therefore ends after 2
-                 // s of silence, 2 s after the probe began, or once '[' and ';' have both appeared
+                 // The loop ends 2 s after the probe began, or once '[' and ';' have both appeared
                  // anywhere in the gathered text.
-                 while ((System.DateTime.Now.Ticks - iTick) / TimeSpan.TicksPerMillisecond < 2000
-                     && (System.DateTime.Now.Ticks - probeStart) / TimeSpan.TicksPerMillisecond < 2000)
+                 while ((System.DateTime.Now.Ticks - iTick) / TimeSpan.TicksPerMillisecond < 2000)
                  {
                      if (SerialDevice.BytesToRead > 0)
                      {
                          strDevReceived += SerialDevice.ReadExisting();
-                         iTick = System.DateTime.Now.Ticks;
                          if (strDevReceived.Contains('[') && strDevReceived.Contains(';'))
                          {
                              strPort = port;
