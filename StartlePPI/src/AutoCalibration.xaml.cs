@@ -60,7 +60,6 @@ namespace StartlePPI
 
         // This array stores the read dB values obtained using ampli1 and ampli2
         private readonly double[,] _dbValues = new double[256, 256];
-        private DateTime startTime = DateTime.UtcNow;
 
         private int maxIndex = 255;
 
@@ -319,7 +318,7 @@ namespace StartlePPI
         /// </summary>
         private void BtnCalibrate_Click(object sender, RoutedEventArgs e)
         {
-            startTime = DateTime.UtcNow;
+            var calibrationStart = DateTime.UtcNow;
             lstData.Items.Clear();
             _cc.ClearCellCollection();
             ClearAllValueArrays();
@@ -417,8 +416,8 @@ namespace StartlePPI
             SearchSNDMissingValues("3", _dblMaxGap);
             SearchSNDMissingValues("4", _dblExtraGap); // Last try for missing values with the extra gap
 
-            // startTime is set when CALIBRATE is pressed, so this total covers only this run.
-            TimeSpan result = DateTime.UtcNow - startTime;
+            // calibrationStart is set when CALIBRATE is pressed, so this total covers only this run.
+            TimeSpan result = DateTime.UtcNow - calibrationStart;
             DisplayMessage("Calibration total time: " + Math.Ceiling(result.TotalMinutes).ToString() + " minutes.");
 
             _myViewModel.TestSoundAmplitudeAmpli2Cal = 0;

@@ -95,11 +95,6 @@ namespace StartlePPI
         private DateTime startSLMTime;
 
         /// <summary>
-        /// Set when CALIBRATE is clicked, so the total time reported after a run counts from that
-        /// click.
-        /// </summary>
-        private DateTime startTime = DateTime.UtcNow;
-        /// <summary>
         /// Latest reading, shared between the bisection searches and SearchFC_SortedTable.
         /// </summary>
         private double dblLastValue;
@@ -394,7 +389,7 @@ namespace StartlePPI
         /// </summary>
         private void BtnCalibrate_Click(object sender, RoutedEventArgs e)
         {
-            startTime = DateTime.UtcNow;
+            var calibrationStart = DateTime.UtcNow;
             lstDataWN.Items.Clear();
             lstDataSND.Items.Clear();
             _cc.ClearCellCollectionFC();
@@ -500,8 +495,9 @@ namespace StartlePPI
             // One action table search for the whole curve
             SearchFC_SortedTable(false);
 
-            // Rounded up to whole minutes, e.g. 12.1 minutes shows as 13.
-            TimeSpan time = DateTime.UtcNow - startTime;
+            // Counted from the CALIBRATE click and rounded up to whole minutes, e.g. 12.1 minutes
+            // shows as 13.
+            TimeSpan time = DateTime.UtcNow - calibrationStart;
             DisplayMessage("Calibration total time: " + Math.Ceiling(time.TotalMinutes).ToString() + " minutes.");
 
             _myViewModel.TestFCSoundActive = false;
@@ -1196,10 +1192,10 @@ namespace StartlePPI
         /// <summary>
         /// Discards queued input, waits byte by byte for the next '[', then gathers text until a
         /// chunk ends with a newline or 2 s pass without new data. The wait for '[' has no time
-        /// limit, ends on Cancel and reopens the port when a read throws with the port closed. Only the last frame
-        /// in the gathered text is parsed; with exactly four ';' fields the first is the level,
-        /// e.g. '63.20;a;b;c' gives 63.2. Any other shape returns 0, which callers treat as no
-        /// reading.
+        /// limit, ends on Cancel and reopens the port when a read throws with the port closed.
+        /// Only the last frame in the gathered text is parsed; with exactly four ';' fields the
+        /// first is the level, e.g. '63.20;a;b;c' gives 63.2. Any other shape returns 0, which
+        /// callers treat as no reading.
         /// </summary>
         private double ReadCurrent_dB()
         {
