@@ -321,6 +321,14 @@ namespace StartlePPI
                 DoEvents();
                 var previousScript = Editor.Script;
                 var previousFile = FilePath.ProtocolFile;
+                // A load that fails puts the previous script and file back.
+                void RestorePrevious()
+                {
+                    FilePath.ProtocolFile = previousFile;
+                    Editor.Script = previousScript;
+                    Editor.IsEnabled = previousScript != null;
+                    Mouse.OverrideCursor = null;
+                }
                 //Temporaly set a null script to the editor (Prevent Xaml Parser Hung On Slow Machines)
                 Editor.Script = null;
 
@@ -329,8 +337,8 @@ namespace StartlePPI
 
                 //Load Script from File
                 FilePath.ProtocolFile = dlg.FileName;
-                // The path and folder are recorded before loading, so they stay pointed at the
-                // chosen file even when loading fails.
+                // The folder is recorded before loading, so it stays pointed at the chosen file's
+                // folder even when loading fails.
                 FilePath.LastProtocolFolder = new FileInfo(dlg.FileName).DirectoryName;
                 try
                 {
@@ -347,10 +355,7 @@ namespace StartlePPI
                     // place, the protocol name unchanged and no toast shown.
                     if (loadedScript == null)
                     {
-                        FilePath.ProtocolFile = previousFile;
-                        Editor.Script = previousScript;
-                        Editor.IsEnabled = previousScript != null;
-                        Mouse.OverrideCursor = null;
+                        RestorePrevious();
                         return;
                     }
 
@@ -365,10 +370,7 @@ namespace StartlePPI
                     // A load error shows a warning and returns with the previous script and file
                     // back in place, and the editor enabled if it holds a script.
                     ShowMessage(toast.ShowWarning, string.Format("Error: " + ex.Message + " loading protocol {0}", FilePath.ProtocolFile));
-                    FilePath.ProtocolFile = previousFile;
-                    Editor.Script = previousScript;
-                    Editor.IsEnabled = previousScript != null;
-                    Mouse.OverrideCursor = null;
+                    RestorePrevious();
 
                     return;
                 }
