@@ -713,7 +713,7 @@ namespace StartlePPI
 
         private void BtnRemoveTreatment_Click(object sender, RoutedEventArgs e)
         {
-            var index = this.DgTreatments.SelectedIndex;
+            var index = this.DgTreatments.SelectedItem is DataRowView selectedRow ? ExperimentSession.MyExperiment.ExperimentDS.Tables["Treatments"].Rows.IndexOf(selectedRow.Row) : -1;
             if (index >= 0)
             {
                 // A treatment with animals assigned cannot be removed; the count comes from
@@ -768,8 +768,8 @@ namespace StartlePPI
             int lastIndex = 0;
             if (this.DgAnimals.SelectedIndex >= 0)
             {
-                var index = this.DgAnimals.SelectedIndex;
-                lastIndex = index;
+                var index = ExperimentSession.MyExperiment.ExperimentDS.Tables["Animals"].Rows.IndexOf(((DataRowView)this.DgAnimals.SelectedItem).Row);
+                lastIndex = this.DgAnimals.SelectedIndex;
                 var animalId = ExperimentSession.MyExperiment.ExperimentDS.Tables["Animals"].Rows[index]["AnimalID"].ToString();
                 if (MessageBox.Show("Are you sure to remove animal " + animalId + "?", "Remove Animal", MessageBoxButton.YesNo) == MessageBoxResult.No)
                 {
@@ -818,7 +818,7 @@ namespace StartlePPI
         {
             if (this.DgStages.SelectedIndex >= 0)
             {
-                var index = this.DgStages.SelectedIndex;
+                var index = ExperimentSession.MyExperiment.ExperimentDS.Tables["Stages"].Rows.IndexOf(((DataRowView)this.DgStages.SelectedItem).Row);
                 var stageId = ExperimentSession.MyExperiment.ExperimentDS.Tables["Stages"].Rows[index]["StageID"].ToString();
                 if (MessageBox.Show("Are you sure to remove stage " + stageId + "?", "Remove Stage", MessageBoxButton.YesNo) == MessageBoxResult.No)
                 {

@@ -762,11 +762,11 @@ namespace StartlePPI
 
         /// <summary>
         /// Removes the selected treatment only when its Animals count is zero after confirmation.
-        /// The grid's SelectedIndex is used directly as the row index in the Treatments table.
+        /// The selected grid item's row gives the index in the Treatments table, also when the grid is sorted.
         /// </summary>
         private void BtnRemoveTreatment_Click(object sender, RoutedEventArgs e)
         {
-            var index = DgTreatments.SelectedIndex;
+            var index = DgTreatments.SelectedItem is DataRowView selectedRow ? ExperimentSession.MyExperiment.ExperimentDS.Tables["Treatments"].Rows.IndexOf(selectedRow.Row) : -1;
 
             if (index >= 0)
             {
@@ -818,17 +818,17 @@ namespace StartlePPI
         }
 
         /// <summary>
-        /// Removes the selected animal after confirmation, then reselects a neighbor. The grid
-        /// index is used as the Animals table row index.
+        /// Removes the selected animal after confirmation, then reselects a neighbor. The selected
+        /// item's row gives the Animals table row index; the grid index is kept for the reselect.
         /// </summary>
         private void BtnRemoveAnimal_Click(object sender, RoutedEventArgs e)
         {
             var lastIndex = 0;
-            int index = DgAnimals.SelectedIndex;
+            int index = DgAnimals.SelectedItem is DataRowView selectedRow ? ExperimentSession.MyExperiment.ExperimentDS.Tables["Animals"].Rows.IndexOf(selectedRow.Row) : -1;
 
             if (index >= 0)
             {
-                lastIndex = index;
+                lastIndex = DgAnimals.SelectedIndex;
 
                 string animal = ExperimentSession.MyExperiment.ExperimentDS.Tables["Animals"].Rows[index]["AnimalID"].ToString();
                 if (MessageBox.Show("Are you sure to remove animal " + animal + "?", "Remove Animal", MessageBoxButton.YesNo) == MessageBoxResult.No)
@@ -881,14 +881,14 @@ namespace StartlePPI
         }
 
         /// <summary>
-        /// Removes the stage at the selected grid index after confirmation. The index is used
-        /// directly as the Stages table row.
+        /// Removes the selected stage after confirmation. The selected item's row gives the
+        /// Stages table row, also when the grid is sorted.
         /// </summary>
         private void BtnRemoveStage_Click(object sender, RoutedEventArgs e)
         {
             if (DgStages.SelectedIndex >= 0)
             {
-                int index = DgStages.SelectedIndex;
+                int index = ExperimentSession.MyExperiment.ExperimentDS.Tables["Stages"].Rows.IndexOf(((DataRowView)DgStages.SelectedItem).Row);
                 string stageName = ExperimentSession.MyExperiment.ExperimentDS.Tables["Stages"].Rows[index]["StageID"].ToString();
 
                 if (MessageBox.Show("Are you sure to remove stage " + stageName + "?", "Remove Stage", MessageBoxButton.YesNo) == MessageBoxResult.No)
